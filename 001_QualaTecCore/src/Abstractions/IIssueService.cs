@@ -1,0 +1,14 @@
+using QualaTec.Core.Orders;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace QualaTec.Core.Abstractions;
+
+/// <summary>Выдача заказа / удаление последнего service (docs/11 §3, docs/30).</summary>
+public interface IIssueService
+{
+    /// <summary>
+    /// The outcome of the hand-out is reported through the returned IssueOrderResult.
+    /// </summary>
+    Task<IssueOrderResult> IssueAsync(OrderSummary order, CancellationToken ct = default);
+}

@@ -1,0 +1,16 @@
+using QualaTec.Core.Orders;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace QualaTec.Core.Abstractions;
+
+/// <summary>
+/// Создание заказа в SDEK EK5 (2А, create_order_visit_process.md).
+/// </summary>
+public interface IOrderCreateService
+{
+    /// <summary>
+    /// Creates the order; the returned result reports the outcome.
+    /// </summary>
+    Task<OrderCreateResult> CreateAsync(OrderCreateRequest request, CancellationToken ct = default);
+}

@@ -1,0 +1,15 @@
+namespace QualaTec.Core.Navigation;
+
+/// <summary>Верхняя навигация (docs/30, QUALATEC_DESKTOP_IDEAS.md).</summary>
+public enum AppSection
+{
+    /// <summary>Приём / выдача — сканирование, главная.</summary>
+    Issue,
+    /// <summary>Склад — заказы на выдачу (локальный кэш «На складе»).</summary>
+    Warehouse,
+    /// <summary>
+    /// CreateOrder and Receiving have NavigationPage members of the same name.
+    /// </summary>
+    CreateOrder,
+    Receiving
+}

@@ -1,0 +1,7 @@
+namespace QualaTec.Core.Orders;
+
+public enum ContragentClientType
+{
+    Sender,
+    Receiver
+}

@@ -1,0 +1,735 @@
+using QualaTec.Core.Auth;
+using QualaTec.Core.Cameras;
+using QualaTec.Core.Documents;
+using QualaTec.Core.FittingQueue;
+using QualaTec.Core.Ek5;
+using QualaTec.Core.Navigation;
+using QualaTec.Core.Orders;
+using QualaTec.Core.Warehouse;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using QualaTec.App.Services;
+
+namespace QualaTec.App.ViewModels;
+
+public partial class OrderCardViewModel : ObservableObject
+{
+    /// <summary>
+    /// The detail amount is hidden whenever any payment notice or the wizard shows the amount, so
+    /// it is never displayed twice.
+    /// </summary>
+    public bool ShowAmountInDetails =>
+        !IsOutboundCard
+        && Order?.AmountDue is { } amount
+        && !ShowPaymentDueNotice
+        && !ShowPaymentPaidNotice
+        && !ShowPaymentLoadingNotice
+        && !ShowPaymentWizard;
+
+    public bool CanRefreshPaymentInfo =>
+        Order is not null
+        && (UsesIssuePaymentCheck || CanCollectSenderPayment)
+        && !IsPaymentInfoLoading
+        && !IsRefreshing
+        && !IsIssuing
+        && !IsPaying;
+
+    /// <summary>
+    /// The wizard opens only when a positive amount is due and no load, refresh, issue, payment or
+    /// shift operation is running. When a hand-over must come before desk payment, it opens only
+    /// for COD-pending or sender payments.
+    /// </summary>
+    public bool CanOpenPaymentWizard =>
+        Order is not null
+        && ShowPaymentDueNotice
+        && (IsRecipientIdentified || CanCollectSenderPayment || _codDeskPaymentPending)
+        && Order.AmountDue is > 0
+        && !IsPaymentInfoLoading
+        && !IsRefreshing
+        && !IsIssuing
+        && !IsPaying
+        && !IsPaymentWizardOpen
+        && !_isEnsuringShiftForPayment
+        && !_shell.IsCashierShiftBusy
+        && (!_requiresHandOverBeforeDeskPayment || _codDeskPaymentPending || CanCollectSenderPayment);
+
+    /// <summary>
+    /// Cash can be punched only if the tendered text parses as money and change can be calculated
+    /// from the amount due. An empty or unparsable entry keeps the button disabled.
+    /// </summary>
+    public bool CanPunchCashReceipt =>
+        ShowPaymentWizardCashAmount
+        && PaymentAmountDue > 0
+        && PaymentWizard.TryParseMoney(CashTenderedText, out var tendered)
+        && PaymentWizard.TryCalculateChange(PaymentAmountDue, tendered, out _);
+
+    public bool CanPunchTerminalPayment =>
+        ShowPaymentWizardTerminalConfirm && PaymentAmountDue > 0;
+
+    /// <summary>
+    /// Cancel is refused during Processing and Success, and while a payment call is running, so a
+    /// receipt in progress cannot be abandoned from here.
+    /// </summary>
+    public bool CanCancelPaymentWizard =>
+        ShowPaymentWizard
+        && !IsPaying
+        && PaymentWizardPhase is PaymentWizardPhase.MethodChoice or PaymentWizardPhase.CashAmount
+            or PaymentWizardPhase.Failed or PaymentWizardPhase.TerminalConfirm;
+
+    /// <summary>
+    /// Back is available only from the two method-specific phases, and it returns to the method
+    /// choice.
+    /// </summary>
+    public bool CanPaymentWizardBack =>
+        ShowPaymentWizard
+        && !IsPaying
+        && PaymentWizardPhase is PaymentWizardPhase.CashAmount or PaymentWizardPhase.TerminalConfirm;
+
+    public bool OpenedFromWarehouse => _navigation.OrderCardReturnPage == NavigationPage.Warehouse;
+
+    public bool OpenedFromCreateOrder => _navigation.OrderCardReturnPage == NavigationPage.CreateOrder;
+
+    /// <summary>
+    /// A card opened with no recorded return page behaves as if opened from scanning.
+    /// </summary>
+    public bool OpenedFromScan =>
+        _navigation.OrderCardReturnPage is null or NavigationPage.Scan;
+
+    public bool IsOutboundCard =>
+        OutboundOrderRules.ShouldUseOutboundCard(Order, _userOfficeCode, OpenedFromCreateOrder);
+
+    /// <summary>
+    /// Отправитель платит в выдающем ПВЗ: заказ «Принят в офисе» (в т.ч. передача отправления) или
+    /// исходящий с карточкой из приёма. На менеджер ПВЗ — всегда только в выдающем офисе.
+    /// </summary>
+    public bool CanCollectSenderPayment
+        => OutboundOrderRules.CanCollectSenderPayment(Order, _userOfficeCode)
+           && !MeetsBaseIssueRules
+           && !_codDeskPaymentPending
+           && (IsOutboundCard || OutboundOrderRules.IsSenderOfficeDeskStatus(Order?.Status));
+
+    /// <summary>
+    /// Issue-side payment checks apply to issuable or COD-pending orders, and never to outbound
+    /// cards.
+    /// </summary>
+    private bool UsesIssuePaymentCheck
+        => (MeetsBaseIssueRules || _codDeskPaymentPending) && !IsOutboundCard;
+
+    /// <summary>
+    /// This is true only when the order is already final and not marked COD-pending. It is used to
+    /// re-check COD after an issue that happened elsewhere.
+    /// </summary>
+    private bool ShouldCheckCodPaymentAfterIssue
+        => !_codDeskPaymentPending && !IsOutboundCard && Order is not null
+           && OrderTerminalStatuses.IsFinal(Order.Status);
+
+    public bool ShowOutboundBanner => IsOutboundCard;
+
+    public string OutboundBannerTitle => "Исходящий заказ";
+
+    public string OutboundBannerHint =>
+        OutboundDeskCoaching.CurrentFocusHint(OutboundCoachingSteps)
+        ?? "Чек-лист исходящего заказа.";
+
+    public bool ShowOutboundAmount =>
+        IsOutboundCard
+        && Order?.AmountDue is > 0
+        && !ShowPaymentDueNotice
+        && !ShowPaymentPaidNotice
+        && !ShowPaymentWizard;
+
+    /// <summary>
+    /// An order with no amount gives empty text rather than "0.00 ₽".
+    /// </summary>
+    public string OutboundAmountText =>
+        Order?.AmountDue is { } amountDue
+            ? $"К оплате с отправителя: {amountDue:N2} ₽"
+            : string.Empty;
+
+    public bool ShowOutboundCoaching =>
+        IsOutboundCard && OutboundCoachingSteps.Count > 0;
+
+    public bool ShowOutboundPaymentDue =>
+        IsOutboundCard && ShowPaymentDueNotice;
+
+    public bool ShowOutboundPaymentPaid =>
+        IsOutboundCard && ShowPaymentPaidNotice;
+
+    public bool ShowOutboundPaymentLoading =>
+        IsOutboundCard && ShowPaymentLoadingNotice;
+
+    public bool ShowOutboundPaymentUnavailable =>
+        IsOutboundCard && ShowPaymentUnavailableNotice;
+
+    public bool ShowIssuePaymentDueNotice =>
+        ShowPaymentDueNotice && !IsOutboundCard;
+
+    public bool ShowIssuePaymentPaidNotice =>
+        ShowPaymentPaidNotice && !IsOutboundCard;
+
+    public bool ShowIssuePaymentLoadingNotice =>
+        ShowPaymentLoadingNotice && !IsOutboundCard;
+
+    public bool ShowIssuePaymentUnavailableNotice =>
+        ShowPaymentUnavailableNotice && !IsOutboundCard;
+
+    public bool ShowIssueMethodHeader =>
+        !IsOutboundCard && !string.IsNullOrWhiteSpace(IssueMethodTitle);
+
+    public bool ShowGoBack => OpenedFromWarehouse || OpenedFromCreateOrder;
+
+    /// <summary>
+    /// An order whose COD payment is still pending cannot be removed from fitting from this card.
+    /// </summary>
+    public bool ShowRemoveFromFitting =>
+        _isOnFitting
+        && !IsCodPaymentPendingOnFitting;
+
+    private bool IsCodPaymentPendingOnFitting =>
+        _codDeskPaymentPending
+        || Order?.FittingKind == FittingOrderKind.CodPaymentPending;
+
+    public bool ShowCloseCard => !_isOnFitting && OpenedFromScan;
+
+    public bool CanPrint
+        => Order is not null
+           && !IsPrinting
+           && !IsPrintingBarcode
+           && !IsRefreshing
+           && !IsIssuing
+           && !IsPaying;
+
+    public bool CanPrintBarcode => CanPrint;
+
+    public void Load(OrderSummary order)
+    {
+        // Everything below resets per-order state, so nothing from a previously shown order
+        // carries over to this one.
+        Order = order;
+        StatusMessage = null;
+        CanIssueByCode = false;
+        IssueMethodHint = null;
+        IssueBlockReason = null;
+        AppRegistrationNotice = null;
+        AppPaymentNotice = null;
+        PaymentInfoNotice = null;
+        PaymentInfoStatus = PaymentInfoStatus.Unknown;
+        IsPaymentInfoLoading = false;
+        _confirmInfo = null;
+        _selectedContact = null;
+        _canResendCode = true;
+        _issueMethod = IssueMethod.Passport;
+        IssueMethodTitle = null;
+        CodeSendMessage = null;
+        ResetCodeVerificationState();
+        ResetPassportWizardState();
+        ResetPaymentWizardState();
+        ResetOutboundCoachingState();
+        ResetPersonalDataRevealState();
+        _requiresHandOverBeforeDeskPayment = false;
+        // The cash-on-delivery-after-hand-over mode comes only from the order's fitting marker. It
+        // is set here, before initialisation, because the sender-payment, issue-payment and wizard
+        // guards all read it.
+        _codDeskPaymentPending = order.FittingKind == FittingOrderKind.CodPaymentPending;
+        IsVerifyingCode = false;
+        // This is fire-and-forget, so Load returns before the office code, fitting presence and
+        // payment info are loaded. Until then the card shows whatever the reset fields above
+        // produce.
+        _ = InitializeAsync();
+    }
+    private void ResetOutboundCoachingState()
+    {
+        _outboundWaybillPrinted = false;
+        _outboundBarcodePrinted = false;
+        _outboundWaybillGivenToSender = false;
+        _outboundTrackingTold = false;
+        RefreshOutboundCoaching();
+    }
+
+    private void RefreshOutboundCoaching()
+    {
+        if (!IsOutboundCard || Order is null)
+        {
+            OutboundCoachingSteps = Array.Empty<OutboundDeskStep>();
+        }
+        else
+        {
+            // Coaching treats payment as known only once loading has finished and a status other
+            // than Unknown was received.
+            var paymentReady = !IsPaymentInfoLoading && PaymentInfoStatus != PaymentInfoStatus.Unknown;
+            var paymentDue = PaymentInfoStatus == PaymentInfoStatus.Due;
+            OutboundCoachingSteps = OutboundDeskCoaching.Build(
+                Order.OrderNumber,
+                Order.Status,
+                paymentReady,
+                paymentDue,
+                Order.AmountDue,
+                _outboundWaybillPrinted,
+                _outboundBarcodePrinted,
+                _outboundWaybillGivenToSender,
+                _outboundTrackingTold);
+        }
+
+        // These notifications are raised even when the steps are cleared, so the checklist panel
+        // hides on non-outbound cards.
+        OnPropertyChanged(nameof(OutboundCoachingSteps));
+        OnPropertyChanged(nameof(ShowOutboundCoaching));
+        OnPropertyChanged(nameof(OutboundBannerHint));
+        ConfirmOutboundWaybillGivenCommand.NotifyCanExecuteChanged();
+        ConfirmOutboundTrackingToldCommand.NotifyCanExecuteChanged();
+    }
+
+    public bool CanConfirmOutboundWaybillGiven => IsOutboundCard && !_outboundWaybillGivenToSender;
+
+    public bool CanConfirmOutboundTrackingTold => IsOutboundCard && !_outboundTrackingTold;
+
+    private void NotifyPersonalDataDisplayChanged()
+    {
+        OnPropertyChanged(nameof(DisplayRecipientName));
+        OnPropertyChanged(nameof(DisplayRecipientPhone));
+        OnPropertyChanged(nameof(RecipientNameRevealButtonText));
+        OnPropertyChanged(nameof(RecipientPhoneRevealButtonText));
+    }
+
+    [RelayCommand]
+    private void ToggleRecipientNameReveal()
+    {
+        IsRecipientNameRevealed = !IsRecipientNameRevealed;
+    }
+
+    [RelayCommand]
+    private void ToggleRecipientPhoneReveal()
+    {
+        IsRecipientPhoneRevealed = !IsRecipientPhoneRevealed;
+    }
+
+    private void NotifyPaymentWizardChanged()
+    {
+        OnPropertyChanged(nameof(ShowPaymentDueNotice));
+        OnPropertyChanged(nameof(ShowPaymentLoadingNotice));
+        OnPropertyChanged(nameof(ShowPaymentWizard));
+        OnPropertyChanged(nameof(PaymentWizardTitle));
+        OnPropertyChanged(nameof(ShowPaymentWizardMethodChoice));
+        OnPropertyChanged(nameof(ShowPaymentWizardCashAmount));
+        OnPropertyChanged(nameof(ShowPaymentWizardTerminalConfirm));
+        OnPropertyChanged(nameof(ShowPaymentWizardProcessing));
+        OnPropertyChanged(nameof(ShowPaymentWizardSuccess));
+        OnPropertyChanged(nameof(ShowPaymentWizardFailed));
+        OnPropertyChanged(nameof(PaymentAmountDue));
+        OnPropertyChanged(nameof(PaymentAmountDueText));
+        OnPropertyChanged(nameof(CashChangeText));
+        OnPropertyChanged(nameof(ShowCashChange));
+        OnPropertyChanged(nameof(CashTenderedHint));
+        OnPropertyChanged(nameof(ShowActionZone));
+        OnPropertyChanged(nameof(ShowAmountInDetails));
+        OnPropertyChanged(nameof(CanOpenPaymentWizard));
+        OnPropertyChanged(nameof(CanPunchCashReceipt));
+        OnPropertyChanged(nameof(CanPunchTerminalPayment));
+        OnPropertyChanged(nameof(CanCancelPaymentWizard));
+        OnPropertyChanged(nameof(CanPaymentWizardBack));
+        OnPropertyChanged(nameof(CanSelectCashMethod));
+        OnPropertyChanged(nameof(CanSelectTerminalMethod));
+        OpenPaymentWizardCommand.NotifyCanExecuteChanged();
+        SelectCashPaymentMethodCommand.NotifyCanExecuteChanged();
+        SelectTerminalPaymentMethodCommand.NotifyCanExecuteChanged();
+        PunchCashReceiptCommand.NotifyCanExecuteChanged();
+        PunchTerminalPaymentCommand.NotifyCanExecuteChanged();
+        CancelPaymentWizardCommand.NotifyCanExecuteChanged();
+        PaymentWizardBackCommand.NotifyCanExecuteChanged();
+        ClosePaymentWizardCommand.NotifyCanExecuteChanged();
+        RetryCashPaymentCommand.NotifyCanExecuteChanged();
+    }
+
+    private void NotifyOutboundCardChanged()
+    {
+        OnPropertyChanged(nameof(OpenedFromCreateOrder));
+        OnPropertyChanged(nameof(IsOutboundCard));
+        OnPropertyChanged(nameof(CanCollectSenderPayment));
+        OnPropertyChanged(nameof(ShowOutboundBanner));
+        OnPropertyChanged(nameof(OutboundBannerTitle));
+        OnPropertyChanged(nameof(OutboundBannerHint));
+        OnPropertyChanged(nameof(ShowOutboundAmount));
+        OnPropertyChanged(nameof(OutboundAmountText));
+        OnPropertyChanged(nameof(ShowGoBack));
+        OnPropertyChanged(nameof(CanPrintBarcode));
+        OnPropertyChanged(nameof(ShowOutboundCoaching));
+        OnPropertyChanged(nameof(OutboundCoachingSteps));
+        OnPropertyChanged(nameof(ShowPaymentDueNotice));
+        OnPropertyChanged(nameof(ShowPaymentPaidNotice));
+        OnPropertyChanged(nameof(ShowPaymentLoadingNotice));
+        OnPropertyChanged(nameof(CanOpenPaymentWizard));
+        OnPropertyChanged(nameof(CanRefreshPaymentInfo));
+        PrintBarcodeCommand.NotifyCanExecuteChanged();
+        OpenPaymentWizardCommand.NotifyCanExecuteChanged();
+        RefreshPaymentInfoCommand.NotifyCanExecuteChanged();
+        RefreshOutboundCoaching();
+    }
+
+    private void NotifyDeliveryResponsibilityChanged()
+    {
+        OnPropertyChanged(nameof(DeliveryResponsibilityKind));
+        OnPropertyChanged(nameof(ShowDeliveryResponsibilityBlock));
+        OnPropertyChanged(nameof(ShowDeliveryResponsibilityOur));
+        OnPropertyChanged(nameof(ShowDeliveryResponsibilityWarning));
+        OnPropertyChanged(nameof(DeliveryResponsibilityHint));
+    }
+
+    private void NotifyIssueFlowChanged()
+    {
+        OnPropertyChanged(nameof(MeetsBaseIssueRules));
+        OnPropertyChanged(nameof(IsRecipientIdentified));
+        OnPropertyChanged(nameof(ShowIssueFlow));
+        OnPropertyChanged(nameof(ShowCodeVerificationBlock));
+        OnPropertyChanged(nameof(CodeEntryHelperText));
+        OnPropertyChanged(nameof(ShowProminentPickupInfo));
+        OnPropertyChanged(nameof(ShowCompactPickupInfo));
+        OnPropertyChanged(nameof(ShowConsultationInfo));
+        OnPropertyChanged(nameof(ShowOverdue));
+        OnPropertyChanged(nameof(CanIssue));
+        OnPropertyChanged(nameof(ShowPassportIssueFlow));
+        OnPropertyChanged(nameof(ShowPassportWizard));
+        OnPropertyChanged(nameof(ShowIssueButton));
+        OnPropertyChanged(nameof(RequiresAppPayment));
+        OnPropertyChanged(nameof(ShowPaymentWizard));
+        OnPropertyChanged(nameof(CanOpenPaymentWizard));
+        OnPropertyChanged(nameof(OpenPaymentWizardToolTip));
+        OnPropertyChanged(nameof(PayAfterIdentityHint));
+        OnPropertyChanged(nameof(ShowActionZone));
+        OnPropertyChanged(nameof(ShowAmountInDetails));
+        OnPropertyChanged(nameof(CanSendCode));
+        // Issue-flow changes also re-evaluate the outbound flags, which rebuilds the coaching
+        // checklist.
+        NotifyOutboundCardChanged();
+        NotifyPassportWizardChanged();
+        VerifyCodeCommand.NotifyCanExecuteChanged();
+        IssueCommand.NotifyCanExecuteChanged();
+        SendCodeCommand.NotifyCanExecuteChanged();
+        OpenPaymentWizardCommand.NotifyCanExecuteChanged();
+    }
+
+    private void NotifyPassportWizardChanged()
+    {
+        OnPropertyChanged(nameof(PassportCurrentStep));
+        OnPropertyChanged(nameof(PassportStepProgress));
+        OnPropertyChanged(nameof(CanConfirmPassportStep));
+        OnPropertyChanged(nameof(CanPassportPrint));
+        OnPropertyChanged(nameof(CanPassportWizardBack));
+        OnPropertyChanged(nameof(ShowPassportAppInstallChoice));
+        OnPropertyChanged(nameof(ShowPassportStepConfirm));
+        OnPropertyChanged(nameof(CanPassportAppInstallChoice));
+        OnPropertyChanged(nameof(ShowActionZone));
+        ConfirmPassportStepCommand.NotifyCanExecuteChanged();
+        PassportPrintCommand.NotifyCanExecuteChanged();
+        PassportWizardBackCommand.NotifyCanExecuteChanged();
+        PassportAppInstalledCommand.NotifyCanExecuteChanged();
+        PassportAppDeclinedCommand.NotifyCanExecuteChanged();
+    }
+
+    private async Task InitializeAsync()
+    {
+        try
+        {
+            var profile = await _auth.GetCurrentUserProfileAsync();
+            // A null profile also leaves the office code null.
+            _userOfficeCode = profile?.OfficeCode;
+        }
+        catch (UnauthorizedAccessException)
+        {
+            // An expired session hands off to recovery and stops. No flags, notices or payment
+            // info are loaded for this card.
+            _sessionRecovery.RequestRecovery(null);
+            return;
+        }
+        catch
+        {
+            // Any other profile failure is treated as "no office". Office-dependent rules then
+            // evaluate against a null office code, and the card still opens.
+            _userOfficeCode = null;
+        }
+
+        // The office code has just changed, and issue rules, outbound detection and sender payment
+        // all depend on it. They are re-raised before fitting presence and notices are computed.
+        OnPropertyChanged(nameof(MeetsBaseIssueRules));
+        NotifyOutboundCardChanged();
+        OnPropertyChanged(nameof(CanCollectSenderPayment));
+        NotifyDeliveryResponsibilityChanged();
+        // Fitting presence is awaited before the issue-flow notification because the
+        // remove-from-fitting and close-card buttons depend on it.
+        await RefreshFittingPresenceAsync();
+        NotifyIssueFlowChanged();
+        UpdateManagerNotices();
+
+        // Details enrichment starts first and is awaited last, so it runs alongside the
+        // issue-options and payment loads. It can replace Order while they are in flight.
+        var detailsTask = TryEnrichDetailsTabAsync();
+        // Only one payment loader runs, in this priority: recipient issue, then sender debt, then
+        // a COD check on a pending or already-final order. An order that is both issuable and
+        // collectable from the sender takes the first branch.
+        if (MeetsBaseIssueRules && !IsOutboundCard)
+        {
+            await LoadIssueOptionsAsync();
+            await LoadPaymentInfoAsync("card_open");
+        }
+        else if (CanCollectSenderPayment)
+        {
+            await LoadPaymentDebtAsync("card_open");
+        }
+        else if (_codDeskPaymentPending || ShouldCheckCodPaymentAfterIssue)
+        {
+            // The reason tag tells a reopened COD-pending card apart from a check on an order
+            // already in a final status.
+            await LoadPaymentInfoAsync(_codDeskPaymentPending ? "cod_pending_reopen" : "cod_after_issue_reopen");
+        }
+
+        await detailsTask;
+    }
+
+    private async Task TryEnrichDetailsTabAsync()
+    {
+        if (Order is null)
+        {
+            return;
+        }
+
+        // Enrichment is skipped when the responsible delivery office is already known. The list
+        // data is then treated as complete enough.
+        if (!string.IsNullOrWhiteSpace(Order.ResponsibleForDeliveryOffice))
+        {
+            return;
+        }
+
+        try
+        {
+            var enriched = await _orderService.EnrichConsultationDetailsAsync(Order.OrderNumber);
+            if (enriched is null)
+            {
+                return;
+            }
+
+            // The enriched summary may come back without the COD-pending fitting marker.
+            // Re-applying it keeps the card in after-hand-over payment mode.
+            var previousFitting = Order.FittingKind;
+            Order = enriched;
+            if (_codDeskPaymentPending || previousFitting == FittingOrderKind.CodPaymentPending)
+            {
+                Order = Order.WithFittingKind(FittingOrderKind.CodPaymentPending);
+            }
+
+            _shell.SetCurrentOrder(Order);
+        }
+        catch (UnauthorizedAccessException)
+        {
+            _sessionRecovery.RequestRecovery(null);
+        }
+        catch
+        {
+            // Список заказов остаётся основным источником деталей.
+        }
+    }
+
+    private void UpdateManagerNotices()
+    {
+        if (Order is null)
+        {
+            IssueBlockReason = null;
+            AppRegistrationNotice = null;
+            AppPaymentNotice = null;
+            IssueMethodHint = null;
+            IssueMethodTitle = null;
+            OnPropertyChanged(nameof(ShowActionZone));
+            return;
+        }
+
+        // Sender cards return before the office block reason is calculated, so recipient-issue
+        // rules never produce a message for them.
+        if (IsOutboundCard || CanCollectSenderPayment)
+        {
+            // Отправитель к выдаче не относится — не выводим причины «у вас не тот офис»,
+            // «предоставьте паспорт» и инструкции по выдаче получателю.
+            IssueBlockReason = null;
+            AppRegistrationNotice = null;
+            IssueMethodHint = null;
+            IssueMethodTitle = IsOutboundCard ? null : "Оплата с отправителя";
+
+            if (IsPaymentInfoLoading)
+            {
+                AppPaymentNotice = null;
+                PaymentInfoNotice = null;
+            }
+            else if (PaymentInfoStatus == PaymentInfoStatus.Due)
+            {
+                // A missing amount is shown as 0.00 in the notice.
+                var amount = Order.AmountDue ?? 0;
+                AppPaymentNotice = $"К оплате с отправителя {amount:N2} ₽. Примите оплату на стойке (нал или терминал).";
+            }
+            else if (PaymentInfoStatus == PaymentInfoStatus.NoDebt)
+            {
+                AppPaymentNotice = "С отправителя к оплате 0 ₽";
+                PaymentInfoNotice = null;
+            }
+            else if (PaymentInfoStatus == PaymentInfoStatus.Unavailable)
+            {
+                // PaymentInfoNotice is left as it is here, so any detail from the failed check
+                // stays visible.
+                AppPaymentNotice = "Не удалось проверить долг отправителя";
+            }
+            else
+            {
+                AppPaymentNotice = null;
+            }
+
+            OnPropertyChanged(nameof(ShowActionZone));
+            OnPropertyChanged(nameof(ShowOutboundAmount));
+            OnPropertyChanged(nameof(OutboundAmountText));
+            OnPropertyChanged(nameof(OutboundBannerHint));
+            OnPropertyChanged(nameof(CanCollectSenderPayment));
+            OnPropertyChanged(nameof(CanOpenPaymentWizard));
+            OnPropertyChanged(nameof(ShowPaymentDueNotice));
+            OnPropertyChanged(nameof(ShowPaymentPaidNotice));
+            OnPropertyChanged(nameof(ShowPaymentLoadingNotice));
+            OnPropertyChanged(nameof(ShowOutboundPaymentDue));
+            OnPropertyChanged(nameof(ShowOutboundPaymentPaid));
+            OnPropertyChanged(nameof(ShowOutboundPaymentLoading));
+            OnPropertyChanged(nameof(ShowOutboundPaymentUnavailable));
+            OnPropertyChanged(nameof(ShowIssuePaymentDueNotice));
+            OnPropertyChanged(nameof(ShowIssuePaymentPaidNotice));
+            OnPropertyChanged(nameof(ShowIssuePaymentLoadingNotice));
+            OnPropertyChanged(nameof(ShowIssuePaymentUnavailableNotice));
+            OnPropertyChanged(nameof(ShowIssueMethodHeader));
+            OpenPaymentWizardCommand.NotifyCanExecuteChanged();
+            RefreshOutboundCoaching();
+            return;
+        }
+
+        IssueBlockReason = OrderIssueRules.GetBlockReason(Order, _userOfficeCode);
+
+        // An order that cannot be issued and has no pending COD shows only its block reason.
+        // Payment notices are cleared.
+        if (!MeetsBaseIssueRules && !_codDeskPaymentPending)
+        {
+            AppRegistrationNotice = null;
+            AppPaymentNotice = null;
+            PaymentInfoNotice = null;
+            IssueMethodHint = IssueBlockReason;
+            IssueMethodTitle = null;
+            OnPropertyChanged(nameof(ShowActionZone));
+            return;
+        }
+
+        // After hand-over the recipient checks no longer apply. Only the COD amount and its
+        // payment status are shown.
+        if (_codDeskPaymentPending && !MeetsBaseIssueRules)
+        {
+            IssueBlockReason = null;
+            AppRegistrationNotice = null;
+            IssueMethodTitle = "Наложенный платёж после вручения";
+            var npAmount = Order.AmountDue ?? 0;
+            // For statuses other than Due and NoDebt, the previous notice is kept rather than
+            // cleared.
+            AppPaymentNotice = PaymentInfoStatus == PaymentInfoStatus.Due
+                ? CashOnDeliveryRules.AfterIssuePaymentHint(npAmount)
+                : PaymentInfoStatus == PaymentInfoStatus.NoDebt
+                    ? "Оплата подтверждена"
+                    : AppPaymentNotice;
+            IssueMethodHint = PaymentInfoStatus == PaymentInfoStatus.Due
+                ? "Не закрывайте карточку, пока не примете оплату на стойке или не обновите статус."
+                : null;
+            OnPropertyChanged(nameof(PayAfterIdentityHint));
+            OnPropertyChanged(nameof(OpenPaymentWizardToolTip));
+            OnPropertyChanged(nameof(CanOpenPaymentWizard));
+            OnPropertyChanged(nameof(ShowIssueButton));
+            OnPropertyChanged(nameof(ShowPaymentDueNotice));
+            OnPropertyChanged(nameof(ShowIssuePaymentDueNotice));
+            OnPropertyChanged(nameof(ShowActionZone));
+            OpenPaymentWizardCommand.NotifyCanExecuteChanged();
+            IssueCommand.NotifyCanExecuteChanged();
+            return;
+        }
+
+        // The notice is rebuilt from scratch on each call, so it stays empty while loading or when
+        // nothing is due.
+        AppPaymentNotice = null;
+
+        if (!IsPaymentInfoLoading && PaymentInfoStatus == PaymentInfoStatus.Due)
+        {
+            var amount = Order.AmountDue ?? 0;
+            AppPaymentNotice = _requiresHandOverBeforeDeskPayment
+                ? _codDeskPaymentPending
+                    ? CashOnDeliveryRules.AfterIssuePaymentHint(amount)
+                    : CashOnDeliveryRules.AppPaymentHint(amount, IsRecipientIdentified)
+                : IsRecipientIdentified
+                ? $"К оплате {amount:N2} ₽. Предложите получателю оплатить заказ в приложении TORRIREL — без оплаты выдать нельзя."
+                : $"К оплате {amount:N2} ₽. Сначала подтвердите получателя (код или документ), затем оплата.";
+        }
+
+        // While issue options load, the method is not yet known, so the title and method-specific
+        // hints stay empty.
+        if (IsIssueOptionsLoading)
+        {
+            AppRegistrationNotice = null;
+            IssueMethodTitle = null;
+            IssueMethodHint = "Проверяем способ выдачи...";
+            OnPropertyChanged(nameof(ShowActionZone));
+            return;
+        }
+
+        var presentation = IssueMethodClassifier.GetPresentation(_issueMethod);
+        IssueMethodTitle = $"Как выдаём этот заказ: {presentation.CardTitle}";
+
+        AppRegistrationNotice = _issueMethod == IssueMethod.Passport && !PassportWizardCompleted && !ShowPassportWizard
+            ? presentation.PassportNotice
+            : null;
+
+        // In the passport flow the hint tracks wizard progress; code-based methods get the
+        // code-flow hint, and otherwise only COD-pending cards get a hint.
+        IssueMethodHint = _issueMethod == IssueMethod.Passport && ShowPassportIssueFlow
+            ? PassportWizardCompleted
+                ? PaymentInfoStatus == PaymentInfoStatus.NoDebt
+                    ? "Инструкция пройдена — можно выдавать заказ"
+                    : _requiresHandOverBeforeDeskPayment
+                        ? "Инструкция пройдена — выдайте заказ, затем примите НП на стойке (или пусть оплатят в приложении)"
+                        : "Инструкция пройдена — проверьте оплату и при необходимости примите на стойке"
+                : ShowPassportWizard
+                    ? null
+                    : presentation.PassportNotice
+            : _issueMethod != IssueMethod.Passport && CanIssueByCode
+                ? IssueMethodClassifier.GetCodeFlowHint(_issueMethod, IsCodeVerified, CodeSendMessage)
+                : _codDeskPaymentPending
+                    ? CashOnDeliveryRules.AfterIssuePaymentHint(Order.AmountDue ?? 0)
+                    : null;
+
+        OnPropertyChanged(nameof(PayAfterIdentityHint));
+        OnPropertyChanged(nameof(OpenPaymentWizardToolTip));
+        OnPropertyChanged(nameof(ShowActionZone));
+    }
+
+    private async Task<OrderSummary?> FetchAndApplyOrderDetailsAsync()
+    {
+        if (Order is null)
+        {
+            return null;
+        }
+
+        var loaded = await _orderService.LoadDetailsAsync(Order.OrderNumber);
+        if (loaded is null)
+        {
+            return null;
+        }
+
+        // Fitting metadata and the sidebar are refreshed from the loaded order before the shell
+        // and Order are replaced.
+        await _fittingOrderService.UpdateMetadataAsync(loaded);
+        await _sidebar.RefreshFittingOrdersAsync();
+        _shell.SetCurrentOrder(loaded);
+        Order = loaded;
+
+        // Revealed name and phone are hidden again after each reload.
+        ResetPersonalDataRevealState();
+        await RefreshFittingPresenceAsync();
+        NotifyIssueFlowChanged();
+        UpdateManagerNotices();
+
+        return loaded;
+    }
+}
