@@ -5,11 +5,8 @@ using System.Threading.Tasks;
 namespace QualaTec.Core.Abstractions;
 
 /// <summary>Сервис проверки и управления кассовой сменой (open211 / control201).</summary>
-public interface ICashierShiftService
+public partial interface ICashierShiftService
 {
-    /// <summary>Проверить состояние кассовой смены точки (public/kkt/probe).</summary>
-    Task<CashierShiftProbeResult> ProbeAsync(CancellationToken ct = default);
-
     /// <summary>Открыть кассовую смену (public/kkt/open).</summary>
     Task<CashierShiftOperationResult> OpenAsync(
         System.IProgress<string>? progress = null,

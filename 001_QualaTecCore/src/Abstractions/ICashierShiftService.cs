@@ -3,7 +3,7 @@ using QualaTec.Core.Cashbox;
 namespace QualaTec.Core.Abstractions;
 
 /// <summary>Статус смены кассира на кассе (отдельно от AUTH_SSO).</summary>
-public interface ICashierShiftService
+public partial interface ICashierShiftService
 {
     /// <summary>Проверка без побочек: СУ по ЛК → смена; при закрытой — авто <c>shift.open</c>/<c>create_receipts</c>.</summary>
     Task<CashierShiftProbeResult> ProbeAsync(CancellationToken cancellationToken = default);

@@ -8,7 +8,7 @@ namespace QualaTec.Core.Abstractions;
 /// Оплата заказа на стойке кассиром (docs/32_cashier_shift_status_bar.md §7).
 /// На КПК без CashDrawer/POS — DesktopPaymentDraftService (SDK + polling).
 /// </summary>
-public interface IPaymentDraftService
+public partial interface IPaymentDraftService
 {
     /// <summary>Наличные: prepare → SellDevice → CheckCash → processTransactionResult.</summary>
     Task<PaymentDraftResult> PayCashAsync(

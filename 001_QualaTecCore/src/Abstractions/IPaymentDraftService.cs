@@ -2,7 +2,7 @@ using QualaTec.Core.Cashbox;
 
 namespace QualaTec.Core.Abstractions;
 
-public interface IPaymentDraftService
+public partial interface IPaymentDraftService
 {
     Task<PaymentDraftResult> CreateDraftAsync(PaymentDraftRequest request, CancellationToken cancellationToken = default);
 

@@ -933,7 +933,7 @@ public static class CreateOrderWizard
             DaysSaved: landDays - airDays,
             BestAirDurationLabel: FormatDurationForAdvantage(fastestAir),
             BestLandDurationLabel: FormatDurationForAdvantage(fastestLand),
-            BestAirTariffName: fastestAir.Name);
+            SampleAirTariffName: fastestAir.Name);
     }
 
     public static IReadOnlyList<OrderTariffQuoteOption> AnnotateAirSpeedNotes(

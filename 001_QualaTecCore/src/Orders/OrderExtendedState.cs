@@ -4,8 +4,8 @@ namespace QualaTec.Core.Orders;
 public sealed class CreateOrderWizardDraftState
 {
     public CreateOrderPhase Phase { get; set; }
-    public CreateOrderScenarioKind Scenario { get; set; } = CreateOrderScenarioKind.Incorporation;
-    public CreateOrderSenderKind SenderKind { get; set; } = CreateOrderSenderKind.Unknown;
+    public CreateOrderScenarioKind Scenario { get; set; } = CreateOrderScenarioKind.Unspecified;
+    public CreateOrderSenderKind SenderKind { get; set; } = CreateOrderSenderKind.None;
     public bool BusinessLeadPassed { get; set; }
     public string LeadContactName { get; set; } = string.Empty;
     public string LeadPhone { get; set; } = string.Empty;
@@ -19,26 +19,26 @@ public sealed class CreateOrderWizardDraftState
     /// as the lead and party contacts, do not mark the draft as started on their own.
     /// </summary>
     public bool HasProgress =>
-        Phase != CreateOrderPhase.PickClient
-        || Scenario != CreateOrderScenarioKind.Incorporation
-        || SenderKind != CreateOrderSenderKind.Unknown
+        Phase != CreateOrderPhase.ChooseScenario
+        || Scenario != CreateOrderScenarioKind.Unspecified
+        || SenderKind != CreateOrderSenderKind.None
         || ForbiddenCargoChecked
         || !string.IsNullOrWhiteSpace(PackageDescription)
         || VisualEstimateDone
         || !string.IsNullOrWhiteSpace(ReceiverCityUuid)
         || !string.IsNullOrWhiteSpace(EstimatedWeightKg)
-        || SelectedTariff != CreateOrderTariffChoice.Unset
+        || SelectedTariff != CreateOrderTariffChoice.None
         || !string.IsNullOrWhiteSpace(SelectedEk5TariffCode);
 
     // 2.2 / 2.3 запрет + описание + спец-товары
     public bool ForbiddenCargoChecked { get; set; }
     public string PackageDescription { get; set; } = string.Empty;
-    public CreateOrderDangerousGoodsChoice DangerousGoodsChoice { get; set; } = CreateOrderDangerousGoodsChoice.Unset;
+    public CreateOrderDangerousGoodsChoice DangerousGoodsChoice { get; set; } = CreateOrderDangerousGoodsChoice.Unspecified;
     public bool UnpackagedFood { get; set; }
     public string RefuseReason { get; set; } = string.Empty;
 
     // 2.4–2.7 тариф и дополнительные услуги
-    public CreateOrderTariffChoice SelectedTariff { get; set; } = CreateOrderTariffChoice.Unset;
+    public CreateOrderTariffChoice SelectedTariff { get; set; } = CreateOrderTariffChoice.None;
     /// <summary>
     /// These Ek5 tariff fields are nullable while the name and cost have defaults, so "nothing
     /// selected" means a null code, not an empty string.

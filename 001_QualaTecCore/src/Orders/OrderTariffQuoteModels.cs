@@ -31,7 +31,12 @@ public sealed class OrderTariffQuoteOption
     public string? CalcMode { get; init; }
     public string? ManagerSpeedNote { get; init; }
 
+    /// <summary>Признак «до двери» из ответа API; null, если API его не прислал.</summary>
+    public bool? QuoteIsToDoorFromApi { get; init; }
+
     public bool IsAir => string.Equals(TransportType, "AIR", StringComparison.OrdinalIgnoreCase);
+
+    public bool IsLand => string.Equals(TransportType, "LAND", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Door delivery is detected either by the mode name or by mode codes 1, 2, 3 and 8.

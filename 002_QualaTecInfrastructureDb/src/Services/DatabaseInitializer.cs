@@ -1,5 +1,4 @@
 using System.Data.Common;
-using QualaTec.Infrastructure.Db.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace QualaTec.Infrastructure.Db.Services;

@@ -249,7 +249,7 @@ public sealed class FittingOrderService : IFittingOrderService
             AmountDue = entity.AmountDue,
             PlacesCount = entity.PlacesCount,
             Shelf = entity.Shelf,
-            FittingKind = entity.PendingCodPayment ? FittingOrderKind.PendingCodPayment : FittingOrderKind.ReadyForIssue,
+            FittingKind = entity.PendingCodPayment ? FittingOrderKind.CodPaymentPending : FittingOrderKind.Inspection,
             IsReady = true,
             FetchedAt = entity.AddedAt
         };

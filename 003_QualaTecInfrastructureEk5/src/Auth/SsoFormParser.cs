@@ -147,6 +147,13 @@ public sealed class SsoPageInfo
     public IReadOnlyList<SsoAlternateSend> AlternateSends { get; init; } = Array.Empty<SsoAlternateSend>();
 }
 
+public enum SsoFlowStep
+{
+    AuthorizationCodeReceived,
+    OtpRequired,
+    Failed
+}
+
 public sealed class SsoFlowResult
 {
     public SsoFlowStep Step { get; init; }

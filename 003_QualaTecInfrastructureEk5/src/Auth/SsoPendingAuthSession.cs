@@ -1,5 +1,13 @@
 namespace QualaTec.Infrastructure.Ek5.Auth;
 
+/// <summary>Незавершённый вход SSO: страница ввода одноразового кода и её адрес.</summary>
+public sealed class SsoPendingAuthSession
+{
+    public SsoPageInfo? OtpPage { get; set; }
+
+    public string? OtpPageUrl { get; set; }
+}
+
 public class Ek5GatewayException : Exception
 {
     public Ek5GatewayException(string message) : base(message)

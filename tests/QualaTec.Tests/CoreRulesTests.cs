@@ -1,0 +1,110 @@
+using QualaTec.Core.Orders;
+
+namespace QualaTec.Tests;
+
+public sealed class ReceivingBarcodeClassifierTests
+{
+    [Theory]
+    [InlineData("[ITM]123456", ReceivingBarcodeKind.CargoPlace, "123456")]
+    [InlineData("[CDK]1098765432 ", ReceivingBarcodeKind.Order, "1098765432")]
+    [InlineData("12-00045", ReceivingBarcodeKind.Shelf, "12-00045")]
+    [InlineData("1098765432", ReceivingBarcodeKind.Order, "1098765432")]
+    [InlineData("12-045", ReceivingBarcodeKind.Unknown, "")]
+    public void ClassifiesScannerInput(string raw, ReceivingBarcodeKind kind, string value)
+    {
+        var result = ReceivingBarcodeClassifier.Classify(raw);
+
+        Assert.Equal(kind, result.Kind);
+        Assert.Equal(value, result.Value);
+    }
+
+    [Fact]
+    public void UnwedgesRussianLayoutBeforeMatching()
+    {
+        // The scanner typed "[ITM]" with the Russian layout on: "[" → "х", "I" → "Ш", "T" → "Е", "M" → "Ь", "]" → "ъ".
+        var result = ReceivingBarcodeClassifier.Classify("хШЕЬъ42");
+
+        Assert.Equal(ReceivingBarcodeKind.CargoPlace, result.Kind);
+        Assert.Equal("42", result.Value);
+    }
+}
+
+public sealed class OrderIssueRulesTests
+{
+    private static OrderSummary Order(string status, string? office = "KHB12") =>
+        new() { OrderNumber = "1098765432", Status = status, OfficeCode = office };
+
+    [Fact]
+    public void IssuableOrderInOwnOfficeHasNoBlockReason()
+    {
+        Assert.True(OrderIssueRules.CanIssue(Order(OrderIssueRules.RequiredStatus), "khb12"));
+    }
+
+    [Theory]
+    [InlineData("Вручен", "KHB12", "KHB12", "Заказ уже вручён")]
+    [InlineData("В пути", "KHB12", "KHB12", "Выдача недоступна: статус «В пути»")]
+    [InlineData(OrderIssueRules.RequiredStatus, null, "KHB12", "Не удалось определить офис заказа")]
+    [InlineData(OrderIssueRules.RequiredStatus, "KHB12", null, "Не удалось определить ваш ПВЗ")]
+    [InlineData(OrderIssueRules.RequiredStatus, "MSK5", "KHB12", "Заказ в офисе MSK5, а не в вашем (KHB12)")]
+    public void GivesFirstFailingReason(string status, string? orderOffice, string? userOffice, string reason)
+    {
+        Assert.Equal(reason, OrderIssueRules.GetBlockReason(Order(status, orderOffice), userOffice));
+    }
+}
+
+public sealed class IssueMethodClassifierTests
+{
+    private static TorrirelCodeConfirmInfo Info(bool canConfirm, string? codeType = "SUPER_APP", string? idUser = null) =>
+        new() { OrderNumber = "1", CanConfirmByCode = canConfirm, TorrirelCodeType = codeType, TorrirelIdUser = idUser };
+
+    [Fact]
+    public void PicksIssueMethodFromConfirmInfo()
+    {
+        Assert.Equal(IssueMethod.Passport, IssueMethodClassifier.Classify(null));
+        Assert.Equal(IssueMethod.Passport, IssueMethodClassifier.Classify(Info(canConfirm: false)));
+        Assert.Equal(IssueMethod.SuperAppCode, IssueMethodClassifier.Classify(Info(canConfirm: true)));
+        Assert.Equal(IssueMethod.TorrirelId, IssueMethodClassifier.Classify(Info(canConfirm: true, codeType: "TORRIREL_ID_CODE")));
+        Assert.Equal(IssueMethod.TorrirelId, IssueMethodClassifier.Classify(Info(canConfirm: true, idUser: "u-1")));
+        Assert.Equal(IssueMethod.TorrirelId, IssueMethodClassifier.Classify(new TorrirelCodeConfirmInfo
+        {
+            OrderNumber = "1",
+            CanConfirmByCode = true,
+            TorrirelCodeType = "SUPER_APP",
+            Messages = [new TorrirelCodeMessage { Code = "need_Torrirel_Id" }],
+        }));
+    }
+}
+
+public sealed class PaymentWizardTests
+{
+    [Theory]
+    [InlineData("1500", 1500)]
+    [InlineData("1 500,50", 1500.50)]
+    [InlineData(" 1234.5 ", 1234.5)]
+    public void ParsesTenderedMoney(string text, decimal expected)
+    {
+        Assert.True(PaymentWizard.TryParseMoney(text, out var amount));
+        Assert.Equal(expected, amount);
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("1.500,50")]
+    [InlineData("сто")]
+    public void RejectsUnreadableMoney(string text)
+    {
+        Assert.False(PaymentWizard.TryParseMoney(text, out _));
+    }
+
+    [Fact]
+    public void CalculatesChangeOnlyWhenTenderCoversDebt()
+    {
+        Assert.True(PaymentWizard.TryCalculateChange(1234.50m, 1500m, out var change));
+        Assert.Equal(265.50m, change);
+        Assert.True(PaymentWizard.TryCalculateChange(100m, 100m, out change));
+        Assert.Equal(0m, change);
+        Assert.False(PaymentWizard.TryCalculateChange(100m, 99.99m, out change));
+        Assert.False(PaymentWizard.TryCalculateChange(0m, 50m, out change));
+        Assert.Equal(0m, change);
+    }
+}
