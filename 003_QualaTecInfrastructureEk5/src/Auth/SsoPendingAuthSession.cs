@@ -1,8 +1,10 @@
 namespace QualaTec.Infrastructure.Ek5.Auth;
 
-/// <summary>Незавершённый вход SSO: страница ввода одноразового кода и её адрес.</summary>
+/// <summary>Незавершённый вход SSO: учётные данные с PKCE-верификатором, страница ввода кода и её адрес.</summary>
 public sealed class SsoPendingAuthSession
 {
+    public required AuthCredentials Credentials { get; init; }
+
     public SsoPageInfo? OtpPage { get; set; }
 
     public string? OtpPageUrl { get; set; }

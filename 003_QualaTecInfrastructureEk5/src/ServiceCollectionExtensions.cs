@@ -1,0 +1,23 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using QualaTec.Core.Abstractions;
+using QualaTec.Core.Options;
+using QualaTec.Infrastructure.Ek5.Auth;
+
+namespace QualaTec.Infrastructure.Ek5;
+
+public static class ServiceCollectionExtensions
+{
+    /// <summary>
+    /// Сервисы ЭК5: вход (singleton — держит сессию) и клиент backend-gw. Опции — секция «Ek5».
+    /// Нужен <c>AddQualaTecDatabase</c>: вход пишет строки users и gateway_tokens.
+    /// </summary>
+    public static IServiceCollection AddQualaTecEk5(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.Configure<Ek5Options>(configuration.GetSection(Ek5Options.SectionName));
+        services.AddSingleton<DpopKey>();
+        services.AddSingleton<IEk5AuthService, Ek5AuthService>();
+        services.AddSingleton<IEk5GatewayClient, Ek5GatewayClient>();
+        return services;
+    }
+}

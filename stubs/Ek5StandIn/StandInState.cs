@@ -1,0 +1,89 @@
+// Stand-in for the EK5 back office, its SSO and the vendor CRM (not the real services): the
+// in-memory state, seeded from standin-data.json.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace Ek5StandIn;
+
+public sealed class Office
+{
+    public required string Uuid { get; init; }
+    public required string SystemName { get; init; }
+    public required string Name { get; init; }
+}
+
+public sealed class Employee
+{
+    public int UserId { get; init; }
+    public required string Login { get; init; }
+    public required string Password { get; init; }
+    public bool TwoFactor { get; init; }
+    public required string FullName { get; init; }
+    public required string Phone { get; init; }
+    public required string EmployeeUuid { get; init; }
+    public required string OfficeUuid { get; init; }
+}
+
+public sealed class SeedData
+{
+    public required string ClientId { get; init; }
+    public List<Office> Offices { get; init; } = [];
+    public List<Employee> Employees { get; init; } = [];
+}
+
+/// <summary>One authorization request of a browser, from the login page to the code.</summary>
+public sealed class LoginFlow
+{
+    public required string ClientId { get; init; }
+    public required string RedirectUri { get; init; }
+    public string? State { get; init; }
+    public required string CodeChallenge { get; init; }
+    public Employee? Employee { get; set; }
+    public string Channel { get; set; } = "sms";
+    public string? OtpCode { get; set; }
+}
+
+public sealed record AuthCode(Employee Employee, string ClientId, string RedirectUri, string CodeChallenge, DateTimeOffset ExpiresAt);
+
+public sealed record IssuedToken(Employee Employee, DateTimeOffset ExpiresAt);
+
+public sealed class StandInState
+{
+    public StandInState(SeedData seed)
+    {
+        Seed = seed;
+    }
+
+    public SeedData Seed { get; }
+
+    public TimeSpan GatewayTokenLifetime { get; set; } = TimeSpan.FromHours(8);
+
+    public ConcurrentDictionary<string, LoginFlow> Flows { get; } = new();
+
+    /// <summary>SSO session cookie value → employee.</summary>
+    public ConcurrentDictionary<string, Employee> SsoSessions { get; } = new();
+
+    public ConcurrentDictionary<string, AuthCode> Codes { get; } = new();
+
+    public ConcurrentDictionary<string, IssuedToken> SsoTokens { get; } = new();
+
+    public ConcurrentDictionary<string, IssuedToken> GatewayTokens { get; } = new();
+
+    /// <summary>Messages "sent" to people (SMS, Telegram, push); each is also written to the console.</summary>
+    public ConcurrentQueue<(string To, string Text)> Outbox { get; } = new();
+
+    public static StandInState Load(string path) =>
+        new(JsonSerializer.Deserialize<SeedData>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))
+            ?? throw new InvalidOperationException($"Нет данных стенда: {path}"));
+
+    public Office? FindOffice(string uuid) => Seed.Offices.FirstOrDefault(o => o.Uuid == uuid);
+
+    public static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+
+    public void Send(string to, string channel, string text)
+    {
+        Outbox.Enqueue((to, text));
+        Console.WriteLine($"[{channel}] {to}: {text}");
+    }
+}
