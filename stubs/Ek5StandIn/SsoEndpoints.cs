@@ -79,7 +79,7 @@ public static class SsoEndpoints
     private static IResult ShowOtp(StandInState state, string session_code)
     {
         if (!state.Flows.TryGetValue(session_code, out var flow) || flow.Employee is null)
-            return Html(LoginPage("expired", null, "Время подтверждения истекло. Войдите заново."));
+            return Expired();
 
         SendCode(state, flow);
         return Html(OtpPage(session_code, flow, null));
@@ -89,7 +89,7 @@ public static class SsoEndpoints
     {
         var form = await http.Request.ReadFormAsync();
         if (!state.Flows.TryGetValue(session_code, out var flow) || flow.Employee is null)
-            return Html(LoginPage("expired", null, "Время подтверждения истекло. Войдите заново."));
+            return Expired();
 
         var channel = form["channel"].ToString();
         if (ChannelNames.ContainsKey(channel))
@@ -174,6 +174,9 @@ public static class SsoEndpoints
             {Error(error)}
             """);
     }
+
+    /// <summary>The flow is unknown or never got past the password: back to a login page.</summary>
+    private static IResult Expired() => Html(LoginPage("expired", null, "Время подтверждения истекло. Войдите заново."));
 
     private static string Error(string? error) =>
         error is null ? "" : $"""<div class="torrirel-kc-error-message">{WebUtility.HtmlEncode(error)}</div>""";

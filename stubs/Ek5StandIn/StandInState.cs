@@ -57,7 +57,7 @@ public sealed class StandInState
 
     public SeedData Seed { get; }
 
-    public TimeSpan GatewayTokenLifetime { get; set; } = TimeSpan.FromHours(8);
+    public TimeSpan GatewayTokenLifetime { get; } = TimeSpan.FromHours(8);
 
     public ConcurrentDictionary<string, LoginFlow> Flows { get; } = new();
 

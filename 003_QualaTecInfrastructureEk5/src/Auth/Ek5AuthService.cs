@@ -57,16 +57,15 @@ public sealed class Ek5AuthService(
             var fields = new Dictionary<string, string>(page.HiddenFields)
             {
                 ["username"] = session.Credentials.Username,
-                ["password"] = password,
+                ["password"] = session.Credentials.Password,
             };
             return await FollowAsync(await Sso.PostAsync(page.FormActionUrl, new FormUrlEncodedContent(fields), ct), session, ct);
         }, ct);
     }
 
     public Task<AuthResult> SubmitTwoFactorAsync(string code, CancellationToken ct = default) =>
-        OtpStepAsync((session, page) =>
+        OtpStepAsync((_, page) =>
         {
-            session.Credentials.OtpCode = code.Trim();
             var fields = new Dictionary<string, string>(page.HiddenFields) { ["confirmationCode"] = code.Trim() };
             return Sso.PostAsync(page.FormActionUrl, new FormUrlEncodedContent(fields), ct);
         }, ct);
@@ -386,7 +385,6 @@ public sealed class Ek5AuthService(
         };
         http.DefaultRequestHeaders.TryAddWithoutValidation("Origin", Options.Origin);
         http.DefaultRequestHeaders.TryAddWithoutValidation("Referer", Options.Referer);
-        http.DefaultRequestHeaders.TryAddWithoutValidation("Accept-Language", Options.UserLocale.Replace('_', '-'));
         return http;
     }
 
