@@ -25,11 +25,53 @@ public sealed class Employee
     public required string OfficeUuid { get; init; }
 }
 
+/// <summary>One cargo place of an order; its barcode is the digits after "[ITM]".</summary>
+public sealed class CargoPlace
+{
+    public required string Barcode { get; init; }
+    public decimal WeightKg { get; init; }
+    public bool Accepted { get; set; }
+}
+
+/// <summary>An order as the back office keeps it; status, shelf and payment change as the desk works.</summary>
+public sealed class StandInOrder
+{
+    public required string Number { get; init; }
+    public required string Uuid { get; init; }
+    /// <summary>Office the order is delivered to (where it is issued).</summary>
+    public required string OfficeUuid { get; init; }
+    public int StatusCode { get; set; }
+    public required string Status { get; set; }
+    public string? Shelf { get; set; }
+    public List<CargoPlace> Places { get; init; } = [];
+    public required string SenderName { get; init; }
+    public required string SenderPhone { get; init; }
+    public required string SenderCity { get; init; }
+    public required string ReceiverName { get; init; }
+    public required string ReceiverPhone { get; init; }
+    public required string ReceiverCity { get; init; }
+    /// <summary>1 — internet shop, 3 — parcel.</summary>
+    public string OrderTypeCode { get; init; } = "3";
+    public string TariffName { get; init; } = "Посылка склад-склад";
+    /// <summary>Cash on delivery for the goods and the delivery charge the receiver pays.</summary>
+    public decimal PaymentForGoods { get; init; }
+    public decimal DeliveryCharge { get; init; }
+    public bool Paid { get; set; }
+    /// <summary>Delivery notes, e.g. "Примерка", "Частичная выдача".</summary>
+    public List<string> DeliveryFeatures { get; init; } = [];
+    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
+    public bool CodeVerified { get; set; }
+    public string? PickupCode { get; set; }
+
+    public decimal AmountDue => Paid ? 0m : PaymentForGoods + DeliveryCharge;
+}
+
 public sealed class SeedData
 {
     public required string ClientId { get; init; }
     public List<Office> Offices { get; init; } = [];
     public List<Employee> Employees { get; init; } = [];
+    public List<StandInOrder> Orders { get; init; } = [];
 }
 
 /// <summary>One authorization request of a browser, from the login page to the code.</summary>
@@ -53,6 +95,8 @@ public sealed class StandInState
     public StandInState(SeedData seed)
     {
         Seed = seed;
+        foreach (var order in seed.Orders)
+            Orders[order.Number] = order;
     }
 
     public SeedData Seed { get; }
@@ -69,6 +113,9 @@ public sealed class StandInState
     public ConcurrentDictionary<string, IssuedToken> SsoTokens { get; } = new();
 
     public ConcurrentDictionary<string, IssuedToken> GatewayTokens { get; } = new();
+
+    /// <summary>Orders by number; the order services and the create-order wizard add to it.</summary>
+    public ConcurrentDictionary<string, StandInOrder> Orders { get; } = new();
 
     /// <summary>Messages "sent" to people (SMS, Telegram, push); each is also written to the console.</summary>
     public ConcurrentQueue<(string To, string Text)> Outbox { get; } = new();
