@@ -3,13 +3,15 @@ using Microsoft.Extensions.DependencyInjection;
 using QualaTec.Core.Abstractions;
 using QualaTec.Core.Options;
 using QualaTec.Infrastructure.Ek5.Auth;
+using QualaTec.Infrastructure.Ek5.Orders;
 
 namespace QualaTec.Infrastructure.Ek5;
 
 public static class ServiceCollectionExtensions
 {
     /// <summary>
-    /// Сервисы ЭК5: вход (singleton — держит сессию) и клиент backend-gw. Опции — секция «Ek5».
+    /// Сервисы ЭК5: вход (singleton — держит сессию), клиент backend-gw и сервисы заказов.
+    /// Опции — секции «Ek5» и «Cache».
     /// Нужен <c>AddQualaTecDatabase</c>: вход пишет строки users и gateway_tokens.
     /// </summary>
     public static IServiceCollection AddQualaTecEk5(this IServiceCollection services, IConfiguration configuration)
@@ -18,6 +20,14 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<DpopKey>();
         services.AddSingleton<IEk5AuthService, Ek5AuthService>();
         services.AddSingleton<IEk5GatewayClient, Ek5GatewayClient>();
+        services.Configure<CacheOptions>(configuration.GetSection(CacheOptions.SectionName));
+        services.AddScoped<IOrderService, OrderService>();
+        services.AddScoped<IWarehouseService, WarehouseService>();
+        services.AddScoped<IReceivingService, ReceivingService>();
+        services.AddScoped<IIssueService, IssueService>();
+        services.AddScoped<ITorrirelCodeService, TorrirelCodeService>();
+        services.AddScoped<IOrderPrintService, OrderPrintService>();
+        services.AddScoped<IOrderPrintCacheService, OrderPrintCacheService>();
         return services;
     }
 }

@@ -15,24 +15,7 @@ public static class GatewayEndpoints
 
     public static void Map(WebApplication app)
     {
-        var gateway = app.MapGroup(Prefix).AddEndpointFilter(async (context, next) =>
-        {
-            var http = context.HttpContext;
-            if (!HasValidProof(http.Request))
-                return Results.Json(new { error = "invalid_dpop_proof" }, statusCode: 401);
-            if (http.Request.Path == Prefix + "/login")
-                return await next(context);
-
-            var state = http.RequestServices.GetRequiredService<StandInState>();
-            var header = http.Request.Headers.Authorization.ToString();
-            if (!header.StartsWith("Bearer ", StringComparison.Ordinal)
-                || !state.GatewayTokens.TryGetValue(header["Bearer ".Length..], out var token)
-                || token.ExpiresAt < DateTimeOffset.UtcNow)
-                return Results.Json(new { error = "invalid_token" }, statusCode: 401);
-
-            http.Items[nameof(Employee)] = token.Employee;
-            return await next(context);
-        });
+        var gateway = Group(app);
 
         gateway.MapPost("/login", (LoginRequest request, StandInState state) =>
         {
@@ -57,6 +40,26 @@ public static class GatewayEndpoints
             });
         });
     }
+
+    /// <summary>A route group under /backend-gw whose calls need a DPoP proof and, but for /login, a live Bearer token.</summary>
+    public static RouteGroupBuilder Group(WebApplication app) => app.MapGroup(Prefix).AddEndpointFilter(async (context, next) =>
+    {
+        var http = context.HttpContext;
+        if (!HasValidProof(http.Request))
+            return Results.Json(new { error = "invalid_dpop_proof" }, statusCode: 401);
+        if (http.Request.Path == Prefix + "/login")
+            return await next(context);
+
+        var state = http.RequestServices.GetRequiredService<StandInState>();
+        var header = http.Request.Headers.Authorization.ToString();
+        if (!header.StartsWith("Bearer ", StringComparison.Ordinal)
+            || !state.GatewayTokens.TryGetValue(header["Bearer ".Length..], out var token)
+            || token.ExpiresAt < DateTimeOffset.UtcNow)
+            return Results.Json(new { error = "invalid_token" }, statusCode: 401);
+
+        http.Items[nameof(Employee)] = token.Employee;
+        return await next(context);
+    });
 
     public static Employee Current(HttpContext http) => (Employee)http.Items[nameof(Employee)]!;
 

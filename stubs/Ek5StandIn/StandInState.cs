@@ -60,8 +60,11 @@ public sealed class StandInOrder
     /// <summary>Delivery notes, e.g. "Примерка", "Частичная выдача".</summary>
     public List<string> DeliveryFeatures { get; init; } = [];
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
+    /// <summary>Issued by the receiver's pick-up code; otherwise by passport.</summary>
+    public bool ByCode { get; init; } = true;
     public bool CodeVerified { get; set; }
     public string? PickupCode { get; set; }
+    public DateTimeOffset? CodeSentAt { get; set; }
 
     public decimal AmountDue => Paid ? 0m : PaymentForGoods + DeliveryCharge;
 }

@@ -2,6 +2,7 @@ using Ek5StandIn;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using QualaTec.Core.Abstractions;
 using QualaTec.Core.Options;
 using QualaTec.Infrastructure.Db;
 using QualaTec.Infrastructure.Db.Services;
@@ -47,11 +48,34 @@ public sealed class Ek5StandInFixture : IAsyncLifetime
             .Configure<DatabaseOptions>(o => o.ConnectionString = $"Data Source={databasePath};Pooling=False")
             .AddQualaTecDatabase()
             .AddQualaTecEk5(configuration)
+            .AddSingleton<ITrainingModeContext, TrainingMode>()
             .BuildServiceProvider();
         await services.GetRequiredService<DatabaseInitializer>().EnsureCreatedAsync();
         return services;
     }
 
+    /// <summary>Signs in as the office employee without 2FA (petrov, SPB506) or with it (ivanova, KHB12).</summary>
+    public async Task SignInAsync(IServiceProvider services, bool khabarovsk)
+    {
+        var auth = services.GetRequiredService<IEk5AuthService>();
+        if (!khabarovsk)
+        {
+            await auth.LoginAsync("petrov@torrirel.ru", "Sklad-77", rememberPassword: false);
+            return;
+        }
+
+        await auth.LoginAsync("ivanova@torrirel.ru", "Parol-2026", rememberPassword: false);
+        await auth.SubmitTwoFactorAsync(LastCode("+79990001122"));
+    }
+
     /// <summary>The last one-time code the stand-in "sent" to this phone.</summary>
     public string LastCode(string phone) => State.Outbox.Last(m => m.To == phone).Text[^6..];
+
+    /// <summary>The work/training switch, which the App's shell owns.</summary>
+    private sealed class TrainingMode : ITrainingModeContext
+    {
+        public bool IsTraining { get; private set; }
+
+        public void SetIsTraining(bool isTraining) => IsTraining = isTraining;
+    }
 }
