@@ -1,33 +1,11 @@
 using System.Windows;
-using QualaTec.App.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QualaTec.Core.Constants;
-using QualaTec.Core.Copy;
-using QualaTec.Core.Dtos;
-using QualaTec.Core.ExceptionHandling;
-using QualaTec.Core.Rules;
-using QualaTec.Core.Services;
 using Microsoft.Extensions.Logging;
 
 namespace QualaTec.App.ViewModels;
 
-public partial class CreateOrderViewModel(
-    ICreateOrderSessionService session,
-    ICreateOrderService createOrderService,
-    ICitiesService citiesService,
-    IContragentsService contragentsService,
-    IDevicesService devicesService,
-    IReferenceService referenceService,
-    ICourierOrderViewModelFactory courierOrderViewModelFactory,
-    ILogisticsOfficeCardService logisticsOfficeCardService,
-    INavigationService navigation,
-    ITariffLocationResolver tariffLocationResolver,
-    ITariffInventoryResolver tariffInventoryResolver,
-    IPickupDateTimeDefaultService pickupDateTimeDefaultService,
-    IIapCatalogService iapCatalogService,
-    IMarketplaceContragentsCacheService marketplaceContragentsCacheService,
-    ILogger<CreateOrderViewModel> logger) : ObservableObject
+public partial class CreateOrderViewModel : ObservableObject
 {
     /// <summary>
     /// Each change re-raises the insurance and declared-cost-floor texts derived from this text and

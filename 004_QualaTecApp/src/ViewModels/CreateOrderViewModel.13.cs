@@ -4,20 +4,11 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using QualaTec.App.Controls;
-using QualaTec.App.Documents;
-using QualaTec.App.Options;
 using QualaTec.App.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QualaTec.Core.Torrirel;
-using QualaTec.Core.Documents;
-using QualaTec.Core.Ek5;
-using QualaTec.Core.Ek5.Models;
 using QualaTec.Core.Orders;
-using QualaTec.Core.Text;
-using QualaTec.Core.Stock;
 using QualaTec.Infrastructure.Db;
-using QualaTec.Infrastructure.Db.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
@@ -36,7 +27,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(ShowClearReceiverCity))]
     [NotifyPropertyChangedFor(nameof(PickupOfficeSearchHint))]
     [NotifyCanExecuteChangedFor(nameof(GoNextCommand))]
-    private string _receiverCityUuid = string.Empty;
+    private string? _receiverCityUuid;
 
     [ObservableProperty]
     private string _receiverCityName = string.Empty;
@@ -73,7 +64,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(FinalizeCreateBlockedHint))]
     [NotifyPropertyChangedFor(nameof(ShowFinalizeCreateBlockedHint))]
     [NotifyCanExecuteChangedFor(nameof(GoNextCommand))]
-    private string _selectedEk5TariffCode = string.Empty;
+    private string? _selectedEk5TariffCode;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CartTariffLine))]
@@ -85,6 +76,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [ObservableProperty]
     private string? _selectedEk5GeneralServiceId;
 
+    /// <summary>4-значный EK4-код города получателя — Postamat и Delivery требуют именно его. Заполняется параллельно с ReceiverCityUuid.</summary>
     [ObservableProperty]
     private string? _receiverCityEk4Code;
 
@@ -124,19 +116,19 @@ public partial class CreateOrderViewModel : ObservableObject
     {
         // EditingPackaging is not kept as a phase; entering it redirects to ChoosingGoods, which
         // re-enters this handler before returning.
-        if (value == CreateOrderPhase.EditingPackaging)
+        if (value == CreateOrderPhase.Upsell)
         {
-            Phase = CreateOrderPhase.ChoosingGoods;
+            Phase = CreateOrderPhase.SenderByPhone;
             return;
         }
 
-        if (value == CreateOrderPhase.ChoosingGoods)
+        if (value == CreateOrderPhase.SenderByPhone)
             TryPrefillAndSearchSenderFromClientPhone();
 
-        if (value == CreateOrderPhase.EditingDimensions)
+        if (value == CreateOrderPhase.ConfirmMeasuresInsurance)
             NotifyPackagingMeasureChanged();
 
-        if (value == CreateOrderPhase.ChoosingTariff)
+        if (value == CreateOrderPhase.FinalizeSummary)
         {
             // The client contact is synced from the sender party before the tariff step shows it.
             SyncClientContactFromSenderParty();
@@ -146,20 +138,20 @@ public partial class CreateOrderViewModel : ObservableObject
             // A pickup office search starts on its own only when the tariff needs an office and
             // none is chosen yet.
             if (FinalizeNeedsPickupOffice && string.IsNullOrWhiteSpace(FinalizePickupOfficeUuid))
-                _ = SearchPickupOfficeAsync(refresh: true);
+                _ = SearchPickupOfficeAsync(autoOnEnter: true);
         }
 
         // Both phases need the sender context, so it is ensured on entry to either one.
-        if (value is CreateOrderPhase.SearchingReceiverCity or CreateOrderPhase.ConfirmingPackaging)
+        if (value is CreateOrderPhase.DestinationCity or CreateOrderPhase.TariffOffer)
             _ = EnsureSenderContextAsync();
 
-        if (value == CreateOrderPhase.SearchingReceiverCity)
+        if (value == CreateOrderPhase.DestinationCity)
             _ = LoadPopularCitiesAsync();
 
-        if (value == CreateOrderPhase.EnteringPackageDescription)
+        if (value == CreateOrderPhase.SafetyRefuse)
             _ = LoadPopularPackageDescriptionsAsync();
 
-        if (value == CreateOrderPhase.ConfirmingPackaging)
+        if (value == CreateOrderPhase.TariffOffer)
         {
             // Only messages left over from the city search or a rejected server request are
             // cleared; any other status text stays visible on the packaging step.
@@ -171,11 +163,11 @@ public partial class CreateOrderViewModel : ObservableObject
             // flags may have changed on the earlier steps.
             _ = LoadTariffsAsync();
         }
-        else if (value is CreateOrderPhase.ChoosingDeliveryTariff
-                 or CreateOrderPhase.ChoosingTariff
-                 or CreateOrderPhase.ChoosingGoods
-                 or CreateOrderPhase.ChoosingPickupOffice
-                 or CreateOrderPhase.EditingDimensions)
+        else if (value is CreateOrderPhase.PackagingCalc
+                 or CreateOrderPhase.FinalizeSummary
+                 or CreateOrderPhase.SenderByPhone
+                 or CreateOrderPhase.ReceiverByPhone
+                 or CreateOrderPhase.ConfirmMeasuresInsurance)
         {
             // Reloads the tariff list only when it is empty but a tariff code is already selected,
             // with a receiver city and a parsed weight, so the list is rebuilt from a saved
@@ -202,7 +194,7 @@ public partial class CreateOrderViewModel : ObservableObject
         ClearUnavailableTariffSelection();
         // Tariffs are reloaded only on the packaging step and only when both cities and a weight
         // are known; on other steps the list is left as it stands.
-        if (Phase == CreateOrderPhase.ConfirmingPackaging
+        if (Phase == CreateOrderPhase.TariffOffer
             && !string.IsNullOrWhiteSpace(SenderCityUuid)
             && !string.IsNullOrWhiteSpace(ReceiverCityUuid)
             && ParsedEstimatedWeightKg is not null)
@@ -215,7 +207,7 @@ public partial class CreateOrderViewModel : ObservableObject
         ClearUnavailableTariffSelection();
         // Unpackaged food changes filtering but not the request, so the loaded list is refiltered
         // locally rather than fetched again.
-        if (Phase == CreateOrderPhase.ConfirmingPackaging && _allLoadedTariffs.Count > 0)
+        if (Phase == CreateOrderPhase.TariffOffer && _allLoadedTariffs.Count > 0)
         {
             RefreshAirSpeedAdvantage();
             ApplyTariffFilter();

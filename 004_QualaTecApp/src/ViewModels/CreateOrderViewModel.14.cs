@@ -97,7 +97,7 @@ public partial class CreateOrderViewModel : ObservableObject
         }
 
         // Office search runs only in the pickup-office phase; edits in other phases are ignored.
-        if (Phase != CreateOrderPhase.FinalizePickupOffice)
+        if (Phase != CreateOrderPhase.FinalizeSummary)
         {
             return;
         }
@@ -105,10 +105,10 @@ public partial class CreateOrderViewModel : ObservableObject
         // Typing after a choice drops the chosen office, since the text no longer matches it.
         if (!string.IsNullOrWhiteSpace(FinalizePickupOfficeUuid))
         {
-            ClearPickupOfficeSelection(goNextNotify: false);
+            ClearPickupOfficeSelection(clearQuery: false);
         }
 
-        SearchPickupOfficeAsync(immediateEmptyQuery: false);
+        SearchPickupOfficeAsync(autoOnEnter: false);
     }
 
     partial void OnReceiverCityQueryChanged(string value)

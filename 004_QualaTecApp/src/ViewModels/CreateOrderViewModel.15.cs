@@ -2,17 +2,11 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using Microsoft.Extensions.Logging;
 using QualaTec.App.Services;
-using QualaTec.App.Views.Dialogs;
-using QualaTec.App.Styles;
 using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QualaTec.App.Views.Windows;
 using QualaTec.Core.Auth;
-using QualaTec.Core.Client;
-using QualaTec.Core.Client.Internal;
 using QualaTec.Core.Orders;
-using QualaTec.Infrastructure.Ek5.Contragent;
 
 namespace QualaTec.App.ViewModels;
 
@@ -96,8 +90,8 @@ public partial class CreateOrderViewModel : ObservableObject
         // delivery needs no pickup office, and the request then carries the door address instead
         // of an office id.
         var receiverToDoor = FindSelectedTariffQuote()?.IsToDoor == true
-            || SelectedTariff == CreateOrderTariffChoice.CourierDoor
-            || SelectedTariff == CreateOrderTariffChoice.TimedDoor;
+            || SelectedTariff == CreateOrderTariffChoice.ExpressToDoor
+            || SelectedTariff == CreateOrderTariffChoice.EconomyToDoor;
         if (!receiverToDoor && string.IsNullOrWhiteSpace(FinalizePickupOfficeUuid))
         {
             StatusMessage = "Выберите пункт выдачи из списка (кнопка «Найти»)";
@@ -127,7 +121,7 @@ public partial class CreateOrderViewModel : ObservableObject
         var extras = BuildSelectedExtraServicePayload().ToList();
         // The danger cargo service is added at most once, even if the user already picked it among
         // the extras; the alias comparison ignores case.
-        if (DangerousGoodsChoice == CreateOrderDangerousGoodsChoice.YesPackagedDeparture
+        if (DangerousGoodsChoice == CreateOrderDangerousGoodsChoice.AllowedClass9
             && extras.All(e => !string.Equals(e.Alias, "dangerCargo", StringComparison.OrdinalIgnoreCase)))
         {
             extras.Add(new OrderAdditionalServiceSelection { Alias = "dangerCargo" });
@@ -141,7 +135,7 @@ public partial class CreateOrderViewModel : ObservableObject
             extras.Add(new OrderAdditionalServiceSelection { Alias = mandatoryBox.Code });
         }
 
-        var resolvedDeclaredCost = ResolveDeclaredCostForRequest(forCreateOrder: true);
+        var resolvedDeclaredCost = ResolveDeclaredCostForRequest(clampToFloor: true);
         var manualDeclaredCost = TryParseDeclaredCost();
         // A missing or too-low manual declared cost is raised to the insurance minimum, and the
         // text box is rewritten to match. For example, with a minimum of 1500 and 1000 typed, the
@@ -244,7 +238,7 @@ public partial class CreateOrderViewModel : ObservableObject
             // cleanup still happen.
             try
             {
-                CreateOrderChecklistStore.SavePdf(CreateSnapshot(CreateOrderWizardOutcome.Created));
+                CreateOrderChecklistStore.SavePdf(CreateSnapshot(CreateOrderWizardOutcome.CreateOrder));
             }
             catch
             {
@@ -294,6 +288,7 @@ public partial class CreateOrderViewModel : ObservableObject
     /// Registers a new private recipient from name and phone. The new contragent id is needed
     /// because an order without a receiver id cannot be created.
     /// </summary>
+    [RelayCommand(CanExecute = nameof(CanCreateReceiverContragent))]
     private async Task CreateReceiverContragentAsync()
     {
         // The full name must split into at least surname and first name; the patronymic is
@@ -338,7 +333,7 @@ public partial class CreateOrderViewModel : ObservableObject
             var created = await _contragentCreate.CreateIndividualAsync(
                 new CreateIndividualContragentRequest
                 {
-                    Name = name,
+                    Name = RussianPersonName.FormatFullName(name),
                     PhoneNationalDigits = phoneDigits,
                     CityEk4Code = ReceiverCityEk4Code,
                     CityName = ReceiverCityName

@@ -5,16 +5,10 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using QualaTec.App.Delivery;
-using QualaTec.App.Orders;
 using QualaTec.App.Services;
 using QualaTec.Core.Abstractions;
-using QualaTec.Core.Applications;
 using QualaTec.Core.Auth;
-using QualaTec.Core.Delivery;
-using QualaTec.Core.Models;
 using QualaTec.Core.Orders;
-using QualaTec.Core.Orders.CreateOrderWizard;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -62,7 +56,7 @@ public partial class CreateOrderViewModel : ObservableObject
             _ = decimal.TryParse(EstimatedWidthCm.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var w);
             _ = decimal.TryParse(EstimatedHeightCm.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var h);
 
-            var declaredForRequest = ResolveDeclaredCostForRequest(includePackagingAndInsurancePreview: true);
+            var declaredForRequest = ResolveDeclaredCostForRequest(clampToFloor: true);
 
             var calc = await _orderCalculation.CalculateAsync(
                 new OrderCalculationRequest
@@ -92,7 +86,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
             // Without user extras the result is treated as the tariff-load baseline that later
             // extra-service recalculations build on.
-            ApplyCalculationResult(calc, fromTariffLoadBaseline: !includeUserExtras);
+            ApplyCalculationResult(calc, resetExtraSelections: !includeUserExtras);
 
             var speak = CreateOrderWizard.SpeakTotal(SelectedDeliveryCost, calc.Insurance, calc.MandatoryBox, calc.TotalCost, calc.ExtraLines);
             ApproximatePrice = speak.ToString("0.##", CultureInfo.InvariantCulture);
@@ -258,9 +252,9 @@ public partial class CreateOrderViewModel : ObservableObject
                 prevTariffObj,
                 prevApprox,
                 prevCost,
-                resetFinalPresets: _pendingDraftNeedsExtrasRecalc ||
-                                   Phase is CreateOrderPhase.CostingDraft or CreateOrderPhase.AwaitingPayment or
-                                       CreateOrderPhase.Completed);
+                reloadInsurance: _pendingDraftNeedsExtrasRecalc ||
+                                   Phase is CreateOrderPhase.TariffOffer or CreateOrderPhase.PackagingCalc or
+                                       CreateOrderPhase.ConfirmMeasuresInsurance);
 
             // Started without awaiting so the list shows at once; offer prices fill in as each
             // calculation returns and stop when ct is cancelled.

@@ -8,15 +8,23 @@ namespace QualaTec.App.ViewModels;
 
 public partial class CreateOrderViewModel : ObservableObject
 {
+    public string PhaseTitle => CreateOrderWizard.GetTitle(Phase);
+
+    /// <summary>На шаге тарифа, когда доступна только «Посылочка», — своя инструкция.</summary>
+    public string PhaseInstruction =>
+        Phase == CreateOrderPhase.TariffOffer && IsOnlyPosylochkaTariffOffer
+            ? CreateOrderWizard.TariffOfferInstructionPosylochkaOnly
+            : CreateOrderWizard.GetInstruction(Phase);
+
     public string LinearProgress => CreateOrderWizard.GetLinearProgress(Phase);
 
     public bool ShowLinearProgress => LinearProgress is not null;
 
     public bool ShowChooseScenario => Phase == CreateOrderPhase.ChooseScenario;
 
-    public bool ShowQualify => Phase == CreateOrderPhase.Qualify;
+    public bool ShowQualify => Phase == CreateOrderPhase.QualifySender;
 
-    public bool ShowBlockedContract => Phase == CreateOrderPhase.BlockedContract;
+    public bool ShowBlockedContract => Phase == CreateOrderPhase.BlockedHasContract;
 
     public bool ShowBusinessLead => Phase == CreateOrderPhase.BusinessLead;
 
@@ -28,9 +36,9 @@ public partial class CreateOrderViewModel : ObservableObject
 
     public bool ShowDestinationCity => Phase == CreateOrderPhase.DestinationCity;
 
-    public bool ShowTariff => Phase == CreateOrderPhase.Tariff;
+    public bool ShowTariff => Phase == CreateOrderPhase.TariffOffer;
 
-    public bool ShowPackaging => Phase == CreateOrderPhase.Packaging;
+    public bool ShowPackaging => Phase == CreateOrderPhase.PackagingCalc;
 
     public bool ShowConfirmMeasuresInsurance => Phase == CreateOrderPhase.ConfirmMeasuresInsurance;
 
@@ -119,9 +127,9 @@ public partial class CreateOrderViewModel : ObservableObject
 
     public bool ShowReceiverByPhone => Phase == CreateOrderPhase.ReceiverByPhone;
 
-    public bool ShowFinalize => Phase == CreateOrderPhase.Finalize;
+    public bool ShowFinalize => Phase == CreateOrderPhase.FinalizeSummary;
 
-    public bool ShowLinearNav => CreateOrderWizard.IsLinearPhase(Phase);
+    public bool ShowLinearNav => CreateOrderWizard.GetLinearStepNumber(Phase) is not null;
 
     public bool ShowWizardActionBar => Phase != CreateOrderPhase.ChooseScenario;
 
@@ -129,7 +137,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
     public bool ShowFinishConsultationButton => ShowWizardActionBar;
 
-    public bool ShowCreateOrderTrackChecks => Phase == CreateOrderPhase.Finalize;
+    public bool ShowCreateOrderTrackChecks => Phase == CreateOrderPhase.FinalizeSummary;
 
     public bool IsOrderScenario => Scenario == CreateOrderScenarioKind.Order;
 
@@ -137,7 +145,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
     public bool ShowConsultationNudge =>
         Scenario == CreateOrderScenarioKind.Consultation
-        && Phase is CreateOrderPhase.Tariff or CreateOrderPhase.Finalize;
+        && Phase is CreateOrderPhase.TariffOffer or CreateOrderPhase.FinalizeSummary;
 
     public string WizardModeSubtitle =>
         Scenario switch
@@ -154,18 +162,18 @@ public partial class CreateOrderViewModel : ObservableObject
     /// Back button for it.
     /// </summary>
     public bool ShowBack =>
-        Phase == CreateOrderPhase.Qualify
+        Phase == CreateOrderPhase.QualifySender
         || Phase is >= CreateOrderPhase.SafetyRefuse
             and <= CreateOrderPhase.ConfirmMeasuresInsurance;
 
     public string NextButtonText =>
-        Phase == CreateOrderPhase.Finalize ? "Создать заказ" : "Далее";
+        Phase == CreateOrderPhase.FinalizeSummary ? "Создать заказ" : "Далее";
 
-    public bool IsExpressSelected => SelectedTariff == CreateOrderTariffChoice.Express;
+    public bool IsExpressSelected => SelectedTariff == CreateOrderTariffChoice.ExpressToDoor;
 
-    public bool IsEconomySelected => SelectedTariff == CreateOrderTariffChoice.Economy;
+    public bool IsEconomySelected => SelectedTariff == CreateOrderTariffChoice.EconomyToDoor;
 
-    public bool IsPickupSelected => SelectedTariff == CreateOrderTariffChoice.Pickup;
+    public bool IsPickupSelected => SelectedTariff == CreateOrderTariffChoice.ToPickupPoint;
 
     public bool IsPosylochkaSelected => SelectedTariff == CreateOrderTariffChoice.Posylochka;
 
@@ -181,6 +189,51 @@ public partial class CreateOrderViewModel : ObservableObject
     public bool HasSelectedEk5Tariff => !string.IsNullOrWhiteSpace(SelectedEk5TariffCode);
 
     public bool ShowApproximatePrice => ShowTariffChoices && HasSelectedEk5Tariff;
+
+    public bool HasReceiverCity => !string.IsNullOrWhiteSpace(ReceiverCityUuid);
+
+    /// <summary>Тарифы имеют смысл, когда посылка взвешена и выбран город получателя.</summary>
+    public bool ShowTariffChoices => VisualEstimateDone && ParsedEstimatedWeightKg is not null && HasReceiverCity;
+
+    public bool ShowClearReceiverCity => HasReceiverCity || !string.IsNullOrWhiteSpace(ReceiverCityQuery);
+
+    public bool ShowCitySuggestions => ShowCitySuggestionList && CitySuggestions.Count > 0;
+
+    public bool ShowPopularCities => ShowDestinationCity && PopularCities.Count > 0;
+
+    public bool ShowPopularPackageDescriptions => ShowSafetyRefuse && PopularPackageDescriptions.Count > 0;
+
+    public bool ShowPackagingExtraServices => PackagingExtraServices.Count > 0;
+
+    public bool ShowPackagingExtraSearchEmpty => PackagingExtraServices.Count > 0 && FilteredPackagingExtraServices.Count == 0;
+
+    public bool ShowCartExtraLines => CartExtraLines.Count > 0;
+
+    public bool ShowSenderContragentSuggestions => SenderContragentSuggestions.Count > 0;
+
+    public bool ShowReceiverContragentSuggestions => ReceiverContragentSuggestions.Count > 0;
+
+    public bool ShowPickupOfficeSuggestions => PickupOfficeSuggestions.Count > 0;
+
+    public bool ShowClearPickupOffice =>
+        !string.IsNullOrWhiteSpace(FinalizePickupOfficeUuid) || !string.IsNullOrWhiteSpace(FinalizePickupOfficeQuery);
+
+    public bool ShowPickupOfficeSelectedCard =>
+        !string.IsNullOrWhiteSpace(FinalizePickupOfficeUuid) && !string.IsNullOrWhiteSpace(FinalizePickupOfficeName);
+
+    public string PickupOfficeSearchHint
+    {
+        get
+        {
+            if (IsSearchingPickupOffice)
+                return "Ищем пункты выдачи…";
+            if (ShowPickupOfficeSelectedCard)
+                return "Пункт выдачи выбран — можно создавать заказ.";
+            if (!HasReceiverCity)
+                return "Сначала выберите город получателя.";
+            return $"Введите адрес, название или код пункта в городе «{ReceiverCityName}» и выберите из списка.";
+        }
+    }
 
     /// <summary>
     /// The breakdown appears once anything beyond the bare delivery price exists: a pending or
@@ -259,13 +312,13 @@ public partial class CreateOrderViewModel : ObservableObject
         TariffListFilter == CreateOrderTariffListFilter.All;
 
     public bool IsTariffFilterExpressDoor =>
-        TariffListFilter == CreateOrderTariffListFilter.ExpressDoor;
+        TariffListFilter == CreateOrderTariffListFilter.ExpressToDoor;
 
     public bool IsTariffFilterEconomyDoor =>
-        TariffListFilter == CreateOrderTariffListFilter.EconomyDoor;
+        TariffListFilter == CreateOrderTariffListFilter.EconomyToDoor;
 
     public bool IsTariffFilterPickup =>
-        TariffListFilter == CreateOrderTariffListFilter.Pickup;
+        TariffListFilter == CreateOrderTariffListFilter.ToPickupPoint;
 
     /// <summary>
     /// The empty-filter message is held back while tariffs are loading, so an unfinished load shows
@@ -454,7 +507,7 @@ public partial class CreateOrderViewModel : ObservableObject
         DangerousGoodsChoice == CreateOrderDangerousGoodsChoice.None;
 
     public bool IsDangerousGoodsClass9 =>
-        DangerousGoodsChoice == CreateOrderDangerousGoodsChoice.Class9;
+        DangerousGoodsChoice == CreateOrderDangerousGoodsChoice.AllowedClass9;
 
     public bool AirTransportRestricted =>
         CreateOrderWizard.BlocksAirTransport(DangerousGoodsChoice, UnpackagedFood);
@@ -475,7 +528,7 @@ public partial class CreateOrderViewModel : ObservableObject
     public bool ShowWeightRestrictionBanner => !string.IsNullOrEmpty(WeightRestrictionBanner);
 
     public bool ShowTariffOfferAlerts =>
-        Phase == CreateOrderPhase.Tariff && CollectTariffOfferAlertNotes().Count > 0;
+        Phase == CreateOrderPhase.TariffOffer && CollectTariffOfferAlertNotes().Count > 0;
 
     public string TariffOfferAlertsSummary
     {
@@ -518,7 +571,7 @@ public partial class CreateOrderViewModel : ObservableObject
     /// </summary>
     private List<string> CollectTariffOfferAlertNotes()
     {
-        if (Phase != CreateOrderPhase.Tariff)
+        if (Phase != CreateOrderPhase.TariffOffer)
             return new List<string>();
 
         var notes = new List<string>();
@@ -550,7 +603,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
     public bool IsExpressTariffAvailable =>
         CreateOrderWizard.IsTariffAvailable(
-            CreateOrderTariffChoice.Express,
+            CreateOrderTariffChoice.ExpressToDoor,
             DangerousGoodsChoice,
             UnpackagedFood,
             ParsedEstimatedWeightKg);
@@ -569,7 +622,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
     public bool ReceiverIsPrivatePerson => true;
 
-    public bool SenderIsPrivatePerson => SenderKind == CreateOrderSenderKind.Private;
+    public bool SenderIsPrivatePerson => SenderKind == CreateOrderSenderKind.PrivatePerson;
 
     public bool ShowExpressUnavailableHint => !IsExpressTariffAvailable;
 
@@ -657,7 +710,7 @@ public partial class CreateOrderViewModel : ObservableObject
     {
         get
         {
-            if (Phase != CreateOrderPhase.Tariff)
+            if (Phase != CreateOrderPhase.TariffOffer)
                 return null;
 
             if (!TariffCoachingComplete)
@@ -692,7 +745,7 @@ public partial class CreateOrderViewModel : ObservableObject
     {
         get
         {
-            if (Phase != CreateOrderPhase.Finalize)
+            if (Phase != CreateOrderPhase.FinalizeSummary)
                 return null;
 
             // After ЭК5 has rejected this exact combination, creation stays blocked with its

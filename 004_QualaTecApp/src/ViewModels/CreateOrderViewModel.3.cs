@@ -14,11 +14,17 @@ public partial class CreateOrderViewModel : ObservableObject
     /// </summary>
     public string GoNextToolTip => TariffNextBlockedHint
         ?? FinalizeCreateBlockedHint
-        ?? (Phase == CreateOrderPhase.PackagingExtras && IsDeclaredCostBelowFloor()
+        ?? (Phase == CreateOrderPhase.ConfirmMeasuresInsurance && IsDeclaredCostBelowFloor()
             ? DeclaredCostFloorHint
-            : Phase == CreateOrderPhase.FinalizeCreate ? "Создать заказ в ЭК5" : "Перейти к следующему шагу");
+            : Phase == CreateOrderPhase.FinalizeSummary ? "Создать заказ в ЭК5" : "Перейти к следующему шагу");
 
     public bool IsOnlyPosylochkaTariffOffer { get; private set; }
+
+    public string AirSpeedAdvantageBanner { get; private set; } = string.Empty;
+
+    public string ManagerOfferScriptText { get; private set; } = string.Empty;
+
+    public string ManagerOfferPriceRangeText { get; private set; } = string.Empty;
 
     /// <summary>Три строки под заголовком «Выбранное отправление» — короткое резюме решения.</summary>
     public string TariffShipmentSummaryLine
@@ -174,19 +180,19 @@ public partial class CreateOrderViewModel : ObservableObject
         UnpackagedFood,
         PackageDescription);
 
-    public string ExpressTariffTitle => CreateOrderWizard.GetTariffTitle(CreateOrderTariffChoice.Express);
+    public string ExpressTariffTitle => CreateOrderWizard.GetTariffTitle(CreateOrderTariffChoice.ExpressToDoor);
 
-    public string EconomyTariffTitle => CreateOrderWizard.GetTariffTitle(CreateOrderTariffChoice.Economy);
+    public string EconomyTariffTitle => CreateOrderWizard.GetTariffTitle(CreateOrderTariffChoice.EconomyToDoor);
 
-    public string PickupTariffTitle => CreateOrderWizard.GetTariffTitle(CreateOrderTariffChoice.EconomyCenter);
+    public string PickupTariffTitle => CreateOrderWizard.GetTariffTitle(CreateOrderTariffChoice.ToPickupPoint);
 
     public string PosylochkaTariffTitle => CreateOrderWizard.GetTariffTitle(CreateOrderTariffChoice.Posylochka);
 
-    public string ExpressTariffHint => CreateOrderWizard.GetTariffHint(CreateOrderTariffChoice.Express);
+    public string ExpressTariffHint => CreateOrderWizard.GetTariffHint(CreateOrderTariffChoice.ExpressToDoor);
 
-    public string EconomyTariffHint => CreateOrderWizard.GetTariffHint(CreateOrderTariffChoice.Economy);
+    public string EconomyTariffHint => CreateOrderWizard.GetTariffHint(CreateOrderTariffChoice.EconomyToDoor);
 
-    public string PickupTariffHint => CreateOrderWizard.GetTariffHint(CreateOrderTariffChoice.EconomyCenter);
+    public string PickupTariffHint => CreateOrderWizard.GetTariffHint(CreateOrderTariffChoice.ToPickupPoint);
 
     public string PosylochkaTariffHint => CreateOrderWizard.GetTariffHint(CreateOrderTariffChoice.Posylochka);
     [RelayCommand]
@@ -208,7 +214,7 @@ public partial class CreateOrderViewModel : ObservableObject
         // A new size can make the currently chosen tariff unavailable, so the list is filtered
         // again and a blocked selection is dropped. This only happens on the tariff step, once
         // quotes are loaded.
-        if (Phase == CreateOrderPhase.ChooseTariff && _allLoadedTariffs.Count > 0)
+        if (Phase == CreateOrderPhase.TariffOffer && _allLoadedTariffs.Count > 0)
         {
             ApplyTariffFilter();
             ClearBlockedEk5TariffSelection();

@@ -5,9 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using QualaTec.Core.Measurement;
 using System.Windows;
-using QualaTec.Ek5;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QualaTec.Infrastructure.Ek5;
@@ -62,9 +60,9 @@ public partial class CreateOrderViewModel
         // Matching ignores case and surrounding spaces. Null or an unknown key falls back to All.
         TariffListFilter = filterKey?.Trim().ToUpperInvariant() switch
         {
-            "EXPRESS" => CreateOrderTariffListFilter.Express,
-            "ECONOMY" => CreateOrderTariffListFilter.Economy,
-            "PICKUP" => CreateOrderTariffListFilter.Pickup,
+            "EXPRESS" => CreateOrderTariffListFilter.ExpressToDoor,
+            "ECONOMY" => CreateOrderTariffListFilter.EconomyToDoor,
+            "PICKUP" => CreateOrderTariffListFilter.ToPickupPoint,
             _ => CreateOrderTariffListFilter.All,
         };
     }
@@ -414,7 +412,7 @@ public partial class CreateOrderViewModel
 
         // Extras change the price only in the Cart and Confirm phases. Elsewhere the draft is
         // saved but nothing is recalculated.
-        if (Phase is not (CreateOrderPhase.Cart or CreateOrderPhase.Confirm))
+        if (Phase is not (CreateOrderPhase.PackagingCalc or CreateOrderPhase.ConfirmMeasuresInsurance))
         {
             return;
         }
@@ -448,210 +446,10 @@ public partial class CreateOrderViewModel
     private async Task LoadInsuranceQuoteForSelectedTariffAsync(OrderTariffQuoteOption option) =>
         await LoadInsuranceQuoteForSelectedTariffAsync(option, false, CancellationToken.None);
 
-    private async Task LoadInsuranceQuoteForSelectedTariffAsync(
+    private Task LoadInsuranceQuoteForSelectedTariffAsync(
         OrderTariffQuoteOption option,
         bool includeUserExtras,
-        CancellationToken externalCt)
-    {
-        // A null readiness flag is treated as not ready, the same as false.
-        if (_ek5ServiceReady != true)
-        {
-            return;
-        }
-
-        _insuranceCalcCts?.Cancel();
-        // The source is linked to the caller's token, so cancelling the debounce also aborts the
-        // request. Cancelling the previous source first means only the newest calculation can
-        // finish.
-        _insuranceCalcCts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
-        var ct = _insuranceCalcCts.Token;
-
-        var recipientCountry = GetSelectedRecipientCountryCode();
-        if (string.IsNullOrWhiteSpace(recipientCountry))
-        {
-            // The country falls back to the normalized target country, and then to "RU".
-            recipientCountry = NormalizeCountryCode(ToCountryCode) ?? "RU";
-        }
-
-        IReadOnlyList<OrderAdditionalServiceSelection>? extras = null;
-        if (includeUserExtras)
-        {
-            var parsedExtras = BuildSelectedExtraServicePayload();
-            // An empty selection is sent as null rather than as an empty list.
-            if (parsedExtras.Count > 0)
-            {
-                extras = parsedExtras;
-            }
-        }
-
-        var request = new OrderCalculationRequest(
-            option.Code,
-            option.ModeCode,
-            option.GeneralServiceId,
-            PackagePresetCode: SelectedPackagePresetCode,
-            RecipientCountryCode: recipientCountry,
-            FinalDeliveryToDoor: IsDoorSelected,
-            FinalServicePickupPaymentCountryCode: GetSelectedPickupGovIdCountryCode(),
-            FinalServicePickupPaymentCity: GetSelectedPickupServicePaymentCity(),
-            FinalServicePickupPaymentCityFiasGuid: GetSelectedPickupCityFiasGuid(),
-            AdditionalServices: extras);
-
-        IsLoadingInsuranceQuote = true;
-        try
-        {
-            var result = await _orders
-                .CalculateOrderAsync(request, ParsedTo, Documents, EstimatedWeightKg, ct)
-                .ConfigureAwait(false);
-
-            // A cancellation that happened during the await is turned into
-            // OperationCanceledException here, so the state is not updated after the request was
-            // superseded.
-            ct.ThrowIfCancellationRequested();
-            if (_disposed)
-            {
-                return;
-            }
-
-            // The awaited calculation resumes off the UI thread because of ConfigureAwait(false),
-            // so every bound property and collection change has to be marshalled back through the
-            // dispatcher.
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                ct.ThrowIfCancellationRequested();
-                if (_disposed)
-                {
-                    return;
-                }
-
-                // The result may arrive after the user picked another tariff. It is applied only
-                // if the code still matches. A null selected mode code counts as matching any mode
-                // of that code.
-                var stillSelected = string.Equals(SelectedEk5TariffCode, option.Code, StringComparison.Ordinal)
-                    && string.Equals(
-                        SelectedEk5TariffModeCode ?? option.ModeCode,
-                        option.ModeCode,
-                        StringComparison.Ordinal);
-                if (!stillSelected)
-                {
-                    return;
-                }
-
-                ApplyCalculationResult(result, resetExtraSelections: !includeUserExtras);
-            });
-        }
-        catch (OperationCanceledException)
-        {
-            // If the cancellation came from the caller's token or from disposal, the method leaves
-            // quietly. Otherwise the quote state is reset and marked as failed.
-            if (_disposed || externalCt.IsCancellationRequested)
-            {
-                return;
-            }
-
-            TariffInsuranceQuote = null;
-            TariffMandatoryBox = null;
-            TariffCalculationTotalCost = null;
-            _tariffExtraLines = Array.Empty<OrderCalculationExtraLine>();
-            InsuranceQuoteFailed = true;
-            ClearPackagingExtraServices();
-            ReplaceCartExtraLines(_tariffExtraLines);
-            OnPropertyChanged(nameof(SelectedTariffCostLabel));
-            OnPropertyChanged(nameof(TariffInsuranceBreakdownLabel));
-            OnPropertyChanged(nameof(ShowTariffInsuranceBreakdown));
-            OnPropertyChanged(nameof(CartTotalLabel));
-            OnPropertyChanged(nameof(CartDeliveryLine));
-            OnPropertyChanged(nameof(ShowCartDeliveryLine));
-            OnPropertyChanged(nameof(CartBoxLine));
-            OnPropertyChanged(nameof(ShowCartBoxLine));
-            OnPropertyChanged(nameof(CartInsuranceLine));
-            OnPropertyChanged(nameof(ShowCartInsuranceLine));
-            OnPropertyChanged(nameof(PackagingInsuranceStatusText));
-            OnPropertyChanged(nameof(ShowPackagingInsuranceStatus));
-            OnPropertyChanged(nameof(OfferInsuranceCheckLabel));
-            OnPropertyChanged(nameof(ShowInsuranceDeclineReason));
-
-            // A draft declared cost that was still waiting for a quote is written now, so a failed
-            // calculation does not lose it. The suppress flag keeps this write from starting
-            // another recalculation and draft save.
-            if (!string.IsNullOrWhiteSpace(_pendingDraftDeclaredCost))
-            {
-                _packagingRecalcSuppress = true;
-                try
-                {
-                    DeclaredCostText = _pendingDraftDeclaredCost;
-                }
-                finally
-                {
-                    _packagingRecalcSuppress = false;
-                    _pendingDraftDeclaredCost = null;
-                }
-            }
-
-            _pendingDraftExtras = null;
-            _pendingDraftNeedsExtrasRecalc = false;
-        }
-        catch
-        {
-            // A non-cancellation failure also runs on a background thread. The reset is marshalled
-            // to the UI thread for the same reason as a successful result.
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                ct.ThrowIfCancellationRequested();
-                if (_disposed)
-                {
-                    return;
-                }
-
-                TariffInsuranceQuote = null;
-                TariffMandatoryBox = null;
-                TariffCalculationTotalCost = null;
-                _tariffExtraLines = Array.Empty<OrderCalculationExtraLine>();
-                InsuranceQuoteFailed = true;
-                ClearPackagingExtraServices();
-                ReplaceCartExtraLines(_tariffExtraLines);
-                OnPropertyChanged(nameof(SelectedTariffCostLabel));
-                OnPropertyChanged(nameof(TariffInsuranceBreakdownLabel));
-                OnPropertyChanged(nameof(ShowTariffInsuranceBreakdown));
-                OnPropertyChanged(nameof(CartTotalLabel));
-                OnPropertyChanged(nameof(CartDeliveryLine));
-                OnPropertyChanged(nameof(ShowCartDeliveryLine));
-                OnPropertyChanged(nameof(CartBoxLine));
-                OnPropertyChanged(nameof(ShowCartBoxLine));
-                OnPropertyChanged(nameof(CartInsuranceLine));
-                OnPropertyChanged(nameof(ShowCartInsuranceLine));
-                OnPropertyChanged(nameof(PackagingInsuranceStatusText));
-                OnPropertyChanged(nameof(ShowPackagingInsuranceStatus));
-                OnPropertyChanged(nameof(OfferInsuranceCheckLabel));
-                OnPropertyChanged(nameof(ShowInsuranceDeclineReason));
-
-                if (!string.IsNullOrWhiteSpace(_pendingDraftDeclaredCost))
-                {
-                    _packagingRecalcSuppress = true;
-                    try
-                    {
-                        DeclaredCostText = _pendingDraftDeclaredCost;
-                    }
-                    finally
-                    {
-                        _packagingRecalcSuppress = false;
-                        _pendingDraftDeclaredCost = null;
-                    }
-                }
-
-                _pendingDraftExtras = null;
-                _pendingDraftNeedsExtrasRecalc = false;
-            });
-        }
-        finally
-        {
-            // The loading flag is cleared on every path, including early returns. After disposal
-            // nothing is touched.
-            if (!_disposed)
-            {
-                IsLoadingInsuranceQuote = false;
-            }
-        }
-    }
+        CancellationToken externalCt) => RecalculateAsync(includeUserExtras, externalCt, option);
 
     private void ApplyCalculationResult(OrderCalculationResult result, bool resetExtraSelections)
     {
@@ -706,8 +504,8 @@ public partial class CreateOrderViewModel
             // Because of pattern precedence this reads as Tariffs, or Cart, or any phase after
             // Cart + 1 up to Confirm. The phase right after Cart does not qualify.
             if (option is not null
-                && Phase is CreateOrderPhase.Tariffs or CreateOrderPhase.Cart
-                    or > CreateOrderPhase.Cart + 1 and <= CreateOrderPhase.Confirm)
+                && Phase is CreateOrderPhase.TariffOffer or CreateOrderPhase.PackagingCalc
+                    or > CreateOrderPhase.PackagingCalc + 1 and <= CreateOrderPhase.ConfirmMeasuresInsurance)
             {
                 _ = LoadInsuranceQuoteForSelectedTariffAsync(option, includeUserExtras: true, CancellationToken.None);
             }
@@ -926,13 +724,13 @@ public partial class CreateOrderViewModel
             ReceiverIsPrivatePerson);
 
     public bool ShowPosylochkaFitBanner =>
-        Phase == CreateOrderPhase.Tariffs && !string.IsNullOrWhiteSpace(PosylochkaFitBanner);
+        Phase == CreateOrderPhase.TariffOffer && !string.IsNullOrWhiteSpace(PosylochkaFitBanner);
 
     public string MagistralExpressHiddenBanner
     {
         get
         {
-            if (Phase != CreateOrderPhase.Tariffs)
+            if (Phase != CreateOrderPhase.TariffOffer)
             {
                 return string.Empty;
             }

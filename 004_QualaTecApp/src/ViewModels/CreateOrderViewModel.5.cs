@@ -16,7 +16,7 @@ namespace QualaTec.App.ViewModels;
 public partial class CreateOrderViewModel : ObservableObject
 {
     public string DominatedExpressWarehouseHiddenBanner =>
-        Phase == CreateOrderPhase.ConsultationScenario
+        Phase == CreateOrderPhase.TariffOffer
             ? CreateOrderWizard.GetDominatedExpressWarehouseHiddenBanner(
                 _allLoadedTariffs,
                 IsQuoteBlockedExceptMagistral)
@@ -356,21 +356,21 @@ public partial class CreateOrderViewModel : ObservableObject
     private void ChooseOrderScenario()
     {
         Scenario = CreateOrderScenarioKind.Order;
-        Phase = CreateOrderPhase.SenderKind;
+        Phase = CreateOrderPhase.QualifySender;
     }
 
     [RelayCommand]
     private void ChooseConsultationScenario()
     {
-        Scenario = CreateOrderScenarioKind.ConsultationOnly;
-        Phase = CreateOrderPhase.SenderKind;
+        Scenario = CreateOrderScenarioKind.Consultation;
+        Phase = CreateOrderPhase.QualifySender;
     }
 
     [RelayCommand]
     private void ChoosePrivatePerson()
     {
         SenderKind = CreateOrderSenderKind.PrivatePerson;
-        Phase = CreateOrderPhase.PrivateRefusalChecklist;
+        Phase = CreateOrderPhase.SafetyRefuse;
     }
 
     [RelayCommand]
@@ -385,14 +385,14 @@ public partial class CreateOrderViewModel : ObservableObject
     private void ChooseHasContract()
     {
         SenderKind = CreateOrderSenderKind.HasContract;
-        Phase = CreateOrderPhase.CalcScope;
+        Phase = CreateOrderPhase.BlockedHasContract;
     }
 
     [RelayCommand]
     private void ContinueAsPrivateFromBusiness()
     {
         SenderKind = CreateOrderSenderKind.PrivatePerson;
-        Phase = CreateOrderPhase.PrivateRefusalChecklist;
+        Phase = CreateOrderPhase.SafetyRefuse;
     }
 
     [RelayCommand]
@@ -402,11 +402,11 @@ public partial class CreateOrderViewModel : ObservableObject
         // once.
         ClearDraftAsync();
         ResetState();
-        Phase = CreateOrderPhase.ScenarioChoice;
+        Phase = CreateOrderPhase.ChooseScenario;
     }
 
     [RelayCommand]
-    private void RedirectToEk5OrManager() => CompleteAndSaveChecklist(CreateOrderWizardOutcome.ManagerConsultedOrRedirectedToEk5);
+    private void RedirectToEk5OrManager() => CompleteAndSaveChecklist(CreateOrderWizardOutcome.RedirectToEk5OrManager);
 
     [RelayCommand]
     private void RefuseCarriage()
@@ -424,11 +424,11 @@ public partial class CreateOrderViewModel : ObservableObject
         if (reason is null)
             return;
         RefuseReason = reason;
-        CompleteAndSaveChecklist(CreateOrderWizardOutcome.RefusedReason);
+        CompleteAndSaveChecklist(CreateOrderWizardOutcome.RefuseCarriage);
     }
 
     [RelayCommand(CanExecute = nameof(CanFinishBusinessLead))]
-    private void FinishBusinessLead() => CompleteAndSaveChecklist(CreateOrderWizardOutcome.LeadCapturedManagerQualifies);
+    private void FinishBusinessLead() => CompleteAndSaveChecklist(CreateOrderWizardOutcome.BusinessLeadDone);
 
     /// <summary>
     /// The lead can be finished only after the lead check passed and name, phone and organisation
@@ -450,7 +450,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [RelayCommand]
     private void ChooseDangerousGoodsClass9()
     {
-        DangerousGoodsChoice = CreateOrderDangerousGoodsChoice.Class9;
+        DangerousGoodsChoice = CreateOrderDangerousGoodsChoice.AllowedClass9;
         ClearUnavailableTariffSelection();
     }
 
@@ -460,19 +460,19 @@ public partial class CreateOrderViewModel : ObservableObject
         // The choice is ignored while the tariff is unavailable, so the previous selection stays.
         if (!IsExpressTariffAvailable)
             return;
-        SelectedTariff = CreateOrderTariffChoice.Express;
+        SelectedTariff = CreateOrderTariffChoice.ExpressToDoor;
     }
 
     [RelayCommand]
     private void SelectEconomyTariff()
     {
-        SelectedTariff = CreateOrderTariffChoice.Economy;
+        SelectedTariff = CreateOrderTariffChoice.EconomyToDoor;
     }
 
     [RelayCommand]
     private void SelectPickupTariff()
     {
-        SelectedTariff = CreateOrderTariffChoice.Pickup;
+        SelectedTariff = CreateOrderTariffChoice.ToPickupPoint;
     }
 
     [RelayCommand]
@@ -486,17 +486,17 @@ public partial class CreateOrderViewModel : ObservableObject
     private async Task GoNext()
     {
         // On the review phase Next creates the order in ЭК5 instead of advancing.
-        if (Phase == CreateOrderPhase.Ek5DataReview)
+        if (Phase == CreateOrderPhase.FinalizeSummary)
         {
-            await CreateOrderInEk5Async();
+            await CreateOrderAsync();
             return;
         }
 
-        if (Phase == CreateOrderPhase.DimensionsCollected)
+        if (Phase == CreateOrderPhase.SenderByPhone)
             SyncClientContactFromSenderParty();
 
         // Многоместное отправление здесь не оформляется — передаём в ЭК5.
-        if (Phase == CreateOrderPhase.InboundIntake)
+        if (Phase == CreateOrderPhase.MeasureEstimate)
         {
             var multiPlace = TorrirelDialog.AskChoice(
                 Application.Current.MainWindow,
@@ -542,7 +542,7 @@ public partial class CreateOrderViewModel : ObservableObject
             "Чек-лист сохранится. Ниже — уже собранные данные: скопируйте и вставьте в ЭК5, чтобы не спрашивать клиента заново.\n\n" +
             "Если раньше многоместные в ЭК5 не оформляли — попросите помощи в чат-боте сотрудников или у коллег на смене. Не оформляйте наугад.",
             handoffReport);
-        CompleteAndSaveChecklist(CreateOrderWizardOutcome.ManagerConsultedOrRedirectedToEk5);
+        CompleteAndSaveChecklist(CreateOrderWizardOutcome.RedirectToEk5OrManager);
     }
 
     /// <summary>
@@ -567,12 +567,12 @@ public partial class CreateOrderViewModel : ObservableObject
         // A door address is part of the fingerprint when the quote is to-door, or when Express or
         // Economy is chosen even if no quote is found.
         var needsDoordAddress = (FindSelectedTariffQuote()?.IsToDoor ?? false)
-                                   || SelectedTariff == CreateOrderTariffChoice.Express
-                                   || SelectedTariff == CreateOrderTariffChoice.Economy;
+                                   || SelectedTariff == CreateOrderTariffChoice.ExpressToDoor
+                                   || SelectedTariff == CreateOrderTariffChoice.EconomyToDoor;
         var selectedExtras = BuildSelectedExtraServicePayload().ToList();
         // The dangerous-goods and mandatory-box extras are added here if the operator did not pick
         // them, so the fingerprint reflects what the request will carry; they are not added twice.
-        if (DangerousGoodsChoice == CreateOrderDangerousGoodsChoice.Class9
+        if (DangerousGoodsChoice == CreateOrderDangerousGoodsChoice.AllowedClass9
             && selectedExtras.All(e => !string.Equals(e.Alias, "dangerCargo", StringComparison.OrdinalIgnoreCase)))
             selectedExtras.Add(new OrderAdditionalServiceSelection { Alias = "dangerCargo" });
         if (TariffMandatoryBox is not null
@@ -585,10 +585,10 @@ public partial class CreateOrderViewModel : ObservableObject
             lengthCm: l,
             widthCm: w,
             heightCm: h,
-            declaredCostOverride: ResolveDeclaredCostForRequest(true),
-            needsDoordAddress: needsDoordAddress,
+            declaredCost: ResolveDeclaredCostForRequest(true),
+            toDoor: needsDoordAddress,
             pickupOfficeUuid: FinalizePickupOfficeUuid,
-            doordAddress: FinalizeDoorAddress,
+            doorAddress: FinalizeDoorAddress,
             senderContragentId: PartySenderContragentId,
             receiverContragentId: PartyReceiverContragentId,
             extras: selectedExtras);

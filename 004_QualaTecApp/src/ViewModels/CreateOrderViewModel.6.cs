@@ -136,7 +136,7 @@ public partial class CreateOrderViewModel : ObservableObject
                 fromWizard.SenderPhone);
 
             _shell.SetCurrentOrder(details);
-            _navigation.NavigateTo(NavigationPage.OrderDetails, NavigationPage.Orders);
+            _navigation.NavigateTo(NavigationPage.OrderCard, NavigationPage.CreateOrder);
             _shell.RefreshCurrentView();
             return true;
         }
@@ -211,65 +211,6 @@ public partial class CreateOrderViewModel : ObservableObject
         CreateOrderWizard.HasUsablePhone(PartyReceiverPhone) &&
         !IsSearchingContragent &&
         !IsCreatingContragent;
-
-    [RelayCommand(CanExecute = nameof(CanCreateReceiverContragent))]
-    private async Task CreateReceiverContragent()
-    {
-        // The busy flag is raised before the commands are refreshed, so their CanExecute sees it
-        // and the buttons disable during the request.
-        IsCreatingContragent = true;
-        CreateReceiverContragentCommand.NotifyCanExecuteChanged();
-        SearchReceiverPartyCommand.NotifyCanExecuteChanged();
-
-        try
-        {
-            var request = new ContragentCreateRequest
-            {
-                FullName = PartyReceiverFullName.Trim(),
-                PhoneDigits = RussianPhoneInput.ToDigits(PartyReceiverPhone),
-                CityUuid = ReceiverCityUuid!,
-                PassportSeries = string.IsNullOrWhiteSpace(PartyReceiverPassportSeries) ? null : PartyReceiverPassportSeries.Trim(),
-                PassportNumber = string.IsNullOrWhiteSpace(PartyReceiverPassportNumber) ? null : PartyReceiverPassportNumber.Trim(),
-                BirthDate = string.IsNullOrWhiteSpace(PartyReceiverBirthDate) ? null : PartyReceiverBirthDate.Trim(),
-            };
-
-            var created = await _contragents.CreateAsync(request);
-            PartyReceiverContragentId = created.ContragentId;
-            PartyReceiverFullName = created.ContragentName;
-            // The server's primary phone replaces the typed one only when it is usable.
-            if (CreateOrderWizard.HasUsablePhone(created.PrimaryPhone))
-                PartyReceiverPhone = RussianPhoneInput.Format(created.PrimaryPhone!);
-
-            PartyReceiverResolvedFromSearch = true;
-            PartyReceiverSearchDone = true;
-            ReceiverContragentSuggestions.Clear();
-            ShowReceiverCreateForm = false;
-            OnPropertyChanged(nameof(ShowReceiverContragentSuggestions));
-            OnPropertyChanged(nameof(ShowReceiverFoundCard));
-            OnPropertyChanged(nameof(PartyReceiverSearchHint));
-            StatusMessage = "Клиент-получатель создан в базе";
-            GoNextCommand.NotifyCanExecuteChanged();
-        }
-        catch (UnauthorizedAccessException)
-        {
-            StatusMessage = "Сессия истекла — войдите снова";
-            _sessionRecovery.RequestRecovery();
-        }
-        catch (Exception ex)
-        {
-            // Long server messages are cut to 120 characters plus an ellipsis to fit the status
-            // line.
-            StatusMessage = ex.Message.Length > 120 ? ex.Message[..120] + "…" : ex.Message;
-        }
-        finally
-        {
-            // The finally block always re-enables both commands, whether the create succeeded,
-            // failed, or the session expired.
-            IsCreatingContragent = false;
-            CreateReceiverContragentCommand.NotifyCanExecuteChanged();
-            SearchReceiverPartyCommand.NotifyCanExecuteChanged();
-        }
-    }
 
     private bool CanCreateReceiverContragent() =>
         ShowReceiverCreateForm &&
@@ -863,7 +804,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
         ConsultationCloseReason = prompt.Reason;
         ApplyOptionalFinishContact(prompt.ContactName, prompt.ContactPhone);
-        CompleteAndSaveChecklist(CreateOrderWizardOutcome.SaleCompletedOutsideOrder);
+        CompleteAndSaveChecklist(CreateOrderWizardOutcome.ConsultationDone);
     }
 
     private void ApplyOptionalFinishContact(string? contactName, string? contactPhone)

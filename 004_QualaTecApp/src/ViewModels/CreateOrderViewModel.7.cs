@@ -131,9 +131,9 @@ public partial class CreateOrderViewModel : ObservableObject
     {
         // About is reached only from Welcome and is not part of the linear order, so it is handled
         // before the linear lookup.
-        if (Phase == CreateOrderPhase.About)
+        if (Phase == CreateOrderPhase.QualifySender)
         {
-            Phase = CreateOrderPhase.Welcome;
+            Phase = CreateOrderPhase.ChooseScenario;
             return;
         }
 
@@ -146,8 +146,8 @@ public partial class CreateOrderViewModel : ObservableObject
 
         // Safety is the first linear step; when the lookup finds no earlier step, going back
         // returns to About.
-        if (Phase == CreateOrderPhase.Safety)
-            Phase = CreateOrderPhase.About;
+        if (Phase == CreateOrderPhase.SafetyRefuse)
+            Phase = CreateOrderPhase.QualifySender;
     }
 
     private bool CanFinishConsultation() => ShowFinishConsultationButton;
@@ -156,14 +156,14 @@ public partial class CreateOrderViewModel : ObservableObject
     {
         // This range depends on the declared order of CreateOrderPhase: every phase from Safety
         // through ConfirmMeasuresAndInsurance can go back, and phases after it cannot.
-        return Phase is CreateOrderPhase.About or
-            (>= CreateOrderPhase.Safety and <= CreateOrderPhase.ConfirmMeasuresAndInsurance);
+        return Phase is CreateOrderPhase.QualifySender or
+            (>= CreateOrderPhase.SafetyRefuse and <= CreateOrderPhase.ConfirmMeasuresInsurance);
     }
 
     private void ResetState()
     {
         ClearCreateFailBlock();
-        Scenario = CreateOrderScenarioKind.None;
+        Scenario = CreateOrderScenarioKind.Unspecified;
         SenderKind = CreateOrderSenderKind.None;
         BusinessLeadPassed = false;
         LeadContactName = string.Empty;
@@ -175,7 +175,7 @@ public partial class CreateOrderViewModel : ObservableObject
         RefuseReason = string.Empty;
         ForbiddenCargoChecked = false;
         PackageDescription = string.Empty;
-        DangerousGoodsChoice = CreateOrderDangerousGoodsChoice.Unknown;
+        DangerousGoodsChoice = CreateOrderDangerousGoodsChoice.Unspecified;
         UnpackagedFood = false;
         SelectedTariff = CreateOrderTariffChoice.None;
         SelectedEk5TariffCode = null;
@@ -253,7 +253,7 @@ public partial class CreateOrderViewModel : ObservableObject
         // Only the measures confirmation is withdrawn here; the tariff list and the estimate are
         // kept for a new choice.
         ExactMeasuresEntered = false;
-        Phase = CreateOrderPhase.Tariff;
+        Phase = CreateOrderPhase.TariffOffer;
         StatusMessage = "Выберите другой способ доставки — текущие вес/размер не подходят для «Посылочки»";
     }
 
@@ -277,7 +277,7 @@ public partial class CreateOrderViewModel : ObservableObject
     private void NotifyPackagingMeasureChanged()
     {
         // Outside the packaging step these flags are not shown, so nothing is refreshed.
-        if (Phase != CreateOrderPhase.ConfirmMeasuresAndInsurance)
+        if (Phase != CreateOrderPhase.ConfirmMeasuresInsurance)
             return;
 
         // Any change to measures or tariff withdraws a previous confirmation when the parcel is no
@@ -317,7 +317,7 @@ public partial class CreateOrderViewModel : ObservableObject
     {
         // On the packaging step the tariff list is not on screen, so only the overflow flags and
         // the Next button are refreshed and the filter is left alone.
-        if (Phase == CreateOrderPhase.ConfirmMeasuresAndInsurance)
+        if (Phase == CreateOrderPhase.ConfirmMeasuresInsurance)
         {
             OnPropertyChanged(nameof(PackagingExceedsPosylochkaLimits));
             OnPropertyChanged(nameof(PackagingPosylochkaOverflowBanner));
@@ -330,7 +330,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
         // With no loaded tariffs or outside the tariff step there is nothing to filter, but the
         // banners still read the current weight and size and must be refreshed.
-        if (Phase != CreateOrderPhase.Tariff || _allLoadedTariffs.Count == 0)
+        if (Phase != CreateOrderPhase.TariffOffer || _allLoadedTariffs.Count == 0)
         {
             OnPropertyChanged(nameof(PosylochkaFitBanner));
             OnPropertyChanged(nameof(ShowPosylochkaFitBanner));

@@ -19,7 +19,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(ShowTariffOfferAlerts))]
     [NotifyPropertyChangedFor(nameof(TariffOfferAlertsSummary))]
     [NotifyPropertyChangedFor(nameof(TariffOfferAlertsDialogBody))]
-    private CreateOrderSenderKind _senderKind = CreateOrderSenderKind.Organization;
+    private CreateOrderSenderKind _senderKind = CreateOrderSenderKind.None;
 
     /// <summary>
     /// Every business-lead field re-evaluates FinishBusinessLeadCommand, so its CanExecute is
@@ -98,7 +98,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsExpressTariffAvailable))]
     [NotifyPropertyChangedFor(nameof(ShowExpressUnavailableHint))]
     [NotifyPropertyChangedFor(nameof(FinalizeSummaryText))]
-    private CreateOrderDangerousGoodsChoice _dangerousGoodsChoice = CreateOrderDangerousGoodsChoice.None;
+    private CreateOrderDangerousGoodsChoice _dangerousGoodsChoice = CreateOrderDangerousGoodsChoice.Unspecified;
 
     /// <summary>
     /// This shares the air, express and alert notifications with DangerousGoodsChoice because those

@@ -1,13 +1,7 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QualaTec.Core.Torrirel.CreateOrder;
-using QualaTec.Core.Torrirel.Points;
-using QualaTec.Core.Package;
 using QualaTec.Core.Orders;
-using QualaTec.App.Branding;
-using QualaTec.Core.Waybills;
-using QualaTec.App.Messaging;
 using QualaTec.App.Views;
 using System.Net.NetworkInformation;
 using System.Net.Http;
@@ -42,7 +36,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(FinalizeNeedsDoorAddress))]
     [NotifyPropertyChangedFor(nameof(FinalizeNeedsPickupOffice))]
     [NotifyCanExecuteChangedFor(nameof(GoNextCommand))]
-    private CreateOrderTariffChoice? _selectedTariff;
+    private CreateOrderTariffChoice _selectedTariff = CreateOrderTariffChoice.None;
 
     /// <summary>
     /// Together with the two coaching flags below, this feeds TariffCoachingComplete and the
