@@ -3,6 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using QualaTec.Core.Abstractions;
 using QualaTec.Core.Options;
 using QualaTec.Infrastructure.Ek5.Auth;
+using QualaTec.Infrastructure.Ek5.Cashbox;
+using QualaTec.Infrastructure.Ek5.Connectivity;
 
 namespace QualaTec.Infrastructure.Ek5;
 
@@ -18,6 +20,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<DpopKey>();
         services.AddSingleton<IEk5AuthService, Ek5AuthService>();
         services.AddSingleton<IEk5GatewayClient, Ek5GatewayClient>();
+        services.AddSingleton<ICashierShiftService, CashierShiftService>();
+        services.AddSingleton<IPaymentInfoService, PaymentInfoService>();
+        services.AddSingleton<IPaymentDebtService, PaymentDebtService>();
+        services.AddSingleton<IPaymentDraftService, PaymentDraftService>();
+        services.AddSingleton<IConnectivityService, ConnectivityService>();
         return services;
     }
 }

@@ -57,6 +57,8 @@ public sealed class StandInOrder
     public decimal PaymentForGoods { get; init; }
     public decimal DeliveryCharge { get; init; }
     public bool Paid { get; set; }
+    /// <summary>The sender pays <see cref="AmountDue"/> at the desk (a sender debt); the receiver pays nothing.</summary>
+    public bool SenderPays { get; init; }
     /// <summary>Delivery notes, e.g. "Примерка", "Частичная выдача".</summary>
     public List<string> DeliveryFeatures { get; init; } = [];
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
@@ -116,6 +118,9 @@ public sealed class StandInState
 
     /// <summary>Orders by number; the order services and the create-order wizard add to it.</summary>
     public ConcurrentDictionary<string, StandInOrder> Orders { get; } = new();
+
+    /// <summary>Cash registers and shifts of the offices, payment drafts and payments.</summary>
+    public CashDesk Cash { get; } = new();
 
     /// <summary>Messages "sent" to people (SMS, Telegram, push); each is also written to the console.</summary>
     public ConcurrentQueue<(string To, string Text)> Outbox { get; } = new();

@@ -42,6 +42,7 @@ public sealed class Ek5StandInFixture : IAsyncLifetime
             ["Ek5:GatewayUrl"] = Url,
             ["Ek5:SsoRealmUrl"] = Url + "/auth/realms/torrirel_sso",
             ["Ek5:OAuthClientId"] = "ek5-desk",
+            ["Ek5:InternetCheckUrl"] = Url,
         }).Build();
         var services = new ServiceCollection()
             .Configure<DatabaseOptions>(o => o.ConnectionString = $"Data Source={databasePath};Pooling=False")

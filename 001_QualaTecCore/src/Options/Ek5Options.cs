@@ -22,4 +22,13 @@ public sealed class Ek5Options
     public string AuthNodeUrl { get; set; } = "https://authnode.torrirel.ru";
     public string UserLang { get; set; } = "rus";
     public string UserLocale { get; set; } = "ru_RU";
+
+    /// <summary>
+    /// Address the status bar requests to tell whether the internet is reachable; any HTTP answer
+    /// counts. EK5 reachability is checked the same way against <see cref="GatewayUrl"/>.
+    /// </summary>
+    public string InternetCheckUrl { get; set; } = "https://www.torrirel.ru/";
+
+    /// <summary>Interval of the background connectivity check, seconds.</summary>
+    public int ConnectivityCheckIntervalSeconds { get; set; } = 30;
 }
