@@ -42,6 +42,8 @@ public sealed class CashDeskTests(Ek5StandInFixture standIn) : IClassFixture<Ek5
         var info = services.GetRequiredService<IPaymentInfoService>();
         var due = await info.GetAsync("1200000002", null);
         Assert.Equal((PaymentInfoStatus.PaymentRequired, 1200m, 1200m), (due.Status, due.TotalAtDelivery, due.PaymentForGoods));
+        var unknown = await info.GetAsync("1299999999", null);
+        Assert.Equal((PaymentInfoStatus.Unavailable, "Заказ 1299999999 не найден."), (unknown.Status, unknown.PrimaryMessage));
         var request = new PaymentDraftRequest { OrderNumber = "1200000002", Amount = due.TotalAtDelivery };
 
         var refused = await payments.PayCashAsync(request);
