@@ -39,6 +39,8 @@ public static class GatewayEndpoints
                 office = office is null ? null : new { uuid = office.Uuid, systemName = office.SystemName, name = office.Name },
             });
         });
+
+        CashEndpoints.Map(gateway);
     }
 
     /// <summary>A route group under /backend-gw whose calls need a DPoP proof and, but for /login, a live Bearer token.</summary>
