@@ -17,6 +17,7 @@ public static class StandInHost
         var app = builder.Build();
         SsoEndpoints.Map(app);
         GatewayEndpoints.Map(app);
+        CrmEndpoints.Map(app);
         return app;
     }
 
