@@ -231,7 +231,7 @@ public sealed class SessionRecoveryService : ISessionRecoveryService
             return RecoveryOutcome.Succeeded;
         }
 
-        if (result.Step == AuthStep.TwoFactorRequired)
+        if (result.Step == AuthStep.NeedTwoFactor)
         {
             AppLog.Info("Session recovery: 2FA required");
             var shell = _services.GetRequiredService<ShellViewModel>();
@@ -267,7 +267,7 @@ public sealed class SessionRecoveryService : ISessionRecoveryService
         var page = context.ReturnPage;
         // Only these pages are restored; any other page stays where navigation currently is.
         if ((page == NavigationPage.Scan || page == NavigationPage.Warehouse ||
-             page == NavigationPage.Admin || page == NavigationPage.InboundOrders)
+             page == NavigationPage.Receiving)
             && _navigation.CurrentPage != page)
         {
             _navigation.NavigateTo(page);

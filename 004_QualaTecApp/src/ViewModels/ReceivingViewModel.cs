@@ -179,7 +179,7 @@ public partial class ReceivingViewModel : ObservableObject
             case ReceivingBarcodeKind.CargoPlace:
                 await AcceptCargoPlaceAsync(classified.Value);
                 break;
-            case ReceivingBarcodeKind.OrderNumber:
+            case ReceivingBarcodeKind.Order:
                 await HandleOrderAsync(classified.Value);
                 break;
             default:

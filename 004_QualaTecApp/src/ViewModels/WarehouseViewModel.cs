@@ -291,7 +291,7 @@ public partial class WarehouseViewModel : ObservableObject
             }
 
             _shell.SetCurrentOrder(loaded);
-            _navigation.NavigateTo(NavigationPage.Fitting, NavigationPage.Warehouse);
+            _navigation.NavigateTo(NavigationPage.OrderCard, NavigationPage.Warehouse);
             _shell.RefreshCurrentView();
         }
         catch (UnauthorizedAccessException)

@@ -1,0 +1,53 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using QualaTec.App.Services;
+using QualaTec.App.ViewModels;
+
+namespace QualaTec.App.Views;
+
+/// <summary>
+/// Главное окно (DataContext — <see cref="ShellViewModel"/>). Ввод сканера-клавиатуры вне полей
+/// ввода передаётся экрану сканирования или приёмки по физическим клавишам, без учёта раскладки.
+/// </summary>
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+        Title = AppVersion.WindowTitle;
+    }
+
+    private async void Window_OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (Keyboard.FocusedElement is TextBox or PasswordBox ||
+            DataContext is not ShellViewModel { CurrentViewModel: var page })
+            return;
+
+        switch (page)
+        {
+            case ScanViewModel scan when e.Key == Key.Enter && scan.HasWedgeInput:
+                e.Handled = true;
+                await scan.CommitWedgeInputAsync();
+                break;
+            case ScanViewModel scan when e.Key == Key.Back:
+                scan.RemoveLastWedgeChar();
+                break;
+            case ScanViewModel scan when BarcodeWedgeKeyHelper.TryGetChar(e, out var ch):
+                e.Handled = true;
+                scan.AppendWedgeChar(ch);
+                break;
+            case ReceivingViewModel receiving when e.Key == Key.Enter && receiving.HasWedgeInput:
+                e.Handled = true;
+                await receiving.CommitWedgeInputAsync();
+                break;
+            case ReceivingViewModel receiving when e.Key == Key.Back:
+                receiving.RemoveLastWedgeChar();
+                break;
+            case ReceivingViewModel receiving when BarcodeWedgeKeyHelper.TryGetChar(e, out var ch):
+                e.Handled = true;
+                receiving.AppendWedgeChar(ch);
+                break;
+        }
+    }
+}
