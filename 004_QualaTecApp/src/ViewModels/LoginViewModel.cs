@@ -62,8 +62,6 @@ public partial class LoginViewModel : ObservableObject
 
     public ObservableCollection<string> SavedLogins { get; } = [];
 
-    public string ModeText => _trainingMode.IsTraining ? "Учебный режим" : "Рабочий режим";
-
     [RelayCommand]
     private void SelectSavedLogin(string login)
     {
