@@ -18,6 +18,7 @@ public static class StandInHost
         SsoEndpoints.Map(app);
         GatewayEndpoints.Map(app);
         OrderEndpoints.Map(app);
+        CrmEndpoints.Map(app);
         return app;
     }
 
