@@ -104,6 +104,8 @@ public partial class App : Application
         services.AddTransient<ScanViewModel>();
         services.AddTransient<WarehouseViewModel>();
         services.AddTransient<ReceivingViewModel>();
+        services.AddSingleton<IKioskModeService, KioskModeService>();
+        services.AddSingleton<KioskViewModel>();
         return builder.Build();
     }
 }

@@ -85,6 +85,24 @@ public sealed class OrderServicesTests(Ek5StandInFixture standIn) : IClassFixtur
     }
 
     [Fact]
+    public async Task FittingListHoldsTheOpenedOrderInItsModeOnly()
+    {
+        await using var services = await standIn.StartProgramAsync(Ek5StandInFixture.NewDatabasePath());
+        await standIn.SignInAsync(services, khabarovsk: true);
+        var fitting = services.GetRequiredService<IFittingOrderService>();
+        var order = (await services.GetRequiredService<IOrderService>().LoadDetailsAsync("1100000002"))!;
+
+        Assert.False((await fitting.AddAsync(order)).Rejected);
+        Assert.Equal(["1100000002"], (await fitting.GetAllAsync()).Select(x => x.OrderNumber));
+
+        services.GetRequiredService<ITrainingModeContext>().SetIsTraining(true);
+        Assert.Empty(await fitting.GetAllAsync());
+        services.GetRequiredService<ITrainingModeContext>().SetIsTraining(false);
+        Assert.True(await fitting.RemoveAsync("1100000002"));
+        Assert.Empty(await fitting.GetAllAsync());
+    }
+
+    [Fact]
     public async Task WaybillIsFetchedOnceThenServedFromTheCache()
     {
         await using var services = await standIn.StartProgramAsync(Ek5StandInFixture.NewDatabasePath());

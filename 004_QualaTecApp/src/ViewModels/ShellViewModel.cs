@@ -221,6 +221,27 @@ public partial class ShellViewModel : ObservableObject
     [RelayCommand]
     private void ShowAbout() => AboutDialog.Show(null, _updates);
 
+    /// <summary>Режим стойки самообслуживания: экран клиента поверх окна, выход — по PIN.</summary>
+    public bool IsKioskMode => _services.GetRequiredService<IKioskModeService>().IsKioskMode;
+
+    public KioskViewModel Kiosk => _services.GetRequiredService<KioskViewModel>();
+
+    [RelayCommand]
+    private void EnterKioskMode()
+    {
+        Kiosk.GoHomeCommand.Execute(null);
+        _services.GetRequiredService<IKioskModeService>().EnterKioskMode();
+        OnPropertyChanged(nameof(IsKioskMode));
+    }
+
+    /// <summary>PIN из <c>KioskPinDialog</c> (Ctrl+Shift+F12); неверный — сообщение, стойка остаётся.</summary>
+    public void ExitKioskMode(string pin)
+    {
+        if (!_services.GetRequiredService<IKioskModeService>().TryExitKioskMode(pin))
+            TorrirelDialog.ShowError(Application.Current?.MainWindow, "Режим стойки", "Неверный PIN.", "Закрыть");
+        OnPropertyChanged(nameof(IsKioskMode));
+    }
+
     [RelayCommand(CanExecute = nameof(CanChangeCashierShift))]
     private async Task OpenCashierShiftAsync()
     {

@@ -20,6 +20,12 @@ public partial class MainWindow : Window
 
     private async void Window_OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
+        if (DataContext is ShellViewModel { IsKioskMode: true } kiosk)
+        {
+            await HandleKioskKeyAsync(kiosk, e);
+            return;
+        }
+
         if (Keyboard.FocusedElement is TextBox or PasswordBox ||
             DataContext is not ShellViewModel { CurrentViewModel: var page })
             return;
@@ -48,6 +54,25 @@ public partial class MainWindow : Window
                 e.Handled = true;
                 receiving.AppendWedgeChar(ch);
                 break;
+        }
+    }
+
+    /// <summary>На стойке: Ctrl+Shift+F12 — выход по PIN сотрудника, сканер — поиск заказа.</summary>
+    private async Task HandleKioskKeyAsync(ShellViewModel shell, KeyEventArgs e)
+    {
+        if (e.Key == Key.F12 && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
+        {
+            e.Handled = true;
+            if (KioskPinDialog.Prompt(this) is { } pin)
+                shell.ExitKioskMode(pin);
+        }
+        else if (e.Key == Key.Enter)
+        {
+            await shell.Kiosk.CommitWedgeInputAsync();
+        }
+        else if (BarcodeWedgeKeyHelper.TryGetChar(e, out var ch))
+        {
+            shell.Kiosk.AppendWedgeChar(ch);
         }
     }
 }
