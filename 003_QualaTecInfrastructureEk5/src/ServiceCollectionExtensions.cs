@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using QualaTec.Core.Abstractions;
 using QualaTec.Core.Options;
 using QualaTec.Infrastructure.Ek5.Auth;
+using QualaTec.Infrastructure.Ek5.Orders;
 
 namespace QualaTec.Infrastructure.Ek5;
 
@@ -18,6 +19,13 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<DpopKey>();
         services.AddSingleton<IEk5AuthService, Ek5AuthService>();
         services.AddSingleton<IEk5GatewayClient, Ek5GatewayClient>();
+        services.AddSingleton<ILocalityService, LocalityService>();
+        services.AddSingleton<IOfficeAutocompleteService, OfficeAutocompleteService>();
+        services.AddSingleton<IContragentAutocompleteService, ContragentAutocompleteService>();
+        services.AddSingleton<IContragentCreateService, ContragentCreateService>();
+        services.AddSingleton<IOrderTariffQuoteService, OrderTariffQuoteService>();
+        services.AddSingleton<IOrderCalculationService, OrderCalculationService>();
+        services.AddSingleton<IOrderCreateService, OrderCreateService>();
         return services;
     }
 }

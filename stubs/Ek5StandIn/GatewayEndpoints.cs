@@ -56,6 +56,7 @@ public static class GatewayEndpoints
                 office = office is null ? null : new { uuid = office.Uuid, systemName = office.SystemName, name = office.Name },
             });
         });
+        CreateOrderEndpoints.Map(gateway);
     }
 
     public static Employee Current(HttpContext http) => (Employee)http.Items[nameof(Employee)]!;

@@ -72,6 +72,13 @@ public sealed class SeedData
     public List<Office> Offices { get; init; } = [];
     public List<Employee> Employees { get; init; } = [];
     public List<StandInOrder> Orders { get; init; } = [];
+    public List<City> Cities { get; init; } = [];
+    public List<PickupPoint> PickupPoints { get; init; } = [];
+    public List<Contragent> Contragents { get; init; } = [];
+    public List<Tariff> Tariffs { get; init; } = [];
+    public List<ExtraService> Services { get; init; } = [];
+    public List<PackageBox> Boxes { get; init; } = [];
+    public InsuranceRule Insurance { get; init; } = new();
 }
 
 /// <summary>One authorization request of a browser, from the login page to the code.</summary>
@@ -97,6 +104,8 @@ public sealed class StandInState
         Seed = seed;
         foreach (var order in seed.Orders)
             Orders[order.Number] = order;
+        foreach (var contragent in seed.Contragents)
+            Contragents[contragent.Id] = contragent;
     }
 
     public SeedData Seed { get; }
@@ -119,6 +128,14 @@ public sealed class StandInState
 
     /// <summary>Messages "sent" to people (SMS, Telegram, push); each is also written to the console.</summary>
     public ConcurrentQueue<(string To, string Text)> Outbox { get; } = new();
+
+    /// <summary>Contragents (clients) by id; the create-order wizard adds private persons.</summary>
+    public ConcurrentDictionary<string, Contragent> Contragents { get; } = new();
+
+    private long _lastOrderNumber = 1400000000;
+
+    /// <summary>A number for a new order, apart from the seeded 11… and 12… ones.</summary>
+    public string NewOrderNumber() => Interlocked.Increment(ref _lastOrderNumber).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     public static StandInState Load(string path) =>
         new(JsonSerializer.Deserialize<SeedData>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))
