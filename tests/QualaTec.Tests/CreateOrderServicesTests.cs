@@ -29,7 +29,7 @@ public sealed class CreateOrderServicesTests(Ek5StandInFixture standIn) : IClass
         var city = Assert.Single(await locality.SearchCitiesAsync("хаб"));
         Assert.Equal((Khabarovsk, "Хабаровск", "1003", "RU"), (city.Uuid, city.ChipLabel, city.Ek4Code, city.CountryCode));
         var profile = await services.GetRequiredService<IEk5AuthService>().GetCurrentUserProfileAsync();
-        Assert.Equal(SaintPetersburg, Assert.Single(await locality.SearchCitiesAsync(profile!.OfficeCity, 10)).Uuid);
+        Assert.Equal(SaintPetersburg, Assert.Single(await locality.SearchCitiesAsync(profile!.OfficeCity!, 10)).Uuid);
         Assert.Empty(await locality.SearchCitiesAsync("ха"));
     }
 

@@ -17,7 +17,7 @@ public sealed class ContragentCreateService(IEk5GatewayClient gateway) : IContra
         {
             return await gateway.PostAsync<CreateBody, CreateIndividualContragentResult>(
                        "catContractor/create",
-                       new CreateBody("INDIVIDUAL", request.Name, Ek5Alerts.NationalDigits(request.PhoneNationalDigits), request.CityEk4Code, request.CityName),
+                       new CreateBody("INDIVIDUAL", request.Name, RussianPhoneInput.ExtractNationalDigits(request.PhoneNationalDigits), request.CityEk4Code, request.CityName),
                        ct)
                    ?? throw new InvalidOperationException("ЭК5 не вернул контрагента");
         }

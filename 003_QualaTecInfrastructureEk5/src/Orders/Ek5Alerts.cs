@@ -28,11 +28,4 @@ internal static class Ek5Alerts
             return [];
         }
     }
-
-    /// <summary>Национальные цифры телефона: без +7/8 и без оформления.</summary>
-    public static string NationalDigits(string? phone)
-    {
-        var digits = new string((phone ?? string.Empty).Where(char.IsAsciiDigit).ToArray());
-        return digits.Length == 11 && digits[0] is '7' or '8' ? digits[1..] : digits;
-    }
 }

@@ -31,9 +31,9 @@ public sealed class OrderCreateService(IEk5GatewayClient gateway) : IOrderCreate
 
         var body = new CreateBody(
             request.TariffTypeCode, request.SenderCityUuid, request.SenderOfficeUuid, request.ReceiverCityUuid,
-            request.SenderContragentId, request.SenderName, Ek5Alerts.NationalDigits(request.SenderPhoneDigits),
+            request.SenderContragentId, request.SenderName, RussianPhoneInput.ExtractNationalDigits(request.SenderPhoneDigits),
             request.SenderPassportSeries, request.SenderPassportNumber, request.ReceiverContragentId, request.ReceiverName,
-            Ek5Alerts.NationalDigits(request.ReceiverPhoneDigits), request.ReceiverToDoor, request.ReceiverDoorAddress,
+            RussianPhoneInput.ExtractNationalDigits(request.ReceiverPhoneDigits), request.ReceiverToDoor, request.ReceiverDoorAddress,
             request.ReceiverOfficeUuid, request.Note, payerType, payerContragentId, payerContractId, request.WeightKg,
             request.LengthCm, request.WidthCm, request.HeightCm, request.DeclaredCost, request.PackageDescription,
             request.AdditionalServices);
