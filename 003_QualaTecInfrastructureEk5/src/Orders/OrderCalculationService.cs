@@ -16,33 +16,15 @@ public sealed class OrderCalculationService(IEk5GatewayClient gateway) : IOrderC
         string SenderCityUuid, string? SenderOfficeUuid, string ReceiverCityUuid, decimal? DeclaredCost,
         IReadOnlyList<string> AdditionalServiceAliases, IReadOnlyList<OrderAdditionalServiceSelection> AdditionalServices);
 
-    private sealed record CalculateResponse(
-        decimal? DeliveryCost, decimal? TotalCost, OrderInsuranceQuote? Insurance, OrderPackageBoxQuote? MandatoryBox,
-        List<OrderAdditionalServiceOption>? AdditionalServices, List<OrderCalculationExtraLine>? ExtraLines);
-
     public async Task<OrderCalculationResult> CalculateAsync(OrderCalculationRequest request, CancellationToken ct = default)
     {
-        var response = await gateway.PostAsync<CalculateBody, CalculateResponse>(
+        var result = await gateway.PostAsync<CalculateBody, OrderCalculationResult>(
             "calc/calculate/tariff",
             new CalculateBody(
                 request.TariffTypeCode, new ModeBody(request.CalcMode), request.WeightKg, request.LengthCm, request.WidthCm,
                 request.HeightCm, request.SenderCityUuid, request.SenderOfficeUuid, request.ReceiverCityUuid, request.DeclaredCost,
                 request.AdditionalServiceAliases, request.AdditionalServices),
             ct);
-        if (response is null)
-            return new OrderCalculationResult();
-
-        return new OrderCalculationResult
-        {
-            DeliveryCost = response.DeliveryCost,
-            TotalCost = response.TotalCost,
-            Insurance = response.Insurance,
-            MandatoryBox = response.MandatoryBox,
-            // Insurance has its own quote; it is not offered again as an extra service.
-            AdditionalServices = (response.AdditionalServices ?? [])
-                .Where(s => !string.Equals(s.Code, "insurance", StringComparison.OrdinalIgnoreCase))
-                .ToList(),
-            ExtraLines = response.ExtraLines ?? [],
-        };
+        return result ?? new OrderCalculationResult();
     }
 }
