@@ -121,10 +121,11 @@ public static class CreateOrderEndpoints
         string? SenderName, string? SenderPhone, string? ReceiverName, string? ReceiverPhone, bool ReceiverToDoor,
         string? ReceiverDoorAddress, string? ReceiverOfficeUuid, string? PayerType, string? PayerContragentId,
         string? SenderContragentId, string? ReceiverContragentId, decimal WeightKg, decimal LengthCm, decimal WidthCm,
-        decimal HeightCm, List<Selection>? AdditionalServices);
+        decimal HeightCm, decimal? DeclaredCost, List<Selection>? AdditionalServices);
 
-    public static void Map(RouteGroupBuilder gateway)
+    public static void Map(WebApplication app)
     {
+        var gateway = GatewayEndpoints.Group(app);
         gateway.MapGet("/catalog/suggest-v4", (string? query, int? limit, StandInState state) =>
             Results.Json(SearchCities(state, query?.Trim() ?? "").Take(limit ?? 30)
                 .Select(c => new { uuid = c.Uuid, name = c.Name, shortName = c.ShortName, ek4Code = c.Ek4Code, countryCode = c.CountryCode })));
@@ -227,38 +228,24 @@ public static class CreateOrderEndpoints
             if (request.WeightKg > tariff.MaxWeightKg)
                 return Alert($"Тариф «{tariff.Name}» — не больше {tariff.MaxWeightKg:0.##} кг");
 
-            PackageBox? box = null;
-            if (tariff.BoxRequired
-                && (box = FindBox(state, tariff, request.LengthCm, request.WidthCm, request.HeightCm, request.WeightKg)) is null)
+            var price = Calculate(state, tariff, from, to, request.WeightKg, request.LengthCm, request.WidthCm, request.HeightCm,
+                request.DeclaredCost, request.AdditionalServiceAliases ?? [], request.AdditionalServices ?? []);
+            if (tariff.BoxRequired && price.Box is null)
                 return Alert($"Посылка не помещается ни в один короб тарифа «{tariff.Name}»");
 
-            var delivery = DeliveryCost(tariff, DistanceKm(from, to), request.WeightKg, request.LengthCm, request.WidthCm, request.HeightCm);
-            var aliases = request.AdditionalServiceAliases ?? [];
-            var selections = request.AdditionalServices ?? [];
-            var services = state.Seed.Services.Select(s =>
-            {
-                var selection = selections.FirstOrDefault(x => x.Alias == s.Code);
-                var required = aliases.Contains(s.Code);
-                return (Service: s, Selected: required || selection is not null, Required: required, Value: selection?.ParameterValue);
-            }).ToList();
-            var extraLines = services.Where(s => s.Selected)
-                .Select(s => new { code = s.Service.Code, name = s.Service.Name, cost = s.Service.Price * Quantity(s.Value) })
-                .ToList();
-            var declared = Math.Max(request.DeclaredCost ?? 0m, state.Seed.Insurance.MinDeclaredCost);
-            var insuranceFee = Math.Round(declared * state.Seed.Insurance.Rate, 2);
             return Results.Json(new
             {
-                deliveryCost = delivery,
-                totalCost = delivery + (box?.Fee ?? 0m) + insuranceFee + extraLines.Sum(l => l.cost),
-                insurance = new { name = "Страховка", required = true, minDeclaredCost = state.Seed.Insurance.MinDeclaredCost, fee = insuranceFee },
-                mandatoryBox = box is null ? null : new { code = box.Code, name = box.Name, fee = box.Fee },
-                additionalServices = services.Select(s => new
+                deliveryCost = price.Delivery,
+                totalCost = price.Total,
+                insurance = new { name = "Страховка", required = true, minDeclaredCost = state.Seed.Insurance.MinDeclaredCost, fee = price.InsuranceFee },
+                mandatoryBox = price.Box is null ? null : new { code = price.Box.Code, name = price.Box.Name, fee = price.Box.Fee },
+                additionalServices = price.Services.Select(s => new
                 {
                     code = s.Service.Code, name = s.Service.Name, selected = s.Selected, required = s.Required, price = s.Service.Price,
                     groupCodes = s.Service.GroupCodes, parameterCode = s.Service.ParameterCode,
                     parameterType = s.Service.ParameterCode is null ? null : "int", parameterValue = s.Value,
                 }),
-                extraLines,
+                extraLines = price.Services.Where(s => s.Selected).Select(s => new { code = s.Service.Code, name = s.Service.Name, cost = s.Cost }),
             });
         });
 
@@ -296,9 +283,15 @@ public static class CreateOrderEndpoints
             foreach (var s in request.AdditionalServices ?? [])
                 if (state.Seed.Services.All(x => x.Code != s.Alias) && state.Seed.Boxes.All(b => b.Code != s.Alias))
                     alerts.Add($"Неизвестная услуга {s.Alias}");
+            if (tariff is { BoxRequired: true }
+                && FindBox(state, tariff, request.LengthCm, request.WidthCm, request.HeightCm, request.WeightKg) is null)
+                alerts.Add($"Посылка не помещается ни в один короб тарифа «{tariff.Name}»");
             if (alerts.Count > 0)
                 return Alert([.. alerts]);
 
+            // The sender pays the whole price at the desk: delivery, box, insurance and chosen services.
+            var price = Calculate(state, tariff!, from!, to!, request.WeightKg, request.LengthCm, request.WidthCm, request.HeightCm,
+                request.DeclaredCost, [], request.AdditionalServices ?? []);
             var number = state.NewOrderNumber();
             var order = new StandInOrder
             {
@@ -315,10 +308,44 @@ public static class CreateOrderEndpoints
                 ReceiverPhone = "+7" + request.ReceiverPhone,
                 ReceiverCity = to!.ShortName,
                 TariffName = tariff!.Name,
+                DeliveryCharge = price.Total,
+                SenderPays = true,
             };
             state.Orders[number] = order;
             return Results.Json(new { orderNumber = order.Number, orderUuid = order.Uuid });
         });
+    }
+
+    private sealed record ServiceLine(ExtraService Service, bool Selected, bool Required, string? Value)
+    {
+        public decimal Cost => Selected ? Service.Price * Quantity(Value) : 0m;
+    }
+
+    private sealed record Price(decimal Delivery, PackageBox? Box, decimal InsuranceFee, List<ServiceLine> Services)
+    {
+        public decimal Total => Delivery + (Box?.Fee ?? 0m) + InsuranceFee + Services.Sum(s => s.Cost);
+    }
+
+    /// <summary>
+    /// Delivery by the tariff, its box, insurance of the declared cost (never below the minimum)
+    /// and the services: those named by alias are required, the chosen ones cost per unit.
+    /// </summary>
+    private static Price Calculate(
+        StandInState state, Tariff tariff, City from, City to, decimal weightKg, decimal l, decimal w, decimal h,
+        decimal? declaredCost, List<string> aliases, List<Selection> selections)
+    {
+        var services = state.Seed.Services.Select(s =>
+        {
+            var selection = selections.FirstOrDefault(x => x.Alias == s.Code);
+            var required = aliases.Contains(s.Code);
+            return new ServiceLine(s, required || selection is not null, required, selection?.ParameterValue);
+        }).ToList();
+        var declared = Math.Max(declaredCost ?? 0m, state.Seed.Insurance.MinDeclaredCost);
+        return new Price(
+            DeliveryCost(tariff, DistanceKm(from, to), weightKg, l, w, h),
+            FindBox(state, tariff, l, w, h, weightKg),
+            Math.Round(declared * state.Seed.Insurance.Rate, 2),
+            services);
     }
 
     /// <summary>

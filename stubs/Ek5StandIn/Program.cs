@@ -17,6 +17,8 @@ public static class StandInHost
         var app = builder.Build();
         SsoEndpoints.Map(app);
         GatewayEndpoints.Map(app);
+        OrderEndpoints.Map(app);
+        CreateOrderEndpoints.Map(app);
         return app;
     }
 

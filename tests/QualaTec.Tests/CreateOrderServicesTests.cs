@@ -117,17 +117,23 @@ public sealed class CreateOrderServicesTests(Ek5StandInFixture standIn) : IClass
     };
 
     [Fact]
-    public async Task CreatedOrderIsStoredUnderItsNewNumber()
+    public async Task CreatedOrderIsFoundByItsNewNumberWithThePriceTheSenderOwes()
     {
         await using var services = await SignedInAsync();
+        var quote = await services.GetRequiredService<IOrderCalculationService>().CalculateAsync(new()
+        {
+            TariffTypeCode = "136", CalcMode = "WAREHOUSE_TO_WAREHOUSE", SenderCityUuid = SaintPetersburg, ReceiverCityUuid = Khabarovsk,
+            WeightKg = 2m, LengthCm = 20m, WidthCm = 15m, HeightCm = 10m, DeclaredCost = 5000m,
+        });
 
         var result = await services.GetRequiredService<IOrderCreateService>().CreateAsync(Order("Смирнова Ольга Викторовна", "9140000001"));
 
         Assert.True(result.Success, result.Message);
-        var order = standIn.State.Orders[result.OrderNumber!];
-        Assert.StartsWith("14", order.Number);
-        Assert.Equal((result.OrderId, "Создан", Khb12, "+79213456789", "+79140000001", "Хабаровск"),
-            (order.Uuid, order.Status, order.OfficeUuid, order.SenderPhone, order.ReceiverPhone, order.ReceiverCity));
+        Assert.StartsWith("14", result.OrderNumber);
+        var order = await services.GetRequiredService<IOrderService>().LoadDetailsAsync(result.OrderNumber!);
+        Assert.Equal(("Создан", "KHB12", quote.TotalCost), (order!.Status, order.OfficeCode, order.AmountDue));
+        var stored = standIn.State.Orders[result.OrderNumber!];
+        Assert.Equal((result.OrderId, true, "+79213456789", "+79140000001"), (stored.Uuid, stored.SenderPays, stored.SenderPhone, stored.ReceiverPhone));
     }
 
     [Fact]
