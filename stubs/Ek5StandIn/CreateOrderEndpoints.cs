@@ -67,6 +67,9 @@ public sealed class Tariff
     public bool BoxRequired { get; init; }
 
     public bool ToDoor => CalcMode == "WAREHOUSE_TO_DOOR";
+
+    /// <summary>The kind of pick-up point the tariff delivers to.</summary>
+    public string PointType => CalcMode == "WAREHOUSE_TO_POSTAMAT" ? "POSTAMAT" : "PVZ";
 }
 
 /// <summary>An additional service: packaging, surcharges; the price is per unit of its parameter.</summary>
@@ -141,7 +144,7 @@ public static class CreateOrderEndpoints
             var term = q["term"].ToString().Trim();
             var points = state.Seed.PickupPoints
                 .Where(p => p.CityCode == q["cityCode"]
-                            && p.Type == (tariff.CalcMode == "WAREHOUSE_TO_POSTAMAT" ? "POSTAMAT" : "PVZ")
+                            && p.Type == tariff.PointType
                             && weight >= p.WeightMin && weight <= p.WeightMax
                             && (q["isHandOut"] != "true" || p.HandOut)
                             && (q["isReception"] != "true" || p.Reception)
@@ -277,7 +280,7 @@ public static class CreateOrderEndpoints
                 alerts.Add($"Тариф «{tariff.Name}» — {(tariff.ToDoor ? "до двери" : "до пункта выдачи")}");
             if (request.ReceiverToDoor && string.IsNullOrWhiteSpace(request.ReceiverDoorAddress))
                 alerts.Add("Не указан адрес доставки");
-            if (!request.ReceiverToDoor && (office is null || office.CityCode != to?.Ek4Code || !office.HandOut
+            if (!request.ReceiverToDoor && (office is null || office.CityCode != to?.Ek4Code || !office.HandOut || office.Type != tariff?.PointType
                                             || request.WeightKg < office.WeightMin || request.WeightKg > office.WeightMax))
                 alerts.Add("Пункт выдачи не найден в городе получателя или не принимает такой вес");
             foreach (var s in request.AdditionalServices ?? [])
