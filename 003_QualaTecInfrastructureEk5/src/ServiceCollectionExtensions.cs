@@ -35,6 +35,13 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IPaymentDebtService, PaymentDebtService>();
         services.AddSingleton<IPaymentDraftService, PaymentDraftService>();
         services.AddSingleton<IConnectivityService, ConnectivityService>();
+        services.AddSingleton<ILocalityService, LocalityService>();
+        services.AddSingleton<IOfficeAutocompleteService, OfficeAutocompleteService>();
+        services.AddSingleton<IContragentAutocompleteService, ContragentAutocompleteService>();
+        services.AddSingleton<IContragentCreateService, ContragentCreateService>();
+        services.AddSingleton<IOrderTariffQuoteService, OrderTariffQuoteService>();
+        services.AddSingleton<IOrderCalculationService, OrderCalculationService>();
+        services.AddSingleton<IOrderCreateService, OrderCreateService>();
         return services;
     }
 }
