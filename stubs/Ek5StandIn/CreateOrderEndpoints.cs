@@ -307,6 +307,7 @@ public static class CreateOrderEndpoints
                 SenderName = request.SenderName!.Trim(),
                 SenderPhone = "+7" + request.SenderPhone,
                 SenderCity = from!.ShortName,
+                SenderOfficeUuid = request.SenderOfficeUuid,
                 ReceiverName = request.ReceiverName!.Trim(),
                 ReceiverPhone = "+7" + request.ReceiverPhone,
                 ReceiverCity = to!.ShortName,

@@ -155,7 +155,8 @@ public static class OrderEndpoints
     /// <summary>The order as the gateway gives it (details and journal rows alike).</summary>
     public static object ToJson(StandInOrder order, StandInState state)
     {
-        var office = state.FindOffice(order.OfficeUuid);
+        var receiverLocation = Location(state, order.OfficeUuid, order.ReceiverCity);
+        var senderLocation = Location(state, order.SenderOfficeUuid, order.SenderCity);
         return new
         {
             number = order.Number,
@@ -163,11 +164,12 @@ public static class OrderEndpoints
             barcode = "[CDK]" + order.Number,
             status = new { code = order.StatusCode, name = order.Status },
             shelf = order.Shelf,
-            officeCode = office?.SystemName,
-            placement = $"{office?.SystemName}, {order.ReceiverCity}, {office?.Name}",
+            officeCode = state.Seed.PickupPoints.FirstOrDefault(p => p.Uuid == order.OfficeUuid)?.Code,
+            // A created order still lies at the sender's office.
+            placement = order.StatusCode == 1 ? senderLocation : receiverLocation,
             places = order.Places.Select(p => new { barcode = "[ITM]" + p.Barcode, weightKg = p.WeightKg, accepted = p.Accepted }),
-            sender = new { name = order.SenderName, phone = order.SenderPhone, city = order.SenderCity },
-            receiver = new { name = order.ReceiverName, phone = order.ReceiverPhone, city = order.ReceiverCity },
+            sender = new { name = order.SenderName, phone = order.SenderPhone, city = order.SenderCity, location = senderLocation },
+            receiver = new { name = order.ReceiverName, phone = order.ReceiverPhone, city = order.ReceiverCity, location = receiverLocation },
             tariff = order.TariffName,
             orderTypeCode = order.OrderTypeCode,
             amountDue = order.AmountDue,
@@ -175,6 +177,10 @@ public static class OrderEndpoints
             createdAt = order.CreatedAt,
         };
     }
+
+    /// <summary>"CODE, city, address" of a pick-up point, as EK5 formats an office; the city alone without one.</summary>
+    private static string Location(StandInState state, string? officeUuid, string city) =>
+        state.Seed.PickupPoints.FirstOrDefault(p => p.Uuid == officeUuid) is { } point ? $"{point.Code}, {city}, {point.Address}" : city;
 
     /// <summary>Accepts places of an order delivered to this office; once all are in, the order is met at the office.</summary>
     private static IResult Accept(StandInState state, HttpContext http, StandInOrder? order, Func<StandInOrder, IEnumerable<CargoPlace>> places, string notFound)

@@ -47,6 +47,8 @@ public sealed class StandInOrder
     public required string SenderName { get; init; }
     public required string SenderPhone { get; init; }
     public required string SenderCity { get; init; }
+    /// <summary>Office where the sender handed the order in, for orders created at a desk.</summary>
+    public string? SenderOfficeUuid { get; init; }
     public required string ReceiverName { get; init; }
     public required string ReceiverPhone { get; init; }
     public required string ReceiverCity { get; init; }

@@ -132,6 +132,8 @@ public sealed class CreateOrderServicesTests(Ek5StandInFixture standIn) : IClass
         Assert.StartsWith("14", result.OrderNumber);
         var order = await services.GetRequiredService<IOrderService>().LoadDetailsAsync(result.OrderNumber!);
         Assert.Equal(("Создан", "KHB12", quote.TotalCost), (order!.Status, order.OfficeCode, order.AmountDue));
+        // The sender's office, where it was handed in, gets the outbound desk card.
+        Assert.True(OutboundOrderRules.ShouldUseOutboundCard(order, "SPB506", openedFromCreateOrder: true));
         var stored = standIn.State.Orders[result.OrderNumber!];
         Assert.Equal((result.OrderId, true, "+79213456789", "+79140000001"), (stored.Uuid, stored.SenderPays, stored.SenderPhone, stored.ReceiverPhone));
     }

@@ -31,8 +31,8 @@ internal static class OrderJsonMapper
             PlacesCount = Math.Max(1, places),
             Shelf = Str(order, "shelf"),
             Placement = Str(order, "placement"),
-            SenderLocation = Str(order, "sender", "city"),
-            ReceiverLocation = Str(order, "receiver", "city"),
+            SenderLocation = Str(order, "sender", "location") ?? Str(order, "sender", "city"),
+            ReceiverLocation = Str(order, "receiver", "location") ?? Str(order, "receiver", "city"),
             OfficeCode = Str(order, "officeCode"),
             HandlingFeatures = features.Count > 0 ? new OrderHandlingFeatures { Delivery = features } : null,
             IsReady = WarehouseOrderStatusRules.IsReadyForIssue(status),
@@ -48,7 +48,7 @@ internal static class OrderJsonMapper
         return new OrderCachePayload
         {
             General = $"Заказ {summary.OrderNumber} · {summary.Status}",
-            Common = $"{Str(order, "tariff")} · {summary.SenderLocation} → {summary.ReceiverLocation}",
+            Common = $"{Str(order, "tariff")} · {Str(order, "sender", "city")} → {Str(order, "receiver", "city")}",
             Places = string.Join("\n", places),
             Delivery = summary.Placement,
             Details = order.GetRawText(),
