@@ -19,6 +19,7 @@ public static class StandInHost
         GatewayEndpoints.Map(app);
         OrderEndpoints.Map(app);
         CrmEndpoints.Map(app);
+        CreateOrderEndpoints.Map(app);
         return app;
     }
 
