@@ -1,11 +1,9 @@
+using QualaTec.Core.Abstractions;
 using QualaTec.Core.Auth;
-using QualaTec.Core.Cameras;
-using QualaTec.Core.Documents;
-using QualaTec.Core.FittingQueue;
-using QualaTec.Core.Ek5;
+using QualaTec.Core.Cashbox;
 using QualaTec.Core.Navigation;
 using QualaTec.Core.Orders;
-using QualaTec.Core.Warehouse;
+using System.Diagnostics;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -15,6 +13,168 @@ namespace QualaTec.App.ViewModels;
 
 public partial class OrderCardViewModel : ObservableObject
 {
+    private readonly IEk5AuthService _auth;
+    private readonly ISessionRecoveryService _sessionRecovery;
+    private readonly IOrderService _orderService;
+    private readonly IFittingOrderService _fittingOrderService;
+    private readonly SidebarViewModel _sidebar;
+    private readonly ShellViewModel _shell;
+    private readonly INavigationService _navigation;
+    private readonly ITorrirelCodeService _torrirelCodeService;
+    private readonly IPaymentDraftService _paymentDraftService;
+    private readonly IIssueService _issueService;
+    private readonly IPaymentInfoService _paymentInfoService;
+    private readonly IPaymentDebtService _paymentDebtService;
+    private readonly IOrderPrintService _orderPrintService;
+    private readonly IOrderPrintCacheService _orderPrintCacheService;
+
+    private TorrirelCodeConfirmInfo? _confirmInfo;
+    private TorrirelCodeContact? _selectedContact;
+    private IssueMethod _issueMethod = IssueMethod.Passport;
+    private string? _userOfficeCode;
+    private bool _canResendCode = true;
+    private bool _codDeskPaymentPending;
+    private bool _isOnFitting;
+    private bool _requiresHandOverBeforeDeskPayment;
+    private bool _isEnsuringShiftForPayment;
+    private bool _outboundWaybillPrinted;
+    private bool _outboundBarcodePrinted;
+    private bool _outboundWaybillGivenToSender;
+    private bool _outboundTrackingTold;
+    private PaymentDraftChannel _lastPaymentChannel = PaymentDraftChannel.Cash;
+    private CancellationTokenSource? _paymentWizardCts;
+
+    /// <summary>Шаг мастера выдачи по документу (1…7) и подтверждённая печать двух накладных.</summary>
+    private int _passportStep = 1;
+    private bool _passportWaybillPrinted;
+
+    [ObservableProperty]
+    private OrderSummary? _order;
+
+    [ObservableProperty]
+    private string? _statusMessage;
+
+    [ObservableProperty]
+    private bool _canIssueByCode;
+
+    [ObservableProperty]
+    private string? _issueMethodHint;
+
+    [ObservableProperty]
+    private string? _issueBlockReason;
+
+    [ObservableProperty]
+    private string? _appRegistrationNotice;
+
+    [ObservableProperty]
+    private string? _appPaymentNotice;
+
+    [ObservableProperty]
+    private string? _paymentInfoNotice;
+
+    [ObservableProperty]
+    private string? _issueMethodTitle;
+
+    [ObservableProperty]
+    private string? _codeSendMessage;
+
+    [ObservableProperty]
+    private PaymentInfoStatus _paymentInfoStatus;
+
+    [ObservableProperty]
+    private bool _isPaymentInfoLoading;
+
+    [ObservableProperty]
+    private bool _isIssueOptionsLoading;
+
+    /// <summary>Код, который назвал получатель (поле VerificationCodeBox).</summary>
+    [ObservableProperty]
+    private string _verificationCode = string.Empty;
+
+    [ObservableProperty]
+    private bool _isVerifyingCode;
+
+    [ObservableProperty]
+    private bool _isCodeVerified;
+
+    [ObservableProperty]
+    private string? _codeVerificationMessage;
+
+    [ObservableProperty]
+    private bool _passportWizardCompleted;
+
+    [ObservableProperty]
+    private IReadOnlyList<OutboundDeskStep> _outboundCoachingSteps = Array.Empty<OutboundDeskStep>();
+
+    [ObservableProperty]
+    private bool _isRecipientNameRevealed;
+
+    [ObservableProperty]
+    private bool _isRecipientPhoneRevealed;
+
+    [ObservableProperty]
+    private bool _isRefreshing;
+
+    [ObservableProperty]
+    private bool _isIssuing;
+
+    [ObservableProperty]
+    private bool _isPrinting;
+
+    [ObservableProperty]
+    private bool _isPrintingBarcode;
+
+    [ObservableProperty]
+    private bool _isPaying;
+
+    [ObservableProperty]
+    private bool _isPaymentWizardOpen;
+
+    [ObservableProperty]
+    private PaymentWizardPhase _paymentWizardPhase = PaymentWizardPhase.SelectMethod;
+
+    [ObservableProperty]
+    private string? _paymentWizardStatusMessage;
+
+    [ObservableProperty]
+    private string? _paymentWizardInstruction;
+
+    /// <summary>Сумма, которую дал клиент наличными (поле CashTenderedBox).</summary>
+    [ObservableProperty]
+    private string? _cashTenderedText;
+
+    public OrderCardViewModel(
+        IEk5AuthService auth,
+        ISessionRecoveryService sessionRecovery,
+        IOrderService orderService,
+        IFittingOrderService fittingOrderService,
+        SidebarViewModel sidebar,
+        ShellViewModel shell,
+        INavigationService navigation,
+        ITorrirelCodeService torrirelCodeService,
+        IPaymentDraftService paymentDraftService,
+        IIssueService issueService,
+        IPaymentInfoService paymentInfoService,
+        IPaymentDebtService paymentDebtService,
+        IOrderPrintService orderPrintService,
+        IOrderPrintCacheService orderPrintCacheService)
+    {
+        _auth = auth;
+        _sessionRecovery = sessionRecovery;
+        _orderService = orderService;
+        _fittingOrderService = fittingOrderService;
+        _sidebar = sidebar;
+        _shell = shell;
+        _navigation = navigation;
+        _torrirelCodeService = torrirelCodeService;
+        _paymentDraftService = paymentDraftService;
+        _issueService = issueService;
+        _paymentInfoService = paymentInfoService;
+        _paymentDebtService = paymentDebtService;
+        _orderPrintService = orderPrintService;
+        _orderPrintCacheService = orderPrintCacheService;
+    }
+
     /// <summary>
     /// The detail amount is hidden whenever any payment notice or the wizard shows the amount, so
     /// it is never displayed twice.
@@ -74,7 +234,7 @@ public partial class OrderCardViewModel : ObservableObject
     public bool CanCancelPaymentWizard =>
         ShowPaymentWizard
         && !IsPaying
-        && PaymentWizardPhase is PaymentWizardPhase.MethodChoice or PaymentWizardPhase.CashAmount
+        && PaymentWizardPhase is PaymentWizardPhase.SelectMethod or PaymentWizardPhase.CashAmount
             or PaymentWizardPhase.Failed or PaymentWizardPhase.TerminalConfirm;
 
     /// <summary>
@@ -258,7 +418,7 @@ public partial class OrderCardViewModel : ObservableObject
             // Coaching treats payment as known only once loading has finished and a status other
             // than Unknown was received.
             var paymentReady = !IsPaymentInfoLoading && PaymentInfoStatus != PaymentInfoStatus.Unknown;
-            var paymentDue = PaymentInfoStatus == PaymentInfoStatus.Due;
+            var paymentDue = PaymentInfoStatus == PaymentInfoStatus.PaymentRequired;
             OutboundCoachingSteps = OutboundDeskCoaching.Build(
                 Order.OrderNumber,
                 Order.Status,
@@ -557,13 +717,13 @@ public partial class OrderCardViewModel : ObservableObject
                 AppPaymentNotice = null;
                 PaymentInfoNotice = null;
             }
-            else if (PaymentInfoStatus == PaymentInfoStatus.Due)
+            else if (PaymentInfoStatus == PaymentInfoStatus.PaymentRequired)
             {
                 // A missing amount is shown as 0.00 in the notice.
                 var amount = Order.AmountDue ?? 0;
                 AppPaymentNotice = $"К оплате с отправителя {amount:N2} ₽. Примите оплату на стойке (нал или терминал).";
             }
-            else if (PaymentInfoStatus == PaymentInfoStatus.NoDebt)
+            else if (PaymentInfoStatus == PaymentInfoStatus.Paid)
             {
                 AppPaymentNotice = "С отправителя к оплате 0 ₽";
                 PaymentInfoNotice = null;
@@ -627,12 +787,12 @@ public partial class OrderCardViewModel : ObservableObject
             var npAmount = Order.AmountDue ?? 0;
             // For statuses other than Due and NoDebt, the previous notice is kept rather than
             // cleared.
-            AppPaymentNotice = PaymentInfoStatus == PaymentInfoStatus.Due
+            AppPaymentNotice = PaymentInfoStatus == PaymentInfoStatus.PaymentRequired
                 ? CashOnDeliveryRules.AfterIssuePaymentHint(npAmount)
-                : PaymentInfoStatus == PaymentInfoStatus.NoDebt
+                : PaymentInfoStatus == PaymentInfoStatus.Paid
                     ? "Оплата подтверждена"
                     : AppPaymentNotice;
-            IssueMethodHint = PaymentInfoStatus == PaymentInfoStatus.Due
+            IssueMethodHint = PaymentInfoStatus == PaymentInfoStatus.PaymentRequired
                 ? "Не закрывайте карточку, пока не примете оплату на стойке или не обновите статус."
                 : null;
             OnPropertyChanged(nameof(PayAfterIdentityHint));
@@ -651,7 +811,7 @@ public partial class OrderCardViewModel : ObservableObject
         // nothing is due.
         AppPaymentNotice = null;
 
-        if (!IsPaymentInfoLoading && PaymentInfoStatus == PaymentInfoStatus.Due)
+        if (!IsPaymentInfoLoading && PaymentInfoStatus == PaymentInfoStatus.PaymentRequired)
         {
             var amount = Order.AmountDue ?? 0;
             AppPaymentNotice = _requiresHandOverBeforeDeskPayment
@@ -685,7 +845,7 @@ public partial class OrderCardViewModel : ObservableObject
         // code-flow hint, and otherwise only COD-pending cards get a hint.
         IssueMethodHint = _issueMethod == IssueMethod.Passport && ShowPassportIssueFlow
             ? PassportWizardCompleted
-                ? PaymentInfoStatus == PaymentInfoStatus.NoDebt
+                ? PaymentInfoStatus == PaymentInfoStatus.Paid
                     ? "Инструкция пройдена — можно выдавать заказ"
                     : _requiresHandOverBeforeDeskPayment
                         ? "Инструкция пройдена — выдайте заказ, затем примите НП на стойке (или пусть оплатят в приложении)"
@@ -731,5 +891,561 @@ public partial class OrderCardViewModel : ObservableObject
         UpdateManagerNotices();
 
         return loaded;
+    }
+
+    /// <summary>Заказ выдаётся в этом ПВЗ по статусу и офису (без учёта получателя и оплаты).</summary>
+    public bool MeetsBaseIssueRules => Order is not null && OrderIssueRules.CanIssue(Order, _userOfficeCode);
+
+    /// <summary>Получатель подтверждён кодом или пройденной инструкцией выдачи по документу.</summary>
+    public bool IsRecipientIdentified => IsCodeVerified || PassportWizardCompleted;
+
+    private bool UsesPaymentNotices => UsesIssuePaymentCheck || CanCollectSenderPayment;
+
+    /// <summary>
+    /// The due notice gives way to the open wizard, which shows the amount itself.
+    /// </summary>
+    public bool ShowPaymentDueNotice =>
+        UsesPaymentNotices && !IsPaymentInfoLoading && !IsPaymentWizardOpen
+        && PaymentInfoStatus == PaymentInfoStatus.PaymentRequired;
+
+    public bool ShowPaymentPaidNotice =>
+        UsesPaymentNotices && !IsPaymentInfoLoading && PaymentInfoStatus == PaymentInfoStatus.Paid;
+
+    public bool ShowPaymentLoadingNotice =>
+        UsesPaymentNotices && IsPaymentInfoLoading && !IsPaymentWizardOpen;
+
+    public bool ShowPaymentUnavailableNotice =>
+        UsesPaymentNotices && !IsPaymentInfoLoading && PaymentInfoStatus == PaymentInfoStatus.Unavailable;
+
+    /// <summary>
+    /// Оплату нужно принять до выдачи: долг есть, и это не наложенный платёж, который берут после
+    /// передачи заказа.
+    /// </summary>
+    public bool RequiresAppPayment =>
+        UsesIssuePaymentCheck && !_codDeskPaymentPending && !_requiresHandOverBeforeDeskPayment
+        && PaymentInfoStatus == PaymentInfoStatus.PaymentRequired;
+
+    public string OpenPaymentWizardToolTip =>
+        CanOpenPaymentWizard
+            ? "Принять оплату на стойке: наличные или терминал"
+            : !IsRecipientIdentified && !CanCollectSenderPayment && !_codDeskPaymentPending
+                ? "Сначала подтвердите получателя (код или документ)"
+                : _requiresHandOverBeforeDeskPayment && !_codDeskPaymentPending && !CanCollectSenderPayment
+                    ? "Наложенный платёж принимают после выдачи заказа"
+                    : "Оплата на стойке сейчас недоступна";
+
+    public string? PayAfterIdentityHint =>
+        ShowIssuePaymentDueNotice && !IsRecipientIdentified && !_codDeskPaymentPending
+            ? "Оплата на стойке станет доступна после подтверждения получателя."
+            : null;
+
+    public bool ShowActionZone =>
+        Order is not null
+        && (ShowIssueFlow || ShowPaymentWizard || ShowPaymentDueNotice || CanCollectSenderPayment
+            || _codDeskPaymentPending || !string.IsNullOrWhiteSpace(IssueMethodHint)
+            || !string.IsNullOrWhiteSpace(AppPaymentNotice));
+
+    /// <summary>Блок выдачи: заказ выдаётся здесь и способ выдачи уже известен.</summary>
+    public bool ShowIssueFlow => MeetsBaseIssueRules && !IsOutboundCard && !IsIssueOptionsLoading;
+
+    public bool ShowCodeVerificationBlock => ShowIssueFlow && _issueMethod != IssueMethod.Passport;
+
+    public bool ShowPassportIssueFlow => ShowIssueFlow && _issueMethod == IssueMethod.Passport;
+
+    public bool ShowPassportWizard => ShowPassportIssueFlow && !PassportWizardCompleted;
+
+    public string CodeEntryHelperText => IssueMethodClassifier.GetCodeEntryHelper(_issueMethod);
+
+    public bool CanSendCode =>
+        ShowCodeVerificationBlock && !IsCodeVerified && !IsVerifyingCode && _canResendCode
+        && !string.IsNullOrWhiteSpace(_selectedContact?.PhoneNumber);
+
+    private bool CanVerifyCode =>
+        ShowCodeVerificationBlock && !IsCodeVerified && !IsVerifyingCode && !string.IsNullOrWhiteSpace(VerificationCode);
+
+    /// <summary>
+    /// Issue needs a confirmed recipient, and any payment that must come before the hand-over
+    /// must be taken first.
+    /// </summary>
+    public bool CanIssue =>
+        ShowIssueFlow && IsRecipientIdentified && !RequiresAppPayment
+        && !IsIssuing && !IsPaying && !IsPaymentInfoLoading && !IsRefreshing && !IsPaymentWizardOpen;
+
+    public bool ShowIssueButton => ShowIssueFlow;
+
+    /// <summary>Крупно полка и места — когда заказ выдают здесь; иначе компактно.</summary>
+    public bool ShowProminentPickupInfo => MeetsBaseIssueRules && !IsOutboundCard;
+
+    public bool ShowCompactPickupInfo => Order is not null && !ShowProminentPickupInfo;
+
+    /// <summary>Консультация: заказ не выдаётся здесь — показываем, кто за него отвечает.</summary>
+    public bool ShowConsultationInfo =>
+        Order is not null && !MeetsBaseIssueRules && !IsOutboundCard && !_codDeskPaymentPending;
+
+    public bool ShowOverdue => !string.IsNullOrWhiteSpace(Order?.Overdue);
+
+    public DeliveryResponsibilityKind DeliveryResponsibilityKind =>
+        DeliveryResponsibility.Classify(Order?.ResponsibleForDeliveryOffice, _userOfficeCode ?? string.Empty);
+
+    public bool ShowDeliveryResponsibilityBlock => DeliveryResponsibilityKind != DeliveryResponsibilityKind.Unknown;
+
+    public bool ShowDeliveryResponsibilityOur => DeliveryResponsibilityKind == DeliveryResponsibilityKind.OurOffice;
+
+    public bool ShowDeliveryResponsibilityWarning => DeliveryResponsibilityKind == DeliveryResponsibilityKind.OtherOffice;
+
+    public string? DeliveryResponsibilityHint => DeliveryResponsibility.GetManagerHint(DeliveryResponsibilityKind);
+
+    public string DisplayRecipientName =>
+        IsRecipientNameRevealed ? Order?.RecipientMasked ?? "—" : PersonalDataMasking.MaskFullName(Order?.RecipientMasked);
+
+    public string DisplayRecipientPhone =>
+        IsRecipientPhoneRevealed ? Order?.RecipientPhone ?? "—" : PersonalDataMasking.MaskPhone(Order?.RecipientPhone);
+
+    public string RecipientNameRevealButtonText => IsRecipientNameRevealed ? "Скрыть" : "Показать";
+
+    public string RecipientPhoneRevealButtonText => IsRecipientPhoneRevealed ? "Скрыть" : "Показать";
+
+    public PassportIssueStep PassportCurrentStep => PassportIssueWizard.GetStep(_passportStep);
+
+    public string PassportStepProgress => $"Шаг {_passportStep} из {PassportIssueWizard.TotalSteps}";
+
+    public bool CanConfirmPassportStep =>
+        ShowPassportWizard && PassportIssueWizard.CanConfirmStep(_passportStep, _passportWaybillPrinted);
+
+    public bool CanPassportPrint => ShowPassportWizard && PassportCurrentStep.RequiresPrint && CanPrint;
+
+    public bool CanPassportWizardBack => ShowPassportWizard && _passportStep > 1;
+
+    public bool ShowPassportAppInstallChoice => ShowPassportWizard && PassportCurrentStep.RequiresAppInstallChoice;
+
+    public bool ShowPassportStepConfirm => ShowPassportWizard && !PassportCurrentStep.RequiresAppInstallChoice;
+
+    public bool CanPassportAppInstallChoice => ShowPassportAppInstallChoice && !IsIssuing;
+
+    partial void OnOrderChanged(OrderSummary? value) => NotifyCardStateChanged();
+
+    partial void OnPaymentInfoStatusChanged(PaymentInfoStatus value) => NotifyCardStateChanged();
+
+    partial void OnIsPaymentInfoLoadingChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsIssueOptionsLoadingChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnCanIssueByCodeChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsCodeVerifiedChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsVerifyingCodeChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnPassportWizardCompletedChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsRefreshingChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsIssuingChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsPrintingChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsPrintingBarcodeChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsPayingChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnIsPaymentWizardOpenChanged(bool value) => NotifyCardStateChanged();
+
+    partial void OnPaymentWizardPhaseChanged(PaymentWizardPhase value) => NotifyCardStateChanged();
+
+    partial void OnCashTenderedTextChanged(string? value) => NotifyPaymentWizardChanged();
+
+    partial void OnVerificationCodeChanged(string value) => VerifyCodeCommand.NotifyCanExecuteChanged();
+
+    partial void OnIssueMethodTitleChanged(string? value) => OnPropertyChanged(nameof(ShowIssueMethodHeader));
+
+    partial void OnIsRecipientNameRevealedChanged(bool value) => NotifyPersonalDataDisplayChanged();
+
+    partial void OnIsRecipientPhoneRevealedChanged(bool value) => NotifyPersonalDataDisplayChanged();
+
+    /// <summary>
+    /// Re-raises every derived flag and command state after the order, its payment, the code,
+    /// the passport wizard or a busy flag changed.
+    /// </summary>
+    private void NotifyCardStateChanged()
+    {
+        NotifyIssueFlowChanged();
+        NotifyPaymentWizardChanged();
+        NotifyPersonalDataDisplayChanged();
+        NotifyDeliveryResponsibilityChanged();
+        OnPropertyChanged(nameof(ShowPaymentPaidNotice));
+        OnPropertyChanged(nameof(ShowPaymentUnavailableNotice));
+        OnPropertyChanged(nameof(ShowIssuePaymentDueNotice));
+        OnPropertyChanged(nameof(ShowIssuePaymentPaidNotice));
+        OnPropertyChanged(nameof(ShowIssuePaymentLoadingNotice));
+        OnPropertyChanged(nameof(ShowIssuePaymentUnavailableNotice));
+        OnPropertyChanged(nameof(ShowOutboundPaymentDue));
+        OnPropertyChanged(nameof(ShowOutboundPaymentPaid));
+        OnPropertyChanged(nameof(ShowOutboundPaymentLoading));
+        OnPropertyChanged(nameof(ShowOutboundPaymentUnavailable));
+        OnPropertyChanged(nameof(ShowIssueMethodHeader));
+        OnPropertyChanged(nameof(ShowRemoveFromFitting));
+        OnPropertyChanged(nameof(ShowCloseCard));
+        OnPropertyChanged(nameof(CanPrint));
+        OnPropertyChanged(nameof(CanConfirmOutboundWaybillGiven));
+        OnPropertyChanged(nameof(CanConfirmOutboundTrackingTold));
+        PrintWaybillCommand.NotifyCanExecuteChanged();
+    }
+
+    private void ResetPersonalDataRevealState()
+    {
+        IsRecipientNameRevealed = false;
+        IsRecipientPhoneRevealed = false;
+        NotifyPersonalDataDisplayChanged();
+    }
+
+    private void ResetCodeVerificationState()
+    {
+        VerificationCode = string.Empty;
+        IsCodeVerified = false;
+        CodeVerificationMessage = null;
+    }
+
+    private void ResetPassportWizardState()
+    {
+        _passportStep = 1;
+        _passportWaybillPrinted = false;
+        PassportWizardCompleted = false;
+        NotifyPassportWizardChanged();
+    }
+
+    private void MovePassportStep(int delta)
+    {
+        _passportStep = Math.Clamp(_passportStep + delta, 1, PassportIssueWizard.TotalSteps);
+        NotifyPassportWizardChanged();
+    }
+
+    /// <summary>Подтвердить шаг инструкции; после последнего шага получатель считается подтверждённым.</summary>
+    [RelayCommand(CanExecute = nameof(CanConfirmPassportStep))]
+    private void ConfirmPassportStep()
+    {
+        if (PassportCurrentStep.IsFinalStep)
+        {
+            PassportWizardCompleted = true;
+        }
+        else
+        {
+            MovePassportStep(1);
+        }
+
+        UpdateManagerNotices();
+    }
+
+    [RelayCommand(CanExecute = nameof(CanPassportWizardBack))]
+    private void PassportWizardBack() => MovePassportStep(-1);
+
+    /// <summary>Шаг 1: получателю предложили приложение — он его установил.</summary>
+    [RelayCommand(CanExecute = nameof(CanPassportAppInstallChoice))]
+    private void PassportAppInstalled() => AnswerPassportAppInstall(true);
+
+    /// <summary>Шаг 1: получатель отказался от приложения.</summary>
+    [RelayCommand(CanExecute = nameof(CanPassportAppInstallChoice))]
+    private void PassportAppDeclined() => AnswerPassportAppInstall(false);
+
+    private void AnswerPassportAppInstall(bool installed)
+    {
+        AppLog.Info($"Passport| app install order={Order?.OrderNumber} installed={installed}");
+        MovePassportStep(1);
+    }
+
+    /// <summary>Шаг 2: накладная в двух экземплярах из ЭК5.</summary>
+    [RelayCommand(CanExecute = nameof(CanPassportPrint))]
+    private async Task PassportPrintAsync()
+    {
+        if (await PrintPdfAsync(n => _orderPrintService.GetOrderWaybillPdfAsync(n, copiesCount: 2), "waybill-2", false))
+        {
+            _passportWaybillPrinted = true;
+            NotifyPassportWizardChanged();
+        }
+    }
+
+    /// <summary>Накладная: из кэша накладных ПВЗ или из ЭК5.</summary>
+    [RelayCommand(CanExecute = nameof(CanPrint))]
+    private async Task PrintWaybillAsync()
+    {
+        if (await PrintPdfAsync(n => _orderPrintCacheService.GetOrFetchWaybillAsync(n), "waybill", false))
+        {
+            _outboundWaybillPrinted = true;
+            RefreshOutboundCoaching();
+        }
+    }
+
+    /// <summary>Этикетка со штрихкодом заказа.</summary>
+    [RelayCommand(CanExecute = nameof(CanPrintBarcode))]
+    private async Task PrintBarcodeAsync()
+    {
+        if (await PrintPdfAsync(n => _orderPrintService.GetOrderBarcodePdfAsync(n), "barcode", true))
+        {
+            _outboundBarcodePrinted = true;
+            RefreshOutboundCoaching();
+        }
+    }
+
+    /// <summary>
+    /// Saves the PDF under the user's config folder (print\) and opens it in the system PDF
+    /// viewer, from which it is printed. Returns false when it could not be fetched or opened.
+    /// </summary>
+    private async Task<bool> PrintPdfAsync(Func<string, Task<byte[]>> fetch, string kind, bool isBarcode)
+    {
+        if (Order is null)
+        {
+            return false;
+        }
+
+        var orderNumber = Order.OrderNumber;
+        IsPrinting = !isBarcode;
+        IsPrintingBarcode = isBarcode;
+        try
+        {
+            var pdf = await fetch(orderNumber);
+            var directory = Path.Combine(UserConfigStore.ConfigDirectory, "print");
+            Directory.CreateDirectory(directory);
+            var path = Path.Combine(directory, $"{kind}-{orderNumber}-{DateTime.Now:yyyyMMdd-HHmmss}.pdf");
+            await File.WriteAllBytesAsync(path, pdf);
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            AppLog.Info($"Print| {kind} order={orderNumber} file={path}");
+            return true;
+        }
+        catch (UnauthorizedAccessException)
+        {
+            _sessionRecovery.RequestRecovery();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warning($"Print| {kind} failed order={orderNumber}: {ex.Message}");
+            TorrirelDialog.ShowError(Application.Current.MainWindow, "Печать", "Не удалось распечатать: " + ex.Message, "Закрыть");
+        }
+        finally
+        {
+            IsPrinting = false;
+            IsPrintingBarcode = false;
+        }
+
+        return false;
+    }
+
+    [RelayCommand(CanExecute = nameof(CanConfirmOutboundWaybillGiven))]
+    private void ConfirmOutboundWaybillGiven()
+    {
+        _outboundWaybillGivenToSender = true;
+        RefreshOutboundCoaching();
+        OnPropertyChanged(nameof(CanConfirmOutboundWaybillGiven));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanConfirmOutboundTrackingTold))]
+    private void ConfirmOutboundTrackingTold()
+    {
+        _outboundTrackingTold = true;
+        RefreshOutboundCoaching();
+        OnPropertyChanged(nameof(CanConfirmOutboundTrackingTold));
+    }
+
+    /// <summary>Назад — на склад или к созданию заказа, откуда открыта карточка.</summary>
+    [RelayCommand]
+    private void GoBack() => LeaveCard();
+
+    /// <summary>Закрыть карточку, открытую со сканирования.</summary>
+    [RelayCommand]
+    private void CloseCard() => LeaveCard();
+
+    private void LeaveCard()
+    {
+        _navigation.NavigateTo(_navigation.OrderCardReturnPage ?? NavigationPage.Scan);
+        _shell.RefreshCurrentView();
+    }
+
+    [RelayCommand]
+    private async Task RemoveFromFittingAsync()
+    {
+        if (Order is null)
+        {
+            return;
+        }
+
+        try
+        {
+            await _fittingOrderService.RemoveAsync(Order.OrderNumber);
+            await _sidebar.RefreshFittingOrdersAsync();
+            await RefreshFittingPresenceAsync();
+        }
+        catch (UnauthorizedAccessException)
+        {
+            _sessionRecovery.RequestRecovery();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Не удалось убрать заказ с примерки: " + ex.Message;
+        }
+    }
+
+    /// <summary>
+    /// Выдать заказ в ЭК5. Если после выдачи остаётся наложенный платёж, карточка переходит в
+    /// оплату на стойке, иначе заказ снимается с примерки.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanIssue))]
+    private async Task IssueAsync()
+    {
+        if (Order is null)
+        {
+            return;
+        }
+
+        IsIssuing = true;
+        try
+        {
+            var result = await _issueService.IssueAsync(Order);
+            if (!result.Success)
+            {
+                StatusMessage = result.ErrorMessage ?? "Не удалось выдать заказ";
+                AppLog.Warning($"Issue| failed order={Order.OrderNumber}: {StatusMessage}");
+                TorrirelDialog.ShowError(Application.Current.MainWindow, "Выдача", StatusMessage, "Закрыть");
+                return;
+            }
+
+            StatusMessage = result.Message ?? "Заказ выдан";
+            AppLog.Info($"Issue| ok order={Order.OrderNumber}");
+            if (await FetchAndApplyOrderDetailsAsync() is null)
+            {
+                Order = Order.WithStatus("Вручен");
+            }
+
+            // A payment still due after the hand-over is re-read; the COD check then marks the
+            // order as pending desk payment.
+            if (PaymentInfoStatus == PaymentInfoStatus.PaymentRequired)
+            {
+                await LoadPaymentInfoAsync("after_issue");
+            }
+
+            if (!_codDeskPaymentPending)
+            {
+                await _fittingOrderService.RemoveAsync(Order.OrderNumber);
+                await _sidebar.RefreshFittingOrdersAsync();
+                await RefreshFittingPresenceAsync();
+            }
+        }
+        catch (UnauthorizedAccessException)
+        {
+            _sessionRecovery.RequestRecovery();
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Не удалось выдать заказ: " + ex.Message;
+            AppLog.Warning($"Issue| exception order={Order.OrderNumber}: {ex.Message}");
+        }
+        finally
+        {
+            IsIssuing = false;
+            UpdateManagerNotices();
+        }
+    }
+
+    /// <summary>Перечитать заказ из ЭК5 и заново проверить оплату получателя или долг отправителя.</summary>
+    [RelayCommand(CanExecute = nameof(CanRefreshPaymentInfo))]
+    private async Task RefreshPaymentInfoAsync()
+    {
+        IsRefreshing = true;
+        try
+        {
+            await FetchAndApplyOrderDetailsAsync();
+        }
+        catch (UnauthorizedAccessException)
+        {
+            _sessionRecovery.RequestRecovery();
+            return;
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warning($"Order| refresh failed order={Order?.OrderNumber}: {ex.Message}");
+        }
+        finally
+        {
+            IsRefreshing = false;
+        }
+
+        if (CanCollectSenderPayment)
+        {
+            await LoadPaymentDebtAsync("manual_refresh");
+        }
+        else
+        {
+            await LoadPaymentInfoAsync("manual_refresh");
+        }
+    }
+
+    /// <summary>Оплата получателя (moneyToReceive); долг после вручения переводит карточку в оплату НП на стойке.</summary>
+    private Task LoadPaymentInfoAsync(string reason) => LoadPaymentAsync("info", reason, async () =>
+    {
+        ApplyPaymentInfo(await _paymentInfoService.GetAsync(Order!.OrderNumber, null));
+        if (ShouldCheckCodPaymentAfterIssue && PaymentInfoStatus == PaymentInfoStatus.PaymentRequired && Order.AmountDue is > 0)
+        {
+            _codDeskPaymentPending = true;
+            Order = Order.WithFittingKind(FittingOrderKind.CodPaymentPending);
+            await _fittingOrderService.MarkCodPaymentPendingAsync(Order);
+            await _sidebar.RefreshFittingOrdersAsync();
+            await RefreshFittingPresenceAsync();
+        }
+    });
+
+    /// <summary>Долг отправителя по заказу.</summary>
+    private Task LoadPaymentDebtAsync(string reason) => LoadPaymentAsync("debt", reason, async () =>
+        ApplyPaymentDebt(await _paymentDebtService.GetAsync(Order!.OrderNumber)));
+
+    private async Task LoadPaymentAsync(string kind, string reason, Func<Task> load)
+    {
+        if (Order is null)
+        {
+            return;
+        }
+
+        IsPaymentInfoLoading = true;
+        UpdateManagerNotices();
+        try
+        {
+            await load();
+            AppLog.Info($"Payment| {kind} {reason} order={Order.OrderNumber} status={PaymentInfoStatus}");
+        }
+        catch (UnauthorizedAccessException)
+        {
+            _sessionRecovery.RequestRecovery();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warning($"Payment| {kind} {reason} failed order={Order.OrderNumber}: {ex.Message}");
+            PaymentInfoNotice = "Не удалось проверить оплату";
+            PaymentInfoStatus = PaymentInfoStatus.Unavailable;
+        }
+        finally
+        {
+            IsPaymentInfoLoading = false;
+            UpdateManagerNotices();
+        }
+    }
+
+    private void ApplyPaymentInfo(PaymentInfoResult result)
+    {
+        _requiresHandOverBeforeDeskPayment = result.RequiresHandOverBeforeDeskPayment;
+        ApplyPaymentStatus(result.Status, result.TotalAtDelivery, result.PrimaryMessage);
+    }
+
+    private void ApplyPaymentDebt(PaymentDebtResult result) =>
+        ApplyPaymentStatus(result.Status, result.ForPayment, result.PrimaryMessage);
+
+    /// <summary>
+    /// A debt replaces the order's amount with the one EK5 gives; EK5's text is kept as the notice
+    /// only when the payment could not be checked.
+    /// </summary>
+    private void ApplyPaymentStatus(PaymentInfoStatus status, decimal amount, string? message)
+    {
+        if (status == PaymentInfoStatus.PaymentRequired && Order is not null)
+        {
+            Order = Order.WithAmountDue(amount);
+        }
+
+        PaymentInfoNotice = status is PaymentInfoStatus.Unavailable or PaymentInfoStatus.Unknown ? message : null;
+        PaymentInfoStatus = status;
     }
 }
