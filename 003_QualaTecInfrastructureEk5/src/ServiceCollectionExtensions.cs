@@ -3,6 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using QualaTec.Core.Abstractions;
 using QualaTec.Core.Options;
 using QualaTec.Infrastructure.Ek5.Auth;
+using QualaTec.Infrastructure.Ek5.Cashbox;
+using QualaTec.Infrastructure.Ek5.Connectivity;
 using QualaTec.Infrastructure.Ek5.Orders;
 
 namespace QualaTec.Infrastructure.Ek5;
@@ -28,6 +30,18 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ITorrirelCodeService, TorrirelCodeService>();
         services.AddScoped<IOrderPrintService, OrderPrintService>();
         services.AddScoped<IOrderPrintCacheService, OrderPrintCacheService>();
+        services.AddSingleton<ICashierShiftService, CashierShiftService>();
+        services.AddSingleton<IPaymentInfoService, PaymentInfoService>();
+        services.AddSingleton<IPaymentDebtService, PaymentDebtService>();
+        services.AddSingleton<IPaymentDraftService, PaymentDraftService>();
+        services.AddSingleton<IConnectivityService, ConnectivityService>();
+        services.AddSingleton<ILocalityService, LocalityService>();
+        services.AddSingleton<IOfficeAutocompleteService, OfficeAutocompleteService>();
+        services.AddSingleton<IContragentAutocompleteService, ContragentAutocompleteService>();
+        services.AddSingleton<IContragentCreateService, ContragentCreateService>();
+        services.AddSingleton<IOrderTariffQuoteService, OrderTariffQuoteService>();
+        services.AddSingleton<IOrderCalculationService, OrderCalculationService>();
+        services.AddSingleton<IOrderCreateService, OrderCreateService>();
         return services;
     }
 }

@@ -57,6 +57,8 @@ public sealed class StandInOrder
     public decimal PaymentForGoods { get; init; }
     public decimal DeliveryCharge { get; init; }
     public bool Paid { get; set; }
+    /// <summary>The sender pays <see cref="AmountDue"/> at the desk (a sender debt); the receiver pays nothing.</summary>
+    public bool SenderPays { get; init; }
     /// <summary>Delivery notes, e.g. "Примерка", "Частичная выдача".</summary>
     public List<string> DeliveryFeatures { get; init; } = [];
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
@@ -75,6 +77,13 @@ public sealed class SeedData
     public List<Office> Offices { get; init; } = [];
     public List<Employee> Employees { get; init; } = [];
     public List<StandInOrder> Orders { get; init; } = [];
+    public List<City> Cities { get; init; } = [];
+    public List<PickupPoint> PickupPoints { get; init; } = [];
+    public List<Contragent> Contragents { get; init; } = [];
+    public List<Tariff> Tariffs { get; init; } = [];
+    public List<ExtraService> Services { get; init; } = [];
+    public List<PackageBox> Boxes { get; init; } = [];
+    public InsuranceRule Insurance { get; init; } = new();
 }
 
 /// <summary>One authorization request of a browser, from the login page to the code.</summary>
@@ -100,6 +109,8 @@ public sealed class StandInState
         Seed = seed;
         foreach (var order in seed.Orders)
             Orders[order.Number] = order;
+        foreach (var contragent in seed.Contragents)
+            Contragents[contragent.Id] = contragent;
     }
 
     public SeedData Seed { get; }
@@ -120,8 +131,19 @@ public sealed class StandInState
     /// <summary>Orders by number; the order services and the create-order wizard add to it.</summary>
     public ConcurrentDictionary<string, StandInOrder> Orders { get; } = new();
 
+    /// <summary>Cash registers and shifts of the offices, payment drafts and payments.</summary>
+    public CashDesk Cash { get; } = new();
+
     /// <summary>Messages "sent" to people (SMS, Telegram, push); each is also written to the console.</summary>
     public ConcurrentQueue<(string To, string Text)> Outbox { get; } = new();
+
+    /// <summary>Contragents (clients) by id; the create-order wizard adds private persons.</summary>
+    public ConcurrentDictionary<string, Contragent> Contragents { get; } = new();
+
+    private long _lastOrderNumber = 1400000000;
+
+    /// <summary>A number for a new order, apart from the seeded 11… and 12… ones.</summary>
+    public string NewOrderNumber() => Interlocked.Increment(ref _lastOrderNumber).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     public static StandInState Load(string path) =>
         new(JsonSerializer.Deserialize<SeedData>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))
