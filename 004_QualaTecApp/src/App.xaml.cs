@@ -104,6 +104,7 @@ public partial class App : Application
         services.AddTransient<ScanViewModel>();
         services.AddTransient<WarehouseViewModel>();
         services.AddTransient<ReceivingViewModel>();
+        services.AddTransient<OrderCardViewModel>();
         services.AddSingleton<IKioskModeService, KioskModeService>();
         services.AddSingleton<KioskViewModel>();
         return builder.Build();

@@ -1052,7 +1052,17 @@ public partial class OrderCardViewModel : ObservableObject
 
     partial void OnPaymentWizardPhaseChanged(PaymentWizardPhase value) => NotifyCardStateChanged();
 
-    partial void OnCashTenderedTextChanged(string? value) => NotifyPaymentWizardChanged();
+    /// <summary>
+    /// Only the change and the punch button follow the typed amount; raising the phase flags here
+    /// would make the view re-select the box on every keystroke.
+    /// </summary>
+    partial void OnCashTenderedTextChanged(string? value)
+    {
+        OnPropertyChanged(nameof(CashChangeText));
+        OnPropertyChanged(nameof(ShowCashChange));
+        OnPropertyChanged(nameof(CanPunchCashReceipt));
+        PunchCashReceiptCommand.NotifyCanExecuteChanged();
+    }
 
     partial void OnVerificationCodeChanged(string value) => VerifyCodeCommand.NotifyCanExecuteChanged();
 

@@ -158,8 +158,8 @@ public partial class ShellViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Новая модель для текущей страницы. Карточка заказа и создание заказа подключаются своими
-    /// задачами (их модели пока вне сборки); до тех пор страница пуста, заказ — в CurrentOrder.
+    /// Новая модель для текущей страницы; карточка заказа открывается для CurrentOrder. Создание
+    /// заказа подключается своей задачей (модель пока вне сборки); до тех пор страница пуста.
     /// </summary>
     public void RefreshCurrentView()
     {
@@ -171,8 +171,16 @@ public partial class ShellViewModel : ObservableObject
             NavigationPage.Scan => _services.GetRequiredService<ScanViewModel>(),
             NavigationPage.Warehouse => _services.GetRequiredService<WarehouseViewModel>(),
             NavigationPage.Receiving => _services.GetRequiredService<ReceivingViewModel>(),
+            NavigationPage.OrderCard when CurrentOrder is { } order => LoadOrderCard(order),
             _ => null,
         };
+    }
+
+    private OrderCardViewModel LoadOrderCard(OrderSummary order)
+    {
+        var card = _services.GetRequiredService<OrderCardViewModel>();
+        card.Load(order);
+        return card;
     }
 
     public Task RefreshFittingOrdersAsync() => Sidebar.RefreshFittingOrdersAsync();
