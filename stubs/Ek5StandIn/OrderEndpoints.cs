@@ -52,7 +52,8 @@ public static class OrderEndpoints
             {
                 var refusal = order.OfficeUuid != GatewayEndpoints.Current(http).OfficeUuid ? "Заказ ожидает выдачи в другом офисе"
                     : order.StatusCode is not (12 or 18) ? $"Заказ в статусе «{order.Status}» нельзя выдать"
-                    : order.AmountDue > 0 ? $"Заказ не оплачен: к оплате {order.AmountDue:0.##} ₽"
+                    // Cash on delivery for the goods is taken after hand-over; a delivery charge alone, before it.
+                    : order.AmountDue > 0 && order.PaymentForGoods == 0 ? $"Заказ не оплачен: к оплате {order.AmountDue:0.##} ₽"
                     : order.ByCode && !order.CodeVerified ? "Код получателя не подтверждён"
                     : null;
                 if (refusal is not null)

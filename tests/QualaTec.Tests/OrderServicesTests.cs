@@ -65,7 +65,7 @@ public sealed class OrderServicesTests(Ek5StandInFixture standIn) : IClassFixtur
         var issue = services.GetRequiredService<IIssueService>();
         var order = (await orders.FindByQueryAsync("1100000001"))!;
 
-        Assert.Equal("Заказ не оплачен: к оплате 2840 ₽", (await issue.IssueAsync((await orders.FindByQueryAsync("1100000002"))!)).ErrorMessage);
+        Assert.Equal("Заказ не оплачен: к оплате 420 ₽", (await issue.IssueAsync((await orders.FindByQueryAsync("1100000006"))!)).ErrorMessage);
         Assert.Equal((false, "Код получателя не подтверждён"), ((await issue.IssueAsync(order)).Success, (await issue.IssueAsync(order)).ErrorMessage));
 
         var contacts = await codes.GetContactsToConfirmByCodeAsync("1100000001");
