@@ -107,6 +107,7 @@ public partial class App : Application
         services.AddTransient<OrderCardViewModel>();
         services.AddSingleton<IKioskModeService, KioskModeService>();
         services.AddSingleton<KioskViewModel>();
+        services.AddTransient<CreateOrderViewModel>();
         return builder.Build();
     }
 }

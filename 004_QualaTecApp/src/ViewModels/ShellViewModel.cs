@@ -48,6 +48,10 @@ public partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     private int _warehouseReadyCount;
 
+    /// <summary>Значок «черновик» на вкладке «Создать заказ»: есть незавершённый мастер.</summary>
+    [ObservableProperty]
+    private bool _hasCreateOrderDraft;
+
     [ObservableProperty]
     private ConnectivityLevel _internetStatus;
 
@@ -105,7 +109,10 @@ public partial class ShellViewModel : ObservableObject
             OnPropertyChanged(nameof(ModeText));
             RefreshCurrentView();
             if (IsSignedIn)
+            {
                 _ = RefreshFittingOrdersAsync();
+                _ = RefreshCreateOrderDraftBadgeAsync();
+            }
         }
     }
 
@@ -136,6 +143,7 @@ public partial class ShellViewModel : ObservableObject
         RefreshCurrentView();
         await RefreshFittingOrdersAsync();
         await RefreshWarehouseReadyCountAsync();
+        await RefreshCreateOrderDraftBadgeAsync();
         await RefreshCashierShiftAsync();
     }
 
@@ -158,8 +166,7 @@ public partial class ShellViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Новая модель для текущей страницы; карточка заказа открывается для CurrentOrder. Создание
-    /// заказа подключается своей задачей (модель пока вне сборки); до тех пор страница пуста.
+    /// Новая модель для текущей страницы; карточка заказа открывается для CurrentOrder.
     /// </summary>
     public void RefreshCurrentView()
     {
@@ -172,6 +179,7 @@ public partial class ShellViewModel : ObservableObject
             NavigationPage.Warehouse => _services.GetRequiredService<WarehouseViewModel>(),
             NavigationPage.Receiving => _services.GetRequiredService<ReceivingViewModel>(),
             NavigationPage.OrderCard when CurrentOrder is { } order => LoadOrderCard(order),
+            NavigationPage.CreateOrder => _services.GetRequiredService<CreateOrderViewModel>(),
             _ => null,
         };
     }
@@ -184,6 +192,19 @@ public partial class ShellViewModel : ObservableObject
     }
 
     public Task RefreshFittingOrdersAsync() => Sidebar.RefreshFittingOrdersAsync();
+
+    /// <summary>После сохранения или очистки черновика мастера создания заказа (и при входе, смене режима).</summary>
+    public async Task RefreshCreateOrderDraftBadgeAsync()
+    {
+        try
+        {
+            HasCreateOrderDraft = await _services.GetRequiredService<ICreateOrderDraftService>().HasProgressAsync();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warning("Create-order draft badge: " + ex.Message);
+        }
+    }
 
     public void RefreshSessionOverlay() => IsSessionExpiredOverlayVisible = _navigation.IsSessionExpiredOverlayVisible;
 
