@@ -108,3 +108,64 @@ public sealed class PaymentWizardTests
         Assert.Equal(0m, change);
     }
 }
+
+public sealed class OrderCardRulesTests
+{
+    [Fact]
+    public void MasksSurnameAndPhoneUntilRevealed()
+    {
+        Assert.Equal("С******* Ольга Викторовна", PersonalDataMasking.MaskFullName("Смирнова Ольга Викторовна"));
+        Assert.Equal("+7 (***) ***-00-01", PersonalDataMasking.MaskPhone("+79140000001"));
+        Assert.Equal("********0001", PersonalDataMasking.MaskPhone("375291230001"));
+        Assert.Equal("—", PersonalDataMasking.MaskPhone(null));
+    }
+
+    [Fact]
+    public void PassportWizardConfirmsThePrintStepOnlyAfterPrinting()
+    {
+        Assert.False(PassportIssueWizard.CanConfirmStep(PassportIssueWizard.AppInstallStepNumber, waybillPrinted: true));
+        Assert.False(PassportIssueWizard.CanConfirmStep(PassportIssueWizard.PrintStepNumber, waybillPrinted: false));
+        Assert.True(PassportIssueWizard.CanConfirmStep(PassportIssueWizard.PrintStepNumber, waybillPrinted: true));
+        Assert.Throws<ArgumentOutOfRangeException>(() => PassportIssueWizard.GetStep(PassportIssueWizard.TotalSteps + 1));
+    }
+
+    [Fact]
+    public void OutboundCoachingFocusesOnTheFirstStepNotDone()
+    {
+        var unpaid = OutboundDeskCoaching.Build("1400000001", "Создан", true, true, 560m, false, false, false, false);
+        Assert.Equal(["intake", "payment", "print", "give_waybill", "tracking"], unpaid.Select(x => x.Id));
+        Assert.StartsWith("Статус ещё «Создано»", OutboundDeskCoaching.CurrentFocusHint(unpaid));
+
+        var paidAndAccepted = OutboundDeskCoaching.Build("1400000001", "Принят в офисе отправителя", true, false, 0m, true, false, false, false);
+        Assert.Equal("Накладная есть — напечатайте ШК и наклейте на место.", OutboundDeskCoaching.CurrentFocusHint(paidAndAccepted));
+    }
+}
+
+public sealed class CreateOrderWizardRulesTests
+{
+    [Fact]
+    public void ChargesTheLargerOfPhysicalAndVolumetricWeight()
+    {
+        Assert.True(CreateOrderWizard.TryGetChargeableWeightKg(3m, "40", "30", "20", out var chargeable));
+        Assert.Equal(4.8m, chargeable);
+        Assert.True(CreateOrderWizard.TryGetChargeableWeightKg(null, "40", "30", "20", out chargeable));
+        Assert.Equal(4.8m, chargeable);
+        Assert.False(CreateOrderWizard.TryGetChargeableWeightKg(0m, "", "30", "20", out _));
+    }
+
+    [Fact]
+    public void LinearStepsGoForwardAndBackInOrder()
+    {
+        var phase = CreateOrderPhase.SafetyRefuse;
+        for (var step = 1; step < CreateOrderWizard.LinearStepCount; step++)
+        {
+            Assert.Equal(step, CreateOrderWizard.GetLinearStepNumber(phase));
+            var next = CreateOrderWizard.GetNextLinearPhase(phase)!.Value;
+            Assert.Equal(phase, CreateOrderWizard.GetPreviousLinearPhase(next));
+            phase = next;
+        }
+
+        Assert.Equal((CreateOrderPhase.FinalizeSummary, "Шаг 10 из 10"), (phase, CreateOrderWizard.GetLinearProgress(phase)));
+        Assert.Null(CreateOrderWizard.GetNextLinearPhase(phase));
+    }
+}
