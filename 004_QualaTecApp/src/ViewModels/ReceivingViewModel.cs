@@ -207,7 +207,7 @@ public partial class ReceivingViewModel : ObservableObject
             .RegisterOnShelfAsync(_acceptedReference, shelfCode, CancellationToken.None);
 
         SuccessMessage =
-            $"Полка {shelfCode}: скан принят для {_acceptedReference} (черновик, в ЭК5 не отправлено).";
+            $"Полка {shelfCode}: скан принят для {_acceptedReference} (отмечено в ЭК5).";
         ResetToIdlePrompt();
     }
 
@@ -219,7 +219,7 @@ public partial class ReceivingViewModel : ObservableObject
         // scanned cargo-place barcode, e.g. value 123 becomes [ITM]123.
         _acceptedReference = "[ITM]" + cargoPlaceId;
         AwaitingShelf = true;
-        SuccessMessage = $"Грузоместо {_acceptedReference}: скан принят (черновик, в ЭК5 не отправлено).";
+        SuccessMessage = $"Грузоместо {_acceptedReference}: скан принят (отмечено в ЭК5).";
         PromptMessage = ShelfPrompt;
         ClearScanCommand.NotifyCanExecuteChanged();
     }
@@ -257,7 +257,7 @@ public partial class ReceivingViewModel : ObservableObject
         // it.
         _acceptedReference = details.OrderNumber;
         AwaitingShelf = true;
-        SuccessMessage = $"Заказ {details.OrderNumber}: скан принят, одноместный (черновик, в ЭК5 не отправлено).";
+        SuccessMessage = $"Заказ {details.OrderNumber}: скан принят, одноместный (отмечено в ЭК5).";
         PromptMessage = ShelfPrompt;
         ClearScanCommand.NotifyCanExecuteChanged();
     }
