@@ -139,7 +139,11 @@ public sealed class WarehouseServiceTests(Ek5StandInFixture standIn) : IClassFix
 
         // At the office: two ready orders and one taken in by the delivery office (18); in transit and issued are not.
         Assert.Equal((3, false), (result.SyncedCount, result.UsedOfflineCache));
-        Assert.Equal(["1100000001", "1100000002", "1100000006"], (await warehouse.GetCachedAtOfficeAsync()).Select(x => x.OrderNumber));
+        var cached = await warehouse.GetCachedAtOfficeAsync();
+        Assert.Equal(["1100000001", "1100000002", "1100000006"], cached.Select(x => x.OrderNumber));
+        // The passport filter: 1100000006 goes by passport, the others by the code from the app.
+        Assert.Equal(["1100000006"], WarehouseOrderSearch.Filter(cached, null, IssueMethod.Passport).Select(x => x.OrderNumber));
+        Assert.Equal(IssueMethod.SuperAppCode, (await services.GetRequiredService<IOrderService>().LoadDetailsAsync("1100000001"))!.ExpectedIssueMethod);
         Assert.Equal((2, 1, 1), (await warehouse.GetReadyForIssueCountAsync(), await warehouse.GetCourierAssemblyCountAsync(), await warehouse.GetAttentionCountAsync()));
         Assert.NotNull(await warehouse.GetLastWarehouseSyncAtAsync());
         Assert.Contains(reports, x => x.Phase == "journal");

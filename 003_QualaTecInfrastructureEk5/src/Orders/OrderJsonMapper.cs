@@ -52,12 +52,17 @@ internal static class OrderJsonMapper
             Places = string.Join("\n", places),
             Delivery = summary.Placement,
             Details = order.GetRawText(),
+            IssueMethodPreview = summary.ExpectedIssueMethod?.ToString(),
             LocalSenderName = summary.SenderMasked,
             LocalSenderPhone = summary.SenderPhone,
             LocalReceiverName = summary.RecipientMasked,
             LocalReceiverPhone = summary.RecipientPhone
         };
     }
+
+    /// <summary>Способ выдачи, сохранённый в кэше при синхронизации склада (issueMethodPreview).</summary>
+    public static IssueMethod? IssueMethodOf(OrderCacheEntity? row) =>
+        row is null ? null : IssueMethodClassifier.TryParsePreview(OrderCachePayload.TryParse(row.PayloadJson)?.IssueMethodPreview);
 
     /// <summary>Строка кэша: из сохранённого ответа (details), иначе из колонок и локальных имён.</summary>
     public static OrderSummary FromCache(OrderCacheEntity row)
@@ -67,7 +72,7 @@ internal static class OrderJsonMapper
         {
             // The status column is newer than the saved reply once the order has been issued here.
             using var document = JsonDocument.Parse(details);
-            return ToSummary(document.RootElement, row.FetchedAt).WithStatus(row.Status ?? string.Empty);
+            return ToSummary(document.RootElement, row.FetchedAt).WithStatus(row.Status ?? string.Empty).WithExpectedIssueMethod(IssueMethodOf(row));
         }
 
         return new OrderSummary
@@ -85,6 +90,7 @@ internal static class OrderJsonMapper
             Placement = row.Placement,
             OfficeCode = row.OfficeCode,
             IsReady = row.IsReady,
+            ExpectedIssueMethod = IssueMethodOf(row),
             FetchedAt = row.FetchedAt
         };
     }

@@ -53,8 +53,11 @@ public sealed class OrderService(
         var scope = await OfficeScope.ResolveAsync(db, auth, trainingMode, ct);
         if (scope is not null)
         {
+            // The issue method found by the warehouse sync stays with the order.
+            var row = await FindRowAsync(db, scope, summary.OrderNumber, ct);
+            summary = summary.WithExpectedIssueMethod(OrderJsonMapper.IssueMethodOf(row));
             Upsert(db, scope, summary, OrderJsonMapper.ToPayload(document.RootElement, summary),
-                DateTime.UtcNow.AddMinutes(cacheOptions.Value.OrderTtlMinutes), await FindRowAsync(db, scope, summary.OrderNumber, ct));
+                DateTime.UtcNow.AddMinutes(cacheOptions.Value.OrderTtlMinutes), row);
             await db.SaveChangesAsync(ct);
         }
 

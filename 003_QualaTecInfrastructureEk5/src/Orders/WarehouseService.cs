@@ -14,6 +14,7 @@ namespace QualaTec.Infrastructure.Ek5.Orders;
 /// </summary>
 public sealed class WarehouseService(
     IEk5GatewayClient gateway,
+    ITorrirelCodeService torrirelCodeService,
     IEk5AuthService auth,
     IDbContextFactory<QualaTecDbContext> dbContextFactory,
     ITrainingModeContext trainingMode,
@@ -77,6 +78,14 @@ public sealed class WarehouseService(
                 foreach (var item in items.EnumerateArray())
                 {
                     var summary = OrderJsonMapper.ToSummary(item);
+                    if (WarehouseOrderStatusRules.BelongsToWarehouseCache(summary.Status, summary.Placement, summary.OfficeCode, scope.OfficeCode))
+                    {
+                        // The issue method (code or passport) for the badge and the passport filter.
+                        progress?.Report(new WarehouseSyncProgress { Phase = "details", Message = $"Способ выдачи: заказ {summary.OrderNumber}…", Current = remote.Count });
+                        var confirmInfo = await torrirelCodeService.GetContactsToConfirmByCodeAsync(summary.OrderNumber, ct: ct);
+                        summary = summary.WithExpectedIssueMethod(confirmInfo is null ? null : IssueMethodClassifier.Classify(confirmInfo));
+                    }
+
                     remote.Add((summary, OrderJsonMapper.ToPayload(item, summary)));
                 }
 
@@ -113,7 +122,7 @@ public sealed class WarehouseService(
             SyncedCount = atOffice,
             CachedCount = atOffice,
             RemoteFoundCount = remote.Count,
-            DetailsCachedCount = remote.Count
+            DetailsCachedCount = remote.Count(x => x.Summary.ExpectedIssueMethod is not null)
         };
     }
 
