@@ -175,6 +175,8 @@ public static class OrderEndpoints
             orderTypeCode = order.OrderTypeCode,
             amountDue = order.AmountDue,
             deliveryFeatures = order.DeliveryFeatures,
+            responsibleOffice = receiverLocation,
+            plannedDeliveryDate = order.CreatedAt.AddDays(5).ToString("dd.MM.yyyy"),
             createdAt = order.CreatedAt,
         };
     }

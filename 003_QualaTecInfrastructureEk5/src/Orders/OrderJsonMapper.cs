@@ -34,6 +34,8 @@ internal static class OrderJsonMapper
             SenderLocation = Str(order, "sender", "location") ?? Str(order, "sender", "city"),
             ReceiverLocation = Str(order, "receiver", "location") ?? Str(order, "receiver", "city"),
             OfficeCode = Str(order, "officeCode"),
+            ScheduledDeliveryDate = Str(order, "plannedDeliveryDate"),
+            ResponsibleForDeliveryOffice = Str(order, "responsibleOffice"),
             HandlingFeatures = features.Count > 0 ? new OrderHandlingFeatures { Delivery = features } : null,
             IsReady = WarehouseOrderStatusRules.IsReadyForIssue(status),
             FetchedAt = fetchedAt ?? DateTime.UtcNow
