@@ -111,6 +111,7 @@ public partial class ShellViewModel : ObservableObject
             if (IsSignedIn)
             {
                 _ = RefreshFittingOrdersAsync();
+                _ = RefreshWarehouseReadyCountAsync();
                 _ = RefreshCreateOrderDraftBadgeAsync();
             }
         }

@@ -68,10 +68,13 @@ public partial class MainWindow : Window
         }
         else if (e.Key == Key.Enter)
         {
+            // Под слоем стойки фокус остаётся на экране сотрудника (кнопка «Стойка», поле поиска).
+            e.Handled = true;
             await shell.Kiosk.CommitWedgeInputAsync();
         }
         else if (BarcodeWedgeKeyHelper.TryGetChar(e, out var ch))
         {
+            e.Handled = true;
             shell.Kiosk.AppendWedgeChar(ch);
         }
     }
