@@ -15,7 +15,8 @@ public partial class KioskViewModel(
     IOrderService orderService,
     ITorrirelCodeService torrirelCodeService,
     IIssueService issueService,
-    IEk5AuthService auth) : ObservableObject
+    IEk5AuthService auth,
+    ISessionRecoveryService sessionRecovery) : ObservableObject
 {
     private const int MaxDigits = 20;
     private readonly StringBuilder _wedgeBuffer = new();
@@ -142,7 +143,7 @@ public partial class KioskViewModel(
         }
         catch (Exception ex)
         {
-            Block($"Не удалось найти заказ: {ex.Message}");
+            Fail("Не удалось найти заказ", ex);
         }
     }
 
@@ -169,7 +170,7 @@ public partial class KioskViewModel(
         }
         catch (Exception ex)
         {
-            Block($"Не удалось проверить код: {ex.Message}");
+            Fail("Не удалось проверить код", ex);
         }
     }
 
@@ -195,7 +196,7 @@ public partial class KioskViewModel(
         }
         catch (Exception ex)
         {
-            Block($"Заказ не выдан: {ex.Message}");
+            Fail("Заказ не выдан", ex);
         }
     }
 
@@ -219,6 +220,14 @@ public partial class KioskViewModel(
     {
         Message = message;
         Step = KioskStep.Blocked;
+    }
+
+    /// <summary>Ошибка шага; истёкшая сессия сотрудника — ещё и восстановление входа.</summary>
+    private void Fail(string what, Exception ex)
+    {
+        if (ex is UnauthorizedAccessException)
+            sessionRecovery.RequestRecovery();
+        Block($"{what}: {ex.Message}");
     }
 
     /// <summary>С информационных шагов стойка сама возвращается на витрину через <see cref="KioskConstants.IdleTimeoutMinutes"/>.</summary>
