@@ -197,7 +197,7 @@ public partial class OrderCardViewModel : ObservableObject
                 else
                 {
                     // The receipt was printed but the server has not confirmed yet, so the wizard
-                    // stays open in the Done phase for a retry.
+                    // stays open in the Success phase for a retry.
                     PaymentWizardStatusMessage =
                         "Чек пробит. Нажмите «Продолжить» — обновим статус оплаты на сервере.";
                 }
@@ -555,7 +555,16 @@ public partial class OrderCardViewModel : ObservableObject
             return false;
         }
 
-        await _fittingOrderService.RemoveAsync(Order.OrderNumber, allowPendingCodPayment: true);
+        try
+        {
+            await _fittingOrderService.RemoveAsync(Order.OrderNumber, allowPendingCodPayment: true);
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Не удалось убрать заказ с примерки: " + ex.Message;
+            return false;
+        }
+
         _codDeskPaymentPending = false;
         await _sidebar.RefreshFittingOrdersAsync();
         AppLog.Info($"Payment| cod desk payment done order={Order.OrderNumber}, card closed");

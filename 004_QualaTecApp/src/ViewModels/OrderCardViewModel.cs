@@ -785,8 +785,8 @@ public partial class OrderCardViewModel : ObservableObject
             AppRegistrationNotice = null;
             IssueMethodTitle = "Наложенный платёж после вручения";
             var npAmount = Order.AmountDue ?? 0;
-            // For statuses other than Due and NoDebt, the previous notice is kept rather than
-            // cleared.
+            // For statuses other than PaymentRequired and Paid, the previous notice is kept rather
+            // than cleared.
             AppPaymentNotice = PaymentInfoStatus == PaymentInfoStatus.PaymentRequired
                 ? CashOnDeliveryRules.AfterIssuePaymentHint(npAmount)
                 : PaymentInfoStatus == PaymentInfoStatus.Paid
@@ -1383,6 +1383,11 @@ public partial class OrderCardViewModel : ObservableObject
         else
         {
             await LoadPaymentInfoAsync("manual_refresh");
+            // A cash-on-delivery payment taken in the app after hand-over ends the card here too.
+            if (PaymentInfoStatus == PaymentInfoStatus.Paid)
+            {
+                await TryLeaveAfterCodDeskPaymentAsync();
+            }
         }
     }
 
