@@ -43,7 +43,7 @@ public partial class CreateOrderViewModel : ObservableObject
     private string? _blockedCreateFingerprint;
     private string? _blockedCreateMessage;
     private List<OrderTariffQuoteOption> _allLoadedTariffs = [];
-    private IReadOnlyList<OrderCalculationExtraLine>? _tariffExtraLines;
+    private IReadOnlyList<OrderCalculationExtraLine> _tariffExtraLines = [];
     private CancellationTokenSource? _offerSpeakCts;
     private CancellationTokenSource? _packagingRecalcCts;
     private CancellationTokenSource? _pickupOfficeSearchCts;
@@ -160,6 +160,10 @@ public partial class CreateOrderViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(TariffOfferAlertsDialogBody))]
     [NotifyPropertyChangedFor(nameof(FinalizeCreateBlockedHint))]
     [NotifyPropertyChangedFor(nameof(ShowFinalizeCreateBlockedHint))]
+    [NotifyPropertyChangedFor(nameof(TariffNextBlockedHint))]
+    [NotifyPropertyChangedFor(nameof(ShowTariffNextBlockedHint))]
+    [NotifyPropertyChangedFor(nameof(ShowDeclaredCostFloorHint))]
+    [NotifyPropertyChangedFor(nameof(ShowConsultationNudge))]
     [NotifyPropertyChangedFor(nameof(GoNextToolTip))]
     [NotifyCanExecuteChangedFor(nameof(GoNextCommand))]
     [NotifyCanExecuteChangedFor(nameof(GoBackCommand))]
@@ -183,7 +187,8 @@ public partial class CreateOrderViewModel : ObservableObject
 
     /// <summary>
     /// Next is enabled only by the rule for the current linear phase. ChooseScenario, QualifySender,
-    /// BlockedHasContract, BusinessLead and Upsell move on through their own commands and return false.
+    /// BlockedHasContract and BusinessLead move on through their own commands, and Upsell is never
+    /// shown (OnPhaseChanged passes it on to SenderByPhone); they return false.
     /// </summary>
     private bool CanGoNext() => Phase switch
     {
