@@ -1,3 +1,4 @@
+using QualaTec.Core.Auth;
 using QualaTec.Core.Orders;
 
 namespace QualaTec.Tests;
@@ -167,5 +168,28 @@ public sealed class CreateOrderWizardRulesTests
 
         Assert.Equal((CreateOrderPhase.FinalizeSummary, "Шаг 10 из 10"), (phase, CreateOrderWizard.GetLinearProgress(phase)));
         Assert.Null(CreateOrderWizard.GetNextLinearPhase(phase));
+    }
+}
+
+public sealed class SignInAndWarehouseRulesTests
+{
+    [Fact]
+    public void BareLoginGetsTheCompanyDomainAndForeignMailIsRefused()
+    {
+        Assert.True(TorrirelEmailNormalizer.TryNormalize(" ivanova ", out var email, out _));
+        Assert.Equal("ivanova@torrirel.ru", email);
+        Assert.False(TorrirelEmailNormalizer.TryNormalize("ivanova@mail.ru", out _, out var error));
+        Assert.Equal("Используйте корпоративный логин или email @torrirel.ru", error);
+        Assert.True(SsoBan.LooksLike("Response status code 429 (Too Many Requests)"));
+        Assert.False(SsoBan.LooksLike("Неверное имя пользователя или пароль."));
+    }
+
+    [Fact]
+    public void WarehouseRefreshesOnOpenOnlyWhenTheCacheIsOlderThanTheSetting()
+    {
+        var now = new DateTime(2026, 12, 13, 12, 0, 0, DateTimeKind.Utc);
+        Assert.True(WarehouseCacheRefreshRules.ShouldAutoRefresh(null, now, 60));
+        Assert.False(WarehouseCacheRefreshRules.ShouldAutoRefresh(now.AddMinutes(-60), now, 60));
+        Assert.True(WarehouseCacheRefreshRules.ShouldAutoRefresh(now.AddMinutes(-61), now, 60));
     }
 }
