@@ -86,7 +86,6 @@ public partial class App : Application
             if (string.IsNullOrWhiteSpace(o.ConnectionString))
                 o.ConnectionString = "Data Source=" + Path.Combine(UserConfigStore.ConfigDirectory, "qualatec.db");
         });
-        services.Configure<CacheOptions>(configuration.GetSection(CacheOptions.SectionName));
         services.Configure<DevModeOptions>(configuration.GetSection(DevModeOptions.SectionName));
         services.AddQualaTecDatabase().AddQualaTecEk5(configuration);
 
