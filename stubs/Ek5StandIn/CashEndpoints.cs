@@ -37,11 +37,11 @@ public sealed class CashDesk
 
     public ConcurrentQueue<CashPayment> Payments { get; } = new();
 
-    public CashRegister RegisterOf(Office office) => Registers.GetOrAdd(office.Uuid, _ => new CashRegister
+    public CashRegister RegisterOf(PickupPoint office) => Registers.GetOrAdd(office.Uuid, _ => new CashRegister
     {
         Uuid = Guid.NewGuid().ToString(),
-        PosLoginId = "POS-" + office.SystemName,
-        Name = "ККТ " + office.SystemName,
+        PosLoginId = "POS-" + office.Code,
+        Name = "ККТ " + office.Code,
     });
 
     public long NextShiftId() => Interlocked.Increment(ref _lastShiftId);

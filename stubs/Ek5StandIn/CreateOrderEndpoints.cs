@@ -213,7 +213,7 @@ public static class CreateOrderEndpoints
                     code = t.Code, name = t.Name, modeCode = t.ModeCode, modeName = t.ModeName, generalServiceId = t.GeneralServiceId,
                     cost = DeliveryCost(t, km, request.WeightKg, request.LengthCm, request.WidthCm, request.HeightCm) + surcharge,
                     durationMin = Days(t, km), durationMax = Days(t, km) + 1, transportType = t.Transport, calcMode = t.CalcMode,
-                    isToDoor = t.ToDoor,
+                    quoteIsToDoorFromApi = t.ToDoor,
                 })
                 .OrderBy(t => t.cost);
             return Results.Json(new { tariffs });

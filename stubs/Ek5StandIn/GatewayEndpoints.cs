@@ -33,10 +33,10 @@ public static class GatewayEndpoints
             var office = state.FindOffice(employee.OfficeUuid);
             return Results.Json(new
             {
-                login = $"{employee.FullName} ({office?.SystemName})",
+                login = $"{employee.FullName} ({office?.Code})",
                 employeeUuid = employee.EmployeeUuid,
                 individual = new { rus = employee.FullName },
-                office = office is null ? null : new { uuid = office.Uuid, systemName = office.SystemName, name = office.Name },
+                office = office is null ? null : new { uuid = office.Uuid, systemName = office.Code, name = office.Name },
             });
         });
 

@@ -165,7 +165,7 @@ public static class OrderEndpoints
             barcode = "[CDK]" + order.Number,
             status = new { code = order.StatusCode, name = order.Status },
             shelf = order.Shelf,
-            officeCode = state.Seed.PickupPoints.FirstOrDefault(p => p.Uuid == order.OfficeUuid)?.Code,
+            officeCode = state.FindOffice(order.OfficeUuid)?.Code,
             // A created order still lies at the sender's office.
             placement = order.StatusCode == 1 ? senderLocation : receiverLocation,
             places = order.Places.Select(p => new { barcode = "[ITM]" + p.Barcode, weightKg = p.WeightKg, accepted = p.Accepted }),
@@ -183,7 +183,7 @@ public static class OrderEndpoints
 
     /// <summary>"CODE, city, address" of a pick-up point, as EK5 formats an office; the city alone without one.</summary>
     private static string Location(StandInState state, string? officeUuid, string city) =>
-        state.Seed.PickupPoints.FirstOrDefault(p => p.Uuid == officeUuid) is { } point ? $"{point.Code}, {city}, {point.Address}" : city;
+        state.FindOffice(officeUuid) is { } point ? $"{point.Code}, {city}, {point.Address}" : city;
 
     /// <summary>Accepts places of an order delivered to this office; once all are in, the order is met at the office.</summary>
     private static IResult Accept(StandInState state, HttpContext http, StandInOrder? order, Func<StandInOrder, IEnumerable<CargoPlace>> places, string notFound)

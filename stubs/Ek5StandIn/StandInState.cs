@@ -6,13 +6,6 @@ using System.Text.Json;
 
 namespace Ek5StandIn;
 
-public sealed class Office
-{
-    public required string Uuid { get; init; }
-    public required string SystemName { get; init; }
-    public required string Name { get; init; }
-}
-
 public sealed class Employee
 {
     public int UserId { get; init; }
@@ -76,7 +69,6 @@ public sealed class StandInOrder
 public sealed class SeedData
 {
     public required string ClientId { get; init; }
-    public List<Office> Offices { get; init; } = [];
     public List<Employee> Employees { get; init; } = [];
     public List<StandInOrder> Orders { get; init; } = [];
     public List<City> Cities { get; init; } = [];
@@ -151,7 +143,8 @@ public sealed class StandInState
         new(JsonSerializer.Deserialize<SeedData>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))
             ?? throw new InvalidOperationException($"Нет данных стенда: {path}"));
 
-    public Office? FindOffice(string uuid) => Seed.Offices.FirstOrDefault(o => o.Uuid == uuid);
+    /// <summary>An employee's office is one of the pick-up points.</summary>
+    public PickupPoint? FindOffice(string? uuid) => Seed.PickupPoints.FirstOrDefault(o => o.Uuid == uuid);
 
     public static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 

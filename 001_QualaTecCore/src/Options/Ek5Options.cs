@@ -28,7 +28,4 @@ public sealed class Ek5Options
     /// counts. EK5 reachability is checked the same way against <see cref="GatewayUrl"/>.
     /// </summary>
     public string InternetCheckUrl { get; set; } = "https://www.torrirel.ru/";
-
-    /// <summary>Interval of the background connectivity check, seconds.</summary>
-    public int ConnectivityCheckIntervalSeconds { get; set; } = 30;
 }

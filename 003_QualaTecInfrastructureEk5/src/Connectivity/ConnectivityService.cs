@@ -8,10 +8,11 @@ namespace QualaTec.Infrastructure.Ek5.Connectivity;
 /// <summary>
 /// Связь для строки состояния: интернет — запрос к <see cref="Ek5Options.InternetCheckUrl"/>, ЭК5 — к
 /// <see cref="Ek5Options.GatewayUrl"/>. Любой HTTP-ответ — Online, нет ответа за 10 с — Offline.
-/// Фоновый цикл повторяет проверку каждые <see cref="Ek5Options.ConnectivityCheckIntervalSeconds"/> секунд.
+/// Фоновый цикл повторяет проверку каждые 30 секунд.
 /// </summary>
 public sealed class ConnectivityService(IOptions<Ek5Options> options) : IConnectivityService, IDisposable
 {
+    private static readonly TimeSpan Interval = TimeSpan.FromSeconds(30);
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private CancellationTokenSource? _loop;
 
@@ -61,7 +62,7 @@ public sealed class ConnectivityService(IOptions<Ek5Options> options) : IConnect
             while (!ct.IsCancellationRequested)
             {
                 await RefreshAsync(ct);
-                await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, options.Value.ConnectivityCheckIntervalSeconds)), ct);
+                await Task.Delay(Interval, ct);
             }
         }
         catch (OperationCanceledException)
