@@ -8,10 +8,9 @@ namespace Ek5StandIn;
 
 public static class OrderEndpoints
 {
-    public const string IssuedStatus = "Вручен";
     /// <summary>Status codes after which an order is no longer handled at the office (issued, not delivered).</summary>
-    private static readonly int[] OrderTerminalStatuses = [4, 5];
-    public static readonly TimeSpan ResendTimeout = TimeSpan.FromSeconds(60);
+    private static readonly int[] FinalStatusCodes = [4, 5];
+    private static readonly TimeSpan ResendTimeout = TimeSpan.FromSeconds(60);
 
     public sealed record JournalRequest(int Page, int Size, string[]? OrderStatus);
 
@@ -58,7 +57,7 @@ public static class OrderEndpoints
                     : null;
                 if (refusal is not null)
                     return Alert(refusal, 422);
-                (order.StatusCode, order.Status, order.Shelf) = (4, IssuedStatus, null);
+                (order.StatusCode, order.Status, order.Shelf) = (4, "Вручен", null);
             }
 
             return Results.Json(new { orderNumber = order.Number, status = order.Status });
@@ -192,7 +191,7 @@ public static class OrderEndpoints
             return Alert(notFound, 404);
         if (order.OfficeUuid != GatewayEndpoints.Current(http).OfficeUuid)
             return Alert($"Заказ {order.Number} едет в другой офис", 422);
-        if (OrderTerminalStatuses.Contains(order.StatusCode))
+        if (FinalStatusCodes.Contains(order.StatusCode))
             return Alert($"Заказ {order.Number} в статусе «{order.Status}»", 422);
 
         try
