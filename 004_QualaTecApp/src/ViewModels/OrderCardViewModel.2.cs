@@ -495,21 +495,8 @@ public partial class OrderCardViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanClosePaymentWizard))]
     private async Task ClosePaymentWizardAsync()
     {
-        var senderPayment = CanCollectSenderPayment;
         ResetPaymentWizardState();
-        if (senderPayment)
-        {
-            await LoadPaymentDebtAsync("wizard_close");
-        }
-        else
-        {
-            await LoadPaymentInfoAsync("wizard_close");
-        }
-
-        if (PaymentInfoStatus == PaymentInfoStatus.Paid)
-        {
-            await TryLeaveAfterCodDeskPaymentAsync();
-        }
+        await ReloadPaymentAsync("wizard_close");
     }
 
     private void ResetPaymentWizardState()

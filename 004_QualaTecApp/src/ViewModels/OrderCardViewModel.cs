@@ -1254,14 +1254,11 @@ public partial class OrderCardViewModel : ObservableObject
         OnPropertyChanged(nameof(CanConfirmOutboundTrackingTold));
     }
 
-    /// <summary>Назад — на склад или к созданию заказа, откуда открыта карточка.</summary>
+    /// <summary>
+    /// Назад — на склад или к созданию заказа, откуда открыта карточка; открытую со сканирования —
+    /// закрыть.
+    /// </summary>
     [RelayCommand]
-    private void GoBack() => LeaveCard();
-
-    /// <summary>Закрыть карточку, открытую со сканирования.</summary>
-    [RelayCommand]
-    private void CloseCard() => LeaveCard();
-
     private void LeaveCard()
     {
         _navigation.NavigateTo(_navigation.OrderCardReturnPage ?? NavigationPage.Scan);
@@ -1332,9 +1329,7 @@ public partial class OrderCardViewModel : ObservableObject
 
             if (!_codDeskPaymentPending)
             {
-                await _fittingOrderService.RemoveAsync(Order.OrderNumber);
-                await _sidebar.RefreshFittingOrdersAsync();
-                await RefreshFittingPresenceAsync();
+                await RemoveFromFittingAsync();
             }
         }
         catch (UnauthorizedAccessException)
@@ -1376,18 +1371,27 @@ public partial class OrderCardViewModel : ObservableObject
             IsRefreshing = false;
         }
 
+        await ReloadPaymentAsync("manual_refresh");
+    }
+
+    /// <summary>
+    /// Перечитать долг отправителя или оплату получателя. Наложенный платёж после вручения,
+    /// оплаченный на стойке или в приложении, закрывает карточку.
+    /// </summary>
+    private async Task ReloadPaymentAsync(string reason)
+    {
         if (CanCollectSenderPayment)
         {
-            await LoadPaymentDebtAsync("manual_refresh");
+            await LoadPaymentDebtAsync(reason);
         }
         else
         {
-            await LoadPaymentInfoAsync("manual_refresh");
-            // A cash-on-delivery payment taken in the app after hand-over ends the card here too.
-            if (PaymentInfoStatus == PaymentInfoStatus.Paid)
-            {
-                await TryLeaveAfterCodDeskPaymentAsync();
-            }
+            await LoadPaymentInfoAsync(reason);
+        }
+
+        if (PaymentInfoStatus == PaymentInfoStatus.Paid)
+        {
+            await TryLeaveAfterCodDeskPaymentAsync();
         }
     }
 
