@@ -9,7 +9,7 @@ namespace QualaTec.App.ViewModels;
 /// <summary>
 /// ViewModel экрана «Приём товара» — кассовый режим, подготовка под сканер.
 /// </summary>
-public partial class ReceivingViewModel : ObservableObject
+public partial class ReceivingViewModel : ObservableObject, IBarcodeWedgeInput
 {
     private readonly IOrderService _orderService;
     private readonly IReceivingService _receivingService;

@@ -13,7 +13,7 @@ namespace QualaTec.App.ViewModels;
 /// Приём / выдача: поиск заказа по номеру или ШК (ввод или сканер-клавиатура) и переход в
 /// карточку. Истёкшая сессия — поиск повторится после восстановления.
 /// </summary>
-public partial class ScanViewModel : ObservableObject
+public partial class ScanViewModel : ObservableObject, IBarcodeWedgeInput
 {
     private readonly IOrderService _orderService;
     private readonly INavigationService _navigation;

@@ -27,33 +27,22 @@ public partial class MainWindow : Window
         }
 
         if (Keyboard.FocusedElement is TextBox or PasswordBox ||
-            DataContext is not ShellViewModel { CurrentViewModel: var page })
+            DataContext is not ShellViewModel { CurrentViewModel: IBarcodeWedgeInput page })
             return;
 
-        switch (page)
+        if (e.Key == Key.Enter && page.HasWedgeInput)
         {
-            case ScanViewModel scan when e.Key == Key.Enter && scan.HasWedgeInput:
-                e.Handled = true;
-                await scan.CommitWedgeInputAsync();
-                break;
-            case ScanViewModel scan when e.Key == Key.Back:
-                scan.RemoveLastWedgeChar();
-                break;
-            case ScanViewModel scan when BarcodeWedgeKeyHelper.TryGetChar(e, out var ch):
-                e.Handled = true;
-                scan.AppendWedgeChar(ch);
-                break;
-            case ReceivingViewModel receiving when e.Key == Key.Enter && receiving.HasWedgeInput:
-                e.Handled = true;
-                await receiving.CommitWedgeInputAsync();
-                break;
-            case ReceivingViewModel receiving when e.Key == Key.Back:
-                receiving.RemoveLastWedgeChar();
-                break;
-            case ReceivingViewModel receiving when BarcodeWedgeKeyHelper.TryGetChar(e, out var ch):
-                e.Handled = true;
-                receiving.AppendWedgeChar(ch);
-                break;
+            e.Handled = true;
+            await page.CommitWedgeInputAsync();
+        }
+        else if (e.Key == Key.Back)
+        {
+            page.RemoveLastWedgeChar();
+        }
+        else if (BarcodeWedgeKeyHelper.TryGetChar(e, out var ch))
+        {
+            e.Handled = true;
+            page.AppendWedgeChar(ch);
         }
     }
 
