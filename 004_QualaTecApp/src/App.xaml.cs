@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Windows;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -86,7 +85,6 @@ public partial class App : Application
             if (string.IsNullOrWhiteSpace(o.ConnectionString))
                 o.ConnectionString = "Data Source=" + Path.Combine(UserConfigStore.ConfigDirectory, "qualatec.db");
         });
-        services.Configure<DevModeOptions>(configuration.GetSection(DevModeOptions.SectionName));
         services.AddQualaTecDatabase().AddQualaTecEk5(configuration);
 
         services.AddSingleton<ITrainingModeContext, TrainingModeContext>();
