@@ -7,11 +7,8 @@ namespace QualaTec.App.Converters;
 /// <summary>Внешний отступ сенсорной клавиатуры: компактная (true) — узкий, обычная — широкий.</summary>
 public sealed class BoolToTouchOuterMarginConverter : IValueConverter
 {
-    public Thickness CompactMargin { get; set; } = new(4);
-    public Thickness RegularMargin { get; set; } = new(16);
-
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
-        value is true ? CompactMargin : RegularMargin;
+        value is true ? new Thickness(4) : new Thickness(16);
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();

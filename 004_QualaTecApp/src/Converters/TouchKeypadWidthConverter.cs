@@ -9,8 +9,8 @@ namespace QualaTec.App.Converters;
 /// </summary>
 public sealed class TouchKeypadWidthConverter : IMultiValueConverter
 {
-    public double CompactWidth { get; set; } = 264;
-    public double RegularWidth { get; set; } = 360;
+    private const double CompactWidth = 264;
+    private const double RegularWidth = 360;
 
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {

@@ -26,15 +26,13 @@ public partial class ShellViewModel : ObservableObject
     private readonly IWarehouseService _warehouseService;
     private readonly IAppUpdateService _updates;
     private bool _warehouseCacheOnlyAfterRecovery;
+    private OrderSummary? _currentOrder;
 
     [ObservableProperty]
     private object? _currentViewModel;
 
     [ObservableProperty]
     private NavigationPage _currentPage;
-
-    [ObservableProperty]
-    private OrderSummary? _currentOrder;
 
     [ObservableProperty]
     private string? _userDisplayName;
@@ -154,7 +152,7 @@ public partial class ShellViewModel : ObservableObject
         OfficeText = string.Join(" · ", new[] { officeCode, officeCity }.Where(x => !string.IsNullOrWhiteSpace(x)));
     }
 
-    public void SetCurrentOrder(OrderSummary order) => CurrentOrder = order;
+    public void SetCurrentOrder(OrderSummary order) => _currentOrder = order;
 
     public void RequestWarehouseCacheOnlyAfterRecovery() => _warehouseCacheOnlyAfterRecovery = true;
 
@@ -167,7 +165,7 @@ public partial class ShellViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Новая модель для текущей страницы; карточка заказа открывается для CurrentOrder.
+    /// Новая модель для текущей страницы; карточка заказа открывается для заказа из SetCurrentOrder.
     /// </summary>
     public void RefreshCurrentView()
     {
@@ -179,7 +177,7 @@ public partial class ShellViewModel : ObservableObject
             NavigationPage.Scan => _services.GetRequiredService<ScanViewModel>(),
             NavigationPage.Warehouse => _services.GetRequiredService<WarehouseViewModel>(),
             NavigationPage.Receiving => _services.GetRequiredService<ReceivingViewModel>(),
-            NavigationPage.OrderCard when CurrentOrder is { } order => LoadOrderCard(order),
+            NavigationPage.OrderCard when _currentOrder is { } order => LoadOrderCard(order),
             NavigationPage.CreateOrder => _services.GetRequiredService<CreateOrderViewModel>(),
             _ => null,
         };
