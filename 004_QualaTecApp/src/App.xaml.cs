@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Windows;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -85,6 +86,7 @@ public partial class App : Application
             if (string.IsNullOrWhiteSpace(o.ConnectionString))
                 o.ConnectionString = "Data Source=" + Path.Combine(UserConfigStore.ConfigDirectory, "qualatec.db");
         });
+        services.Configure<DevModeOptions>(configuration.GetSection(DevModeOptions.SectionName));
         services.AddQualaTecDatabase().AddQualaTecEk5(configuration);
 
         services.AddSingleton<ITrainingModeContext, TrainingModeContext>();
