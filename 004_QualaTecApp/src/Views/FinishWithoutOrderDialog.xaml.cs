@@ -13,17 +13,14 @@ public sealed record FinishWithoutOrderDialogResult(string Reason, string Contac
 /// </summary>
 public partial class FinishWithoutOrderDialog : Window
 {
-    private readonly string _knownName;
-    private readonly string _knownPhone;
-
     public FinishWithoutOrderDialog(string title, string prompt, string reason, bool needName, string? name, bool needPhone, string? phone)
     {
         InitializeComponent();
         Title = title;
         PromptText.Text = prompt;
         ReasonBox.Text = reason;
-        _knownName = name ?? string.Empty;
-        _knownPhone = phone ?? string.Empty;
+        NameBox.Text = name ?? string.Empty;
+        PhoneBox.Text = phone ?? string.Empty;
         NamePanel.Visibility = needName ? Visibility.Visible : Visibility.Collapsed;
         PhonePanel.Visibility = needPhone ? Visibility.Visible : Visibility.Collapsed;
         OkButton.IsEnabled = !string.IsNullOrWhiteSpace(reason);
@@ -37,10 +34,7 @@ public partial class FinishWithoutOrderDialog : Window
 
     private void OkButton_OnClick(object sender, RoutedEventArgs e)
     {
-        Result = new FinishWithoutOrderDialogResult(
-            ReasonBox.Text.Trim(),
-            NamePanel.Visibility == Visibility.Visible ? NameBox.Text.Trim() : _knownName,
-            PhonePanel.Visibility == Visibility.Visible ? PhoneBox.Text.Trim() : _knownPhone);
+        Result = new FinishWithoutOrderDialogResult(ReasonBox.Text.Trim(), NameBox.Text.Trim(), PhoneBox.Text.Trim());
         DialogResult = true;
     }
 }
