@@ -76,7 +76,7 @@ public static class OrderEndpoints
             var order = reference.StartsWith("[ITM]", StringComparison.Ordinal)
                 ? state.Orders.Values.FirstOrDefault(o => o.Places.Any(p => "[ITM]" + p.Barcode == reference))
                 : state.Orders.GetValueOrDefault(reference);
-            if (order is null || order.OfficeUuid != GatewayEndpoints.Current(http).OfficeUuid || order.Places.All(p => !p.Accepted))
+            if (order is null || (order.OfficeUuid != GatewayEndpoints.Current(http).OfficeUuid && !AtSenderDesk(order, http)) || order.Places.All(p => !p.Accepted))
                 return Alert($"{reference}: сначала примите грузоместо на этом офисе", 422);
             if (string.IsNullOrWhiteSpace(request.ShelfCode))
                 return Alert("Не указана полка", 422);
@@ -84,7 +84,7 @@ public static class OrderEndpoints
             lock (order)
             {
                 order.Shelf = request.ShelfCode;
-                if (order.Places.All(p => p.Accepted))
+                if (order.Places.All(p => p.Accepted) && !AtSenderDesk(order, http))
                     (order.StatusCode, order.Status) = (12, "Принято в оф.-получателе до востребования");
             }
 
@@ -165,8 +165,8 @@ public static class OrderEndpoints
             status = new { code = order.StatusCode, name = order.Status },
             shelf = order.Shelf,
             officeCode = state.FindOffice(order.OfficeUuid)?.Code,
-            // A created order still lies at the sender's office.
-            placement = order.StatusCode == 1 ? senderLocation : receiverLocation,
+            // A created order, and one taken in by its sender's office, still lies there.
+            placement = order.StatusCode is 1 or 3 ? senderLocation : receiverLocation,
             places = order.Places.Select(p => new { barcode = "[ITM]" + p.Barcode, weightKg = p.WeightKg, accepted = p.Accepted }),
             sender = new { name = order.SenderName, phone = order.SenderPhone, city = order.SenderCity, location = senderLocation },
             receiver = new { name = order.ReceiverName, phone = order.ReceiverPhone, city = order.ReceiverCity, location = receiverLocation },
@@ -184,12 +184,20 @@ public static class OrderEndpoints
     private static string Location(StandInState state, string? officeUuid, string city) =>
         state.FindOffice(officeUuid) is { } point ? $"{point.Code}, {city}, {point.Address}" : city;
 
-    /// <summary>Accepts places of an order delivered to this office; once all are in, the order is met at the office.</summary>
+    /// <summary>A created order whose sender hands it in at this office, or one already taken in there.</summary>
+    private static bool AtSenderDesk(StandInOrder order, HttpContext http) =>
+        order.StatusCode is 1 or 3 && order.SenderOfficeUuid == GatewayEndpoints.Current(http).OfficeUuid;
+
+    /// <summary>
+    /// Accepts places of an order delivered to this office, or handed in here by its sender; once all
+    /// are in, the order is met at the office or taken in at the sender's office.
+    /// </summary>
     private static IResult Accept(StandInState state, HttpContext http, StandInOrder? order, Func<StandInOrder, IEnumerable<CargoPlace>> places, string notFound)
     {
         if (order is null)
             return Alert(notFound, 404);
-        if (order.OfficeUuid != GatewayEndpoints.Current(http).OfficeUuid)
+        var senderDesk = AtSenderDesk(order, http);
+        if (order.OfficeUuid != GatewayEndpoints.Current(http).OfficeUuid && !senderDesk)
             return Alert($"Заказ {order.Number} едет в другой офис", 422);
         if (FinalStatusCodes.Contains(order.StatusCode))
             return Alert($"Заказ {order.Number} в статусе «{order.Status}»", 422);
@@ -200,7 +208,9 @@ public static class OrderEndpoints
             {
                 foreach (var place in places(order).ToList())
                     place.Accepted = true;
-                if (order.Places.All(p => p.Accepted) && order.StatusCode is not (12 or 18))
+                if (order.Places.All(p => p.Accepted) && senderDesk)
+                    (order.StatusCode, order.Status) = (3, "Принят в офисе отправителя");
+                else if (order.Places.All(p => p.Accepted) && order.StatusCode is not (12 or 18))
                     (order.StatusCode, order.Status) = (13, "Встречено в оф.-получателе");
             }
         }

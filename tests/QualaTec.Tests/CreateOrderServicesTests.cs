@@ -136,6 +136,14 @@ public sealed class CreateOrderServicesTests(Ek5StandInFixture standIn) : IClass
         Assert.True(OutboundOrderRules.ShouldUseOutboundCard(order, "SPB506", openedFromCreateOrder: true));
         var stored = standIn.State.Orders[result.OrderNumber!];
         Assert.Equal((result.OrderId, true, "+79213456789", "+79140000001"), (stored.Uuid, stored.SenderPays, stored.SenderPhone, stored.ReceiverPhone));
+
+        // Taken in and shelved at the sender's office, it stays the sender's order there.
+        var receiving = services.GetRequiredService<IReceivingService>();
+        await receiving.AcceptSinglePlaceOrderAsync(result.OrderNumber!);
+        await receiving.RegisterOnShelfAsync(result.OrderNumber!, "0-0001");
+        var taken = await services.GetRequiredService<IOrderService>().LoadDetailsAsync(result.OrderNumber!);
+        Assert.Equal(("Принят в офисе отправителя", "0-0001"), (taken!.Status, taken.Shelf));
+        Assert.True(OutboundOrderRules.ShouldUseOutboundCard(taken, "SPB506", openedFromCreateOrder: false));
     }
 
     [Fact]

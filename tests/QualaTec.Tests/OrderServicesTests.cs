@@ -1,6 +1,8 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using QualaTec.Core.Abstractions;
 using QualaTec.Core.Orders;
+using QualaTec.Infrastructure.Db;
 
 namespace QualaTec.Tests;
 
@@ -144,6 +146,9 @@ public sealed class WarehouseServiceTests(Ek5StandInFixture standIn) : IClassFix
         // The passport filter: 1100000006 goes by passport, the others by the code from the app.
         Assert.Equal(["1100000006"], WarehouseOrderSearch.Filter(cached, null, IssueMethod.Passport).Select(x => x.OrderNumber));
         Assert.Equal(IssueMethod.SuperAppCode, (await services.GetRequiredService<IOrderService>().LoadDetailsAsync("1100000001"))!.ExpectedIssueMethod);
+        // Opening the order keeps the lifetime the sync gave its row, not the 20 minutes of a details fetch.
+        await using (var db = await services.GetRequiredService<IDbContextFactory<QualaTecDbContext>>().CreateDbContextAsync())
+            Assert.True(db.OrdersCache.Single(x => x.OrderNumber == "1100000001").ExpiresAt > DateTime.UtcNow.AddDays(6));
         Assert.Equal((2, 1, 1), (await warehouse.GetReadyForIssueCountAsync(), await warehouse.GetCourierAssemblyCountAsync(), await warehouse.GetAttentionCountAsync()));
         Assert.NotNull(await warehouse.GetLastWarehouseSyncAtAsync());
         Assert.Contains(reports, x => x.Phase == "journal");

@@ -152,7 +152,8 @@ public sealed class OrderService(
         row.IsAtOffice = WarehouseOrderStatusRules.BelongsToWarehouseCache(summary.Status, summary.Placement, summary.OfficeCode, scope.OfficeCode);
         row.PayloadJson = payload.Serialize();
         row.FetchedAt = DateTime.UtcNow;
-        row.ExpiresAt = expiresAt;
+        // An update never shortens the lifetime the warehouse sync gave the row.
+        row.ExpiresAt = expiresAt > row.ExpiresAt ? expiresAt : row.ExpiresAt;
     }
 
     /// <summary>Строка кэша этого ПВЗ и режима, пока не истёк её срок.</summary>

@@ -58,6 +58,7 @@ public partial class ReceivingViewModel : ObservableObject, IBarcodeWedgeInput
     partial void OnScanQueryChanged(string value)
     {
         ClearScanCommand.NotifyCanExecuteChanged();
+        ProcessScanCommand.NotifyCanExecuteChanged();
         if (IsScanFieldFocused)
         {
             _wedgeBuffer.Clear();

@@ -166,10 +166,13 @@ public partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// Новая модель для текущей страницы; карточка заказа открывается для заказа из SetCurrentOrder.
+    /// Содержимое сначала очищается: иначе WPF оставит прежний вид той же страницы, и его Loaded
+    /// для новой модели не сработает.
     /// </summary>
     public void RefreshCurrentView()
     {
         CurrentPage = _navigation.CurrentPage;
+        CurrentViewModel = null;
         CurrentViewModel = CurrentPage switch
         {
             NavigationPage.Login => _services.GetRequiredService<LoginViewModel>(),

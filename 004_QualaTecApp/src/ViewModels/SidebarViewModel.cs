@@ -10,6 +10,7 @@ namespace QualaTec.App.ViewModels;
 /// <summary>Боковая панель: заказы на примерке текущего офиса; выбор открывает карточку.</summary>
 public partial class SidebarViewModel(
     IFittingOrderService fittingOrderService,
+    IOrderService orderService,
     INavigationService navigation,
     ISessionRecoveryService sessionRecovery,
     ShellViewModel shell) : ObservableObject
@@ -35,15 +36,35 @@ public partial class SidebarViewModel(
         }
     }
 
-    /// <summary>Карточка заказа; возврат — на страницу, с которой её открыли.</summary>
-    public Task OpenOrderCardAsync(OrderSummary row)
+    /// <summary>
+    /// Карточка заказа; возврат — на страницу, с которой её открыли. Заказ открывается как со склада:
+    /// живые детали, затем кэш, затем сама строка; вид примерки берётся из строки.
+    /// </summary>
+    public async Task OpenOrderCardAsync(OrderSummary row)
     {
         var returnPage = navigation.CurrentPage == NavigationPage.OrderCard
             ? navigation.OrderCardReturnPage
             : navigation.CurrentPage;
-        shell.SetCurrentOrder(row);
+        OrderSummary order;
+        try
+        {
+            var loaded = await orderService.LoadDetailsAsync(row.OrderNumber)
+                ?? await orderService.TryGetCachedDetailsAsync(row.OrderNumber);
+            order = loaded?.WithFittingKind(row.FittingKind) ?? row;
+        }
+        catch (UnauthorizedAccessException)
+        {
+            sessionRecovery.RequestRecovery();
+            return;
+        }
+        catch (Exception ex)
+        {
+            AppLog.Exception(ex, "Sidebar open order");
+            order = row;
+        }
+
+        shell.SetCurrentOrder(order);
         navigation.NavigateTo(NavigationPage.OrderCard, returnPage);
         shell.RefreshCurrentView();
-        return Task.CompletedTask;
     }
 }
