@@ -51,6 +51,17 @@ public sealed class OrderIssueRulesTests
     {
         Assert.Equal(reason, OrderIssueRules.GetBlockReason(Order(status, orderOffice), userOffice));
     }
+
+    [Fact]
+    public void OfficeCodeMatchesTheWarehouseAndTheSenderDeskOnlyAsAWholeCode()
+    {
+        Assert.True(OfficeOrderMatcher.IsAtOffice("KHB1, Хабаровск, ул. Ленина 1", null, "khb1"));
+        Assert.False(OfficeOrderMatcher.IsAtOffice("KHB12, Хабаровск, ул. Ленина 1", null, "KHB1"));
+
+        var created = new OrderSummary { OrderNumber = "14", Status = "Создан", SenderLocation = "KHB12, Хабаровск, ул. Ленина 1" };
+        Assert.True(OutboundOrderRules.ShouldUseOutboundCard(created, " KHB12 ", false));
+        Assert.False(OutboundOrderRules.ShouldUseOutboundCard(created, "KHB1", false));
+    }
 }
 
 public sealed class IssueMethodClassifierTests

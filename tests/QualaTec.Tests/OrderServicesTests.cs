@@ -96,6 +96,10 @@ public sealed class OrderServicesTests(Ek5StandInFixture standIn) : IClassFixtur
 
         Assert.False((await fitting.AddAsync(order)).Rejected);
         Assert.Equal(["1100000002"], (await fitting.GetAllAsync()).Select(x => x.OrderNumber));
+        // An order still ready for issue goes back from pending payment to inspection when added again.
+        await fitting.MarkCodPaymentPendingAsync(order);
+        Assert.True((await fitting.AddAsync(order)).AlreadyOnFitting);
+        Assert.Equal(FittingOrderKind.Inspection, (await fitting.GetAllAsync()).Single().FittingKind);
 
         services.GetRequiredService<ITrainingModeContext>().SetIsTraining(true);
         Assert.Empty(await fitting.GetAllAsync());

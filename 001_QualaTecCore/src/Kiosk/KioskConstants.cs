@@ -5,8 +5,8 @@ namespace QualaTec.Core.Kiosk;
 /// </summary>
 public static class KioskConstants
 {
-    /// <summary>PIN для выхода из режима стойки (desktop перехватывает Ctrl+Shift+F12).</summary>
-    public const string ExitPin = "5555";
+    /// <summary>Настройка с PIN для выхода из режима стойки (desktop перехватывает Ctrl+Shift+F12); свой на каждом пункте.</summary>
+    public const string ExitPinSetting = "Kiosk:ExitPin";
 
     /// <summary>Автовозврат на витрину после простоя на информационных шагах (мин).</summary>
     public const int IdleTimeoutMinutes = 15;

@@ -20,8 +20,9 @@ public static class OfficeOrderMatcher
             return true;
         }
 
-        // This is a plain prefix test: "MOS1" also matches a placement that starts with "MOS13G".
+        // The code must stand whole at the start: "MOS1" matches "MOS1, Москва", not "MOS13G".
         return !string.IsNullOrWhiteSpace(placement)
-            && placement.StartsWith(officeCode, StringComparison.OrdinalIgnoreCase);
+            && placement.StartsWith(officeCode, StringComparison.OrdinalIgnoreCase)
+            && (placement.Length == officeCode.Length || !char.IsLetterOrDigit(placement[officeCode.Length]));
     }
 }

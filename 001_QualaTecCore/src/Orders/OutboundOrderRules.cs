@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace QualaTec.Core.Orders;
 
 /// <summary>
@@ -70,8 +72,8 @@ public static class OutboundOrderRules
         IsRevenueOwnerOffice(order, userOfficeCode);
 
     /// <summary>
-    /// Substring match, ignoring case: an office code that is a prefix of another code also matches
-    /// that longer location or office string.
+    /// Whole-word match, ignoring case: an office code that is a prefix of another code does not
+    /// match that longer location or office string.
     /// </summary>
     public static bool IsSenderOfficeOwnedByCurrentUser(OrderSummary order, string? userOfficeCode)
     {
@@ -124,7 +126,7 @@ public static class OutboundOrderRules
     /// </summary>
     private static bool MatchesOffice(string? value, string userOfficeCode) =>
         !string.IsNullOrWhiteSpace(value) &&
-        value.Contains(userOfficeCode.Trim(), StringComparison.OrdinalIgnoreCase);
+        Regex.IsMatch(value, $@"(?<![\p{{L}}\d]){Regex.Escape(userOfficeCode.Trim())}(?![\p{{L}}\d])", RegexOptions.IgnoreCase);
 
     public sealed record OutboundOrderPolicy(
         bool IsEnabled,

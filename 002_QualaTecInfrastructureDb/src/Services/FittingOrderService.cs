@@ -44,7 +44,7 @@ public sealed class FittingOrderService : IFittingOrderService
         if (existing != null)
         {
             ApplyOrderMetadata(existing, order);
-            if (!existing.PendingCodPayment) { existing.PendingCodPayment = false; }
+            if (existing.PendingCodPayment) { existing.PendingCodPayment = false; }
             _ = await db.SaveChangesAsync(ct);
             return new AddFittingResult { Order = MapFromEntity(existing), AlreadyOnFitting = true };
         }
@@ -56,7 +56,7 @@ public sealed class FittingOrderService : IFittingOrderService
             Ek5Status = order.Status,
             RecipientMasked = order.RecipientMasked,
             AmountDue = order.AmountDue,
-            PlacesCount = order.PlacesCount,
+            PlacesCount = Math.Max(1, order.PlacesCount),
             Shelf = order.Shelf,
             OfficeUuid = context.OfficeUuid,
             UserId = context.UserId,

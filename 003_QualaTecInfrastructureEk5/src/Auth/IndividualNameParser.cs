@@ -58,15 +58,15 @@ internal static class IndividualNameParser
     }
 
     /// <summary>
-    /// Each step must land on an object; a missing segment gives null, and a non-object midway
-    /// throws into the caller's catch.
+    /// Each step must land on an object; a missing segment or a non-object midway gives null, so
+    /// the flat name fields are still read.
     /// </summary>
     private static string? TryGetNestedString(JsonElement element, params string[] path)
     {
         var current = element;
         foreach (var segment in path)
         {
-            if (!current.TryGetProperty(segment, out current))
+            if (current.ValueKind != JsonValueKind.Object || !current.TryGetProperty(segment, out current))
                 return null;
         }
 

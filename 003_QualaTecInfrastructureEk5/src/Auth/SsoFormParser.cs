@@ -67,11 +67,11 @@ public sealed class SsoFormParser
 
         var description = FirstParam(url, "error_description");
         if (!string.IsNullOrWhiteSpace(description))
-            return Uri.UnescapeDataString(description.Replace('+', ' '));
+            return description;
 
+        // TryGetQueryParam has already unescaped the value.
         var error = FirstParam(url, "error");
-        // TryGetQueryParam already unescapes once, so this unescapes a second time.
-        return string.IsNullOrWhiteSpace(error) ? null : Uri.UnescapeDataString(error);
+        return string.IsNullOrWhiteSpace(error) ? null : error;
     }
 
     /// <summary>Query или fragment (SSO возвращает code/error иногда после #).</summary>
@@ -117,12 +117,12 @@ public sealed class SsoFormParser
             return null;
 
         // Splitting on the first '=' only keeps values that contain '='; a key with no '=' is
-        // skipped, and the first match wins.
+        // skipped, and the first match wins. A '+' in the value stands for a space.
         foreach (var pair in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var parts = pair.Split('=', 2);
             if (parts.Length == 2 && string.Equals(Uri.UnescapeDataString(parts[0]), key, StringComparison.Ordinal))
-                return Uri.UnescapeDataString(parts[1]);
+                return Uri.UnescapeDataString(parts[1].Replace('+', ' '));
         }
 
         return null;

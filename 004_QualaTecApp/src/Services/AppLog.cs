@@ -173,13 +173,13 @@ public static class AppLog
         {
             try
             {
-                // "qualatec-" is 9 characters, so the date starts at index 10 and the minimum
-                // length is 18. Names that are shorter or not a valid date are never deleted.
+                // "qualatec-" is 9 characters, so the date starts at index 9 and the minimum
+                // length is 17. Names that are shorter or not a valid date are never deleted.
                 var name = Path.GetFileNameWithoutExtension(file);
                 // qualatec-yyyyMMdd
-                if (name.Length < 18
+                if (name.Length < 17
                     || !DateTime.TryParseExact(
-                        name.AsSpan(10),
+                        name.AsSpan(9),
                         "yyyyMMdd",
                         CultureInfo.InvariantCulture,
                         DateTimeStyles.None,

@@ -28,8 +28,13 @@ public static class AppUpdatePrompt
             return;
         }
 
-        // The app shuts down even if opening the URL fails. OpenUri only logs the error.
-        OpenUri(result.DownloadUrl);
+        // The app stays open when the download address cannot be opened, and shows it instead.
+        if (!OpenUri(result.DownloadUrl))
+        {
+            TorrirelDialog.ShowError(owner, "Обновления", "Не удалось открыть ссылку для скачивания:\n" + result.DownloadUrl, "Закрыть");
+            return;
+        }
+
         Application.Current.Shutdown();
     }
 
@@ -82,15 +87,17 @@ public static class AppUpdatePrompt
         return text[..(maxLength - 1)].TrimEnd() + "…";
     }
 
-    private static void OpenUri(string uri)
+    private static bool OpenUri(string uri)
     {
         try
         {
             Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+            return true;
         }
         catch (Exception ex)
         {
             AppLog.Warning("Failed to open download URI '" + uri + "': " + ex.Message);
+            return false;
         }
     }
 }

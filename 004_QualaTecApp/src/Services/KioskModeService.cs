@@ -1,10 +1,11 @@
+using Microsoft.Extensions.Configuration;
 using QualaTec.Core.Abstractions;
 using QualaTec.Core.Kiosk;
 
 namespace QualaTec.App.Services;
 
-/// <summary>Режим стойки самообслуживания: вход из шапки, выход только по PIN (<see cref="KioskConstants.ExitPin"/>).</summary>
-public sealed class KioskModeService : IKioskModeService
+/// <summary>Режим стойки самообслуживания: вход из шапки, выход только по PIN из настройки <see cref="KioskConstants.ExitPinSetting"/>.</summary>
+public sealed class KioskModeService(IConfiguration configuration) : IKioskModeService
 {
     public bool IsKioskMode { get; private set; }
 
@@ -21,7 +22,7 @@ public sealed class KioskModeService : IKioskModeService
 
     public bool TryExitKioskMode(string? pin)
     {
-        if (!IsKioskMode || pin != KioskConstants.ExitPin)
+        if (!IsKioskMode || pin != configuration[KioskConstants.ExitPinSetting])
             return false;
 
         IsKioskMode = false;

@@ -247,7 +247,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
             // The draft is cleared and flagged uninitialised before restart, so the wizard does
             // not reload the booked order.
-            await _drafts.ClearAsync();
+            await ClearDraftAsync();
             _draftInitialized = false;
             await _shell.RefreshCreateOrderDraftBadgeAsync();
             StatusMessage = $"Заказ {result.OrderNumber} создан — открываем…";

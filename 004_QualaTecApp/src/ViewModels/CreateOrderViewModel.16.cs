@@ -173,6 +173,10 @@ public partial class CreateOrderViewModel : ObservableObject
         _offerSpeakCts?.Cancel();
         _offerSpeakCosts.Clear();
         ClearAirSpeedAdvantage();
+        // A newer load cancels this one before it captures the selection, so the cancellation puts
+        // the selection back first and the newer load restores it against its own list.
+        using var restoreOnCancel = ct.Register(() => ReapplyPendingTariffSelection(
+            prevTariffCode, prevTariffMode, prevTariffName, prevTariffObj, prevApprox, prevCost));
 
         IsLoadingTariffs = true;
         try

@@ -529,8 +529,9 @@ public partial class CreateOrderViewModel : ObservableObject
             FinalPrice = FinalPrice,
             OfferInsurance = OfferInsurance,
             InsuranceDeclineReason = InsuranceDeclineReason,
-            DeclaredCostText = DeclaredCostText,
-            SelectedPackagingExtras = PackagingExtraServices
+            // Draft values not yet re-applied from a tariff quote are saved as they were restored.
+            DeclaredCostText = _pendingDraftDeclaredCost ?? DeclaredCostText,
+            SelectedPackagingExtras = _pendingDraftExtras?.ToList() ?? PackagingExtraServices
                 .Select(r => r.ToSelectionOrNull())
                 .Where(s => s is not null)
                 .Select(s => new CreateOrderDraftExtraSelection

@@ -90,10 +90,10 @@ public partial class CreateOrderViewModel
         // "0.##" with the invariant culture drops trailing zeros and always uses a dot: 100 gives
         // "100" and 1234.5 gives "1234.5".
         ApproximatePrice = option.Cost.ToString("0.##", CultureInfo.InvariantCulture);
-        SyncFinalPriceFromSpeakTotal();
         // Clearing also empties the declared cost, so the new tariff's insurer minimum seeds it
         // again. It also cancels calculations that are still running for the previous tariff.
         ClearInsuranceQuoteState();
+        SyncFinalPriceFromSpeakTotal();
 
         // A to-door tariff has no use for a pickup office, so the office selection is dropped.
         if (option.IsToDoor)

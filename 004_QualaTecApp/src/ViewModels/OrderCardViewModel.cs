@@ -661,8 +661,10 @@ public partial class OrderCardViewModel : ObservableObject
 
         try
         {
-            var enriched = await _orderService.EnrichConsultationDetailsAsync(Order.OrderNumber);
-            if (enriched is null)
+            var orderNumber = Order.OrderNumber;
+            var enriched = await _orderService.EnrichConsultationDetailsAsync(orderNumber);
+            // A card loaded for another order meanwhile keeps its own order.
+            if (enriched is null || Order?.OrderNumber != orderNumber)
             {
                 return;
             }

@@ -159,7 +159,8 @@ public partial class ReceivingViewModel : ObservableObject, IBarcodeWedgeInput
 
     public async Task CommitWedgeInputAsync()
     {
-        if (_wedgeBuffer.Length == 0)
+        // While a scan is still in the service, the next one waits like the disabled «Принять».
+        if (_wedgeBuffer.Length == 0 || IsBusy)
             return;
 
         // The buffer is cleared before processing, and ProcessScanAsync clears ScanQuery in its

@@ -220,7 +220,7 @@ public partial class WarehouseViewModel : ObservableObject
             // counts that would suggest a live sync.
             StatusMessage = result.UsedOfflineCache
                 ? result.Message
-                : result.Message ?? BuildSyncStatusMessage(Orders.Count, result);
+                : result.Message ?? BuildSyncStatusMessage(_allOrders.Count, result);
 
             if (result.RequiresSessionRecovery)
                 _sessionRecovery.RequestRecovery(new SessionPendingOperation.WarehouseSync());
@@ -269,6 +269,7 @@ public partial class WarehouseViewModel : ObservableObject
         if (order is null)
             return;
 
+        var syncRunning = IsLoading;
         IsLoading = true;
         LoadingStatus = $"Открытие заказа {order.OrderNumber}…";
         IsProgressIndeterminate = true;
@@ -306,8 +307,12 @@ public partial class WarehouseViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
-            LoadingStatus = string.Empty;
+            // A warehouse sync still running keeps its own loading state.
+            if (!syncRunning)
+            {
+                IsLoading = false;
+                LoadingStatus = string.Empty;
+            }
         }
     }
 

@@ -49,10 +49,19 @@ public partial class LoginView : WpfUserControl
     }
 
     /// <summary>
-    /// Loaded syncs again because Unloaded drops the subscription, and a reloaded view may
-    /// otherwise show a stale password.
+    /// Loaded subscribes again because Unloaded drops the subscription, and syncs so a reloaded
+    /// view does not show a stale password.
     /// </summary>
-    private void LoginView_OnLoaded(object sender, RoutedEventArgs e) => SyncPasswordBoxesFromViewModel();
+    private void LoginView_OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (_subscribedVm is null && DataContext is LoginViewModel vm)
+        {
+            _subscribedVm = vm;
+            _subscribedVm.PasswordExternallyChanged += OnPasswordExternallyChanged;
+        }
+
+        SyncPasswordBoxesFromViewModel();
+    }
 
     private void LoginView_OnUnloaded(object sender, RoutedEventArgs e)
     {
