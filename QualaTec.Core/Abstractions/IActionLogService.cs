@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace QualaTec.Core.Abstractions;
 
-/// <summary>Журнал действий кладовщика в SQLite office.db (docs/24).</summary>
+/// <summary>Журнал действий кладовщика в SQLite office.db.</summary>
 public interface IActionLogService
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace QualaTec.Core.Abstractions;
 
-/// <summary>Черновик оформления заказа до отправки в TORRIREL (docs/42).</summary>
+/// <summary>Черновик оформления заказа до отправки в TORRIREL.</summary>
 public interface ICreateOrderDraftService
 {
     /// <summary>

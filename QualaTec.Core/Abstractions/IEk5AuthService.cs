@@ -35,10 +35,10 @@ public interface IEk5AuthService
     /// </summary>
     Task<string?> GetGatewayJwtAsync(CancellationToken ct = default);
 
-    /// <summary>Сбросить DPoP/gateway-токены, сохранив 5G-идентификатор устройства (docs/17 §17.19.3).</summary>
+    /// <summary>Сбросить DPoP/gateway-токены, сохранив 5G-идентификатор устройства.</summary>
     Task InvalidateSessionAsync(CancellationToken ct = default);
 
-    /// <summary>Инвалидировать текущий gateway Bearer, сохранив DPoP-ключи (docs/17 §17.19.4).</summary>
+    /// <summary>Инвалидировать текущий gateway Bearer, сохранив DPoP-ключи.</summary>
     Task InvalidateGatewayTokenAsync(CancellationToken ct = default);
 
     /// <summary>Повторная gateway-аутентификация при устаревшем или отклонённом gateway Bearer.</summary>

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace QualaTec.Core.Abstractions;
 
-/// <summary>Выдача заказа / удаление последнего service (docs/11 §3, docs/30).</summary>
+/// <summary>Выдача заказа / удаление последнего service.</summary>
 public interface IIssueService
 {
     /// <summary>

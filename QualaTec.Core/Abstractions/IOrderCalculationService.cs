@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace QualaTec.Core.Abstractions;
 
 /// <summary>
-/// Расчёт стоимости заказа для предварительных оценок (5А, 5Б, 5В в create_order_visit_process.md).
+/// Расчёт стоимости заказа для предварительных оценок.
 /// </summary>
 public interface IOrderCalculationService
 {

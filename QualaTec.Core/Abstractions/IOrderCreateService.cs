@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace QualaTec.Core.Abstractions;
 
 /// <summary>
-/// Создание заказа в SDEK EK5 (2А, create_order_visit_process.md).
+/// Создание заказа в SDEK EK5.
 /// </summary>
 public interface IOrderCreateService
 {

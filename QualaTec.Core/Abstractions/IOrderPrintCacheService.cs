@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace QualaTec.Core.Abstractions;
 
 /// <summary>
-/// Кэш накладных. Первая склейка — pending_print, повтор — warehouse_prefetch (docs/8 §4).
+/// Кэш накладных. Первая склейка — pending_print, повтор — warehouse_prefetch.
 /// </summary>
 public interface IOrderPrintCacheService
 {

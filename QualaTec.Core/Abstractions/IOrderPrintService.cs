@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace QualaTec.Core.Abstractions;
 
 /// <summary>
-/// Печать накладной заказа (docs/senior_developer/05_4_complete_workflow.md).
+/// Печать накладной заказа.
 /// </summary>
 public interface IOrderPrintService
 {

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace QualaTec.Core.Abstractions;
 
 /// <summary>
-/// Оплата заказа на стойке кассиром (docs/32_cashier_shift_status_bar.md §7).
+/// Оплата заказа на стойке кассиром.
 /// На КПК без CashDrawer/POS — DesktopPaymentDraftService (SDK + polling).
 /// </summary>
 public partial interface IPaymentDraftService

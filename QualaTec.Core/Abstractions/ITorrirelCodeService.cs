@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace QualaTec.Core.Abstractions;
 
-/// <summary>TORRIREL код супераппа: backend-gw insales/validate/* (docs/38).</summary>
+/// <summary>TORRIREL код супераппа: backend-gw insales/validate/*.</summary>
 public interface ITorrirelCodeService
 {
     /// <summary>Контакты для отправки TORRIREL-кода: /get_contacts_to_confirm_by_code.</summary>

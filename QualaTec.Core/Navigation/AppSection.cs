@@ -1,6 +1,6 @@
 namespace QualaTec.Core.Navigation;
 
-/// <summary>Верхняя навигация (docs/30, QUALATEC_DESKTOP_IDEAS.md).</summary>
+/// <summary>Верхняя навигация.</summary>
 public enum AppSection
 {
     /// <summary>Приём / выдача — сканирование, главная.</summary>

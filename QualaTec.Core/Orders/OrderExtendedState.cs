@@ -30,14 +30,14 @@ public sealed class CreateOrderWizardDraftState
         || SelectedTariff != CreateOrderTariffChoice.None
         || !string.IsNullOrWhiteSpace(SelectedEk5TariffCode);
 
-    // 2.2 / 2.3 запрет + описание + спец-товары
+    // запрет + описание + спец-товары
     public bool ForbiddenCargoChecked { get; set; }
     public string PackageDescription { get; set; } = string.Empty;
     public CreateOrderDangerousGoodsChoice DangerousGoodsChoice { get; set; } = CreateOrderDangerousGoodsChoice.Unspecified;
     public bool UnpackagedFood { get; set; }
     public string RefuseReason { get; set; } = string.Empty;
 
-    // 2.4–2.7 тариф и дополнительные услуги
+    // тариф и дополнительные услуги
     public CreateOrderTariffChoice SelectedTariff { get; set; } = CreateOrderTariffChoice.None;
     /// <summary>
     /// These Ek5 tariff fields are nullable while the name and cost have defaults, so "nothing
@@ -54,7 +54,7 @@ public sealed class CreateOrderWizardDraftState
     public bool EmphasizedSpeedAndMode { get; set; }
     public bool OnlyPosylochkaOffer { get; set; }
 
-    // 2.9 оценка габаритов и веса
+    // оценка габаритов и веса
     public bool VisualEstimateDone { get; set; }
     public string? ReceiverCityUuid { get; set; }
     public string? ReceiverCityEk4Code { get; set; }
@@ -71,7 +71,7 @@ public sealed class CreateOrderWizardDraftState
     public string ApproximatePrice { get; set; } = string.Empty;
     public string FinalPrice { get; set; } = string.Empty;
 
-    // 2.10 дополнительные услуги до расчёта
+    // дополнительные услуги до расчёта
     public bool OfferInsurance { get; set; }
     public string InsuranceDeclineReason { get; set; } = string.Empty;
     public bool OfferSms { get; set; }
@@ -84,12 +84,12 @@ public sealed class CreateOrderWizardDraftState
     /// </summary>
     public List<CreateOrderDraftExtraSelection> SelectedPackagingExtras { get; set; } = new();
 
-    // 2.8 упаковка (необязательный шаг)
+    // упаковка (необязательный шаг)
     public string? SelectedPackagePresetCode { get; set; }
     public bool BrandedPackagingOffered { get; set; }
     public bool ExactMeasuresEntered { get; set; }
 
-    // 3.2 / 3.3 реквизиты сторон
+    // реквизиты сторон
     public string PartySenderPhone { get; set; } = string.Empty;
     public string PartySenderFullName { get; set; } = string.Empty;
     /// <summary>
@@ -107,7 +107,7 @@ public sealed class CreateOrderWizardDraftState
     public bool PartyReceiverResolvedFromSearch { get; set; }
     public bool PartyReceiverSearchDone { get; set; }
 
-    // 4.1 / 4.2 финализация — офис приёма
+    // финализация — офис приёма
     public string FinalizeDoorAddress { get; set; } = string.Empty;
     public string FinalizePickupOfficeCode { get; set; } = string.Empty;
     public string FinalizePickupOfficeName { get; set; } = string.Empty;
@@ -118,7 +118,7 @@ public sealed class CreateOrderWizardDraftState
     /// </summary>
     public string? FinalizePickupOfficeUuid { get; set; }
 
-    // 4.5 визитка
+    // визитка
     public bool BusinessCardOffered { get; set; }
 }
 

@@ -16,7 +16,7 @@ public sealed class PassportIssueStep
 }
 
 /// <summary>
-/// Мастер выдачи строго по ТЗ п.6.1 (п.1–7). Навигация только через кнопку подтверждения шага.
+/// Мастер выдачи. Навигация только через кнопку подтверждения шага.
 /// </summary>
 public static class PassportIssueWizard
 {
