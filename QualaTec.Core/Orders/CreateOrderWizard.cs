@@ -769,13 +769,12 @@ public static class CreateOrderWizard
             : (clientPhone ?? string.Empty).Trim();
 
     /// <summary>
-    /// The minimum digit count reuses LinearStepCount, so a phone needs at least 10 digits after
+    /// A phone needs at least RussianPhoneInput.MaxNationalDigits (10) digits after
     /// stripping punctuation. For example, "+7 (912) 345-67-89" gives 11 digits and passes, and
-    /// "345-67-89" gives 7 and fails. Changing the number of wizard steps also changes this
-    /// threshold.
+    /// "345-67-89" gives 7 and fails.
     /// </summary>
     public static bool HasUsablePhone(string? phone) =>
-        ExtractPhoneDigits(phone).Length >= LinearStepCount;
+        ExtractPhoneDigits(phone).Length >= RussianPhoneInput.MaxNationalDigits;
 
     public static string ExtractPhoneDigits(string? phone) =>
         string.IsNullOrWhiteSpace(phone)

@@ -58,7 +58,7 @@ public static class PassportIssueWizard
         {
             // Empty ConfirmationQuestion matches the fact that this step is never confirmed
             // through the confirm button.
-            Number = 1,
+            Number = AppInstallStepNumber,
             Title = "Установите приложение TORRIREL",
             Instruction =
                 "Предложите получателю установить приложение TORRIREL на телефон — так выдача и оплата проходят быстрее. " +
