@@ -1032,7 +1032,7 @@ public static class CreateOrderWizard
         var pitch = BuildManagerPitchLine(hasDoor: doorOptions.Count > 0, isHeavy, estimatedWeightKg, allEquallyFast);
 
         string topLine;
-        string cheapestLine;
+        string convenientLine;
         // With equal durations the best door quote is pitched alone and no second option is named.
         if (allEquallyFast && bestDoorBySpeakThenDuration is not null)
         {
@@ -1042,7 +1042,7 @@ public static class CreateOrderWizard
                     : "① Предложите первым (самый удобный, до двери)",
                 bestDoorBySpeakThenDuration,
                 Speak(bestDoorBySpeakThenDuration));
-            cheapestLine = string.Empty;
+            convenientLine = string.Empty;
         }
         else if (bestDoorBySpeakThenDuration is not null && SameTariffOffer(fastestDoor, bestDoorBySpeakThenDuration))
         {
@@ -1052,7 +1052,7 @@ public static class CreateOrderWizard
                     : "① Предложите первым (самый быстрый и удобный, до двери)",
                 fastestDoor,
                 Speak(fastestDoor));
-            cheapestLine = string.Empty;
+            convenientLine = string.Empty;
         }
         else
         {
@@ -1064,7 +1064,7 @@ public static class CreateOrderWizard
                 fastestDoor,
                 Speak(fastestDoor));
             // A second line is shown only when the fastest quote and the best door quote differ.
-            cheapestLine = bestDoorBySpeakThenDuration is null
+            convenientLine = bestDoorBySpeakThenDuration is null
                 ? doorForTop
                     ? string.Empty
                     : "Удобнее «до двери» на этом направлении нет — предложите самый быстрый до пункта выдачи."
@@ -1074,21 +1074,21 @@ public static class CreateOrderWizard
                     Speak(bestDoorBySpeakThenDuration));
         }
 
-        var midLine = allEquallyFast && bestDoorBySpeakThenDuration is not null
+        var pitchedQuote = allEquallyFast && bestDoorBySpeakThenDuration is not null
             ? bestDoorBySpeakThenDuration
             : fastestDoor;
-        var minLine = list
+        var cheapestQuote = list
             .OrderBy(Speak)
             .ThenBy(q => q.TypicalDurationDays ?? int.MaxValue)
             .First();
         // The cheapest line is omitted when it is already the pitched offer, so the same quote is
         // not repeated.
-        var hintLine = SameTariffOffer(minLine, midLine)
-            || (bestDoorBySpeakThenDuration is not null && !allEquallyFast && SameTariffOffer(minLine, bestDoorBySpeakThenDuration))
+        var lowestPriceLine = SameTariffOffer(cheapestQuote, pitchedQuote)
+            || (bestDoorBySpeakThenDuration is not null && !allEquallyFast && SameTariffOffer(cheapestQuote, bestDoorBySpeakThenDuration))
             ? string.Empty
-            : FormatManagerOfferLine("② Только если отправитель сам настаивает на наименьшей цене", minLine, Speak(minLine));
+            : FormatManagerOfferLine("② Только если отправитель сам настаивает на наименьшей цене", cheapestQuote, Speak(cheapestQuote));
 
-        return new TariffManagerOfferScript(pitch, rangeLine, topLine, cheapestLine, hintLine);
+        return new TariffManagerOfferScript(pitch, rangeLine, topLine, convenientLine, lowestPriceLine);
     }
 
     private static TariffManagerOfferScript BuildPosylochkaOnlyOfferScript(
@@ -1467,16 +1467,16 @@ public static class CreateOrderWizard
         };
         if (mandatoryBox is not null)
         {
-            var n = string.IsNullOrWhiteSpace(mandatoryBox.Name) ? mandatoryBox.Code : mandatoryBox.Name;
-            segments.Add($"короб {FormatMoneyRub(mandatoryBox.Fee)} (обяз., {n})");
+            var boxName = string.IsNullOrWhiteSpace(mandatoryBox.Name) ? mandatoryBox.Code : mandatoryBox.Name;
+            segments.Add($"короб {FormatMoneyRub(mandatoryBox.Fee)} (обяз., {boxName})");
         }
 
         if (extraLines is { Count: > 0 })
         {
             foreach (var line in extraLines)
             {
-                var n = string.IsNullOrWhiteSpace(line.Name) ? line.Code : line.Name;
-                segments.Add($"{n} {FormatMoneyRub(line.Cost)}");
+                var lineName = string.IsNullOrWhiteSpace(line.Name) ? line.Code : line.Name;
+                segments.Add($"{lineName} {FormatMoneyRub(line.Cost)}");
             }
         }
 
