@@ -1012,9 +1012,9 @@ public static class CreateOrderWizard
         // Otherwise the quote cost is used.
         decimal Speak(OrderTariffQuoteOption q)
             => speakCostsByOfferKey is not null
-               && speakCostsByOfferKey.TryGetValue(TariffOfferKey(q), out var r)
-               && r > 0m
-                   ? r
+               && speakCostsByOfferKey.TryGetValue(TariffOfferKey(q), out var spokenCost)
+               && spokenCost > 0m
+                   ? spokenCost
                    : q.Cost;
 
         var minCost = list.Min(Speak);

@@ -31,8 +31,7 @@ public sealed class OrderAdditionalServiceOption
         // Only these four parameter codes show a quantity field; a null code shows none.
         get
         {
-            var code = ParameterCode;
-            return code is "count" or "meters" or "price" or "days";
+            return ParameterCode is "count" or "meters" or "price" or "days";
         }
     }
 
