@@ -154,8 +154,8 @@ public sealed class CreateOrderChecklistSnapshot
         if (!string.IsNullOrWhiteSpace(Ek5TariffName) || !string.IsNullOrWhiteSpace(Ek5TariffCode))
         {
             Add(rows, "Тариф СДЭК", string.IsNullOrWhiteSpace(Ek5TariffName)
-                ? Blank(Ek5TariffCode)
-                : $"{Ek5TariffName.Trim()} ({Blank(Ek5TariffCode)})");
+                ? ValueOrDash(Ek5TariffCode)
+                : $"{Ek5TariffName.Trim()} ({ValueOrDash(Ek5TariffCode)})");
         }
 
         // The wizard supplies these labels depending on OnlyPosylochkaOffer, so their text varies.
@@ -191,7 +191,7 @@ public sealed class CreateOrderChecklistSnapshot
         // When insurance is declined, the reason is always shown, as "Нет (—)" if none was given.
         Add(rows, "Страхование", OfferInsurance
             ? "Да"
-            : $"Нет ({Blank(InsuranceDeclineReason)})");
+            : $"Нет ({ValueOrDash(InsuranceDeclineReason)})");
 
         var extras = new List<string>(3);
         if (OfferSms)
@@ -366,6 +366,6 @@ public sealed class CreateOrderChecklistSnapshot
     /// <summary>
     /// Unlike AddIfPresent, this keeps the row and shows "—" where the value is missing.
     /// </summary>
-    private static string Blank(string value) =>
+    private static string ValueOrDash(string value) =>
         string.IsNullOrWhiteSpace(value) ? "—" : value.Trim();
 }
