@@ -53,18 +53,18 @@ public sealed class PopularPackageDescriptionService(
 
         // Defaults only fill slots left after stored entries, and are skipped when their
         // normalized key already came from the office list, so a default never appears twice.
-        foreach (var defaults in PopularPackageDescriptionDefaults.Values)
+        foreach (var defaultDescription in PopularPackageDescriptionDefaults.Values)
         {
             if (result.Count >= limit)
                 break;
 
-            var key = PopularPackageDescriptionDefaults.NormalizeKey(defaults);
+            var key = PopularPackageDescriptionDefaults.NormalizeKey(defaultDescription);
             if (string.IsNullOrEmpty(key) || !keys.Add(key))
                 continue;
 
             result.Add(new PopularPackageDescription
             {
-                Description = defaults,
+                Description = defaultDescription,
                 CanRemove = false
             });
         }
