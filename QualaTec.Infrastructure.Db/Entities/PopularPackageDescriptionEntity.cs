@@ -7,15 +7,13 @@ namespace QualaTec.Infrastructure.Db.Entities;
 /// </summary>
 public sealed class PopularPackageDescriptionEntity
 {
-    /// <summary>
-    /// Example: "  Kids  Shoes " and "kids shoes" share the key "kids shoes", while Description
-    /// keeps the first text as typed.
-    /// </summary>
     public long Id { get; set; }
 
     /// <summary>
-    /// Нормализованный ключ: trim + lower + схлопнутые пробелы.
+    /// Нормализованный ключ: trim + lower.
     /// Уникален вместе с <see cref="OfficeUuid"/>.
+    /// Example: "  Kids Shoes " and "kids shoes" share the key "kids shoes", while Description
+    /// keeps the text recorded last, trimmed.
     /// </summary>
     public required string DescriptionKey { get; set; }
 
