@@ -77,10 +77,9 @@ internal static class TorrirelCodeResponseParser
     {
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
-        var dangerAlert = ParseFirstDangerAlert(root);
         // A danger or error alert makes the request a failure even if status fields are also
         // present.
-        if (dangerAlert is { } danger)
+        if (ParseFirstDangerAlert(root) is { } danger)
         {
             return new TorrirelCodeGenerateResult
             {
@@ -119,8 +118,7 @@ internal static class TorrirelCodeResponseParser
         try
         {
             using var doc = JsonDocument.Parse(json);
-            var dangerAlert = ParseFirstDangerAlert(doc.RootElement);
-            return dangerAlert?.Message;
+            return ParseFirstDangerAlert(doc.RootElement)?.Message;
         }
         catch (JsonException)
         {
