@@ -261,8 +261,8 @@ internal static class TorrirelCodeResponseParser
         var seconds = resend.TryGetProperty("value", out var value) && value.ValueKind == JsonValueKind.Number
             ? value.GetInt32()
             : 0;
-        var available = resend.TryGetProperty("isAvailableResend", out var available2)
-                        && available2.ValueKind == JsonValueKind.True;
+        var available = resend.TryGetProperty("isAvailableResend", out var isAvailableResend)
+                        && isAvailableResend.ValueKind == JsonValueKind.True;
 
         return new TorrirelCodeResendTimeoutInfo
         {
