@@ -346,14 +346,14 @@ public sealed class SsoOtpMarkup
 
         var document = new HtmlParser().ParseDocument(html);
         var feedbackText = FirstText(document, ".torrirel-kc-login-header-common");
-        var hintNode = FirstText(document, "#code-ttl-hint");
+        var hintText = FirstText(document, "#code-ttl-hint");
         var repeat = ReadSeconds(document);
 
         // The header text is preferred; the #code-ttl-hint text is used as a hint only when no
         // timer is running and it is not a wait caption.
         var hint = feedbackText;
-        if (string.IsNullOrWhiteSpace(hint) && repeat == 0 && !IsWaitCaption(hintNode))
-            hint = hintNode;
+        if (string.IsNullOrWhiteSpace(hint) && repeat == 0 && !IsWaitCaption(hintText))
+            hint = hintText;
 
         // The DOM selector is tried first, then the regex fallbacks, for themes that place the
         // error under other markup.
@@ -391,7 +391,7 @@ public sealed class SsoOtpMarkup
             Hint = hint,
             ErrorText = error,
             RepeatAfterSeconds = repeat,
-            RepeatCaption = IsWaitCaption(hintNode) ? hintNode : null,
+            RepeatCaption = IsWaitCaption(hintText) ? hintText : null,
             AlternateSends = alternateSends,
         };
     }
