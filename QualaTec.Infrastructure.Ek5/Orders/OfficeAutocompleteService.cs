@@ -12,7 +12,7 @@ public sealed class OfficeAutocompleteService(IEk5GatewayClient gateway) : IOffi
 
     public async Task<IReadOnlyList<OfficeSuggestion>> SearchAsync(OfficeAutocompleteRequest request, CancellationToken ct = default)
     {
-        static string N(decimal value) => value.ToString(CultureInfo.InvariantCulture);
+        static string Invariant(decimal value) => value.ToString(CultureInfo.InvariantCulture);
         var query = string.Join("&",
             $"cityCode={Uri.EscapeDataString(request.CityCode)}",
             $"generalServiceId={Uri.EscapeDataString(request.GeneralServiceId)}",
@@ -20,10 +20,10 @@ public sealed class OfficeAutocompleteService(IEk5GatewayClient gateway) : IOffi
             $"limit={request.Limit}",
             $"isHandOut={(request.IsHandOut ? "true" : "false")}",
             $"isReception={(request.IsReception ? "true" : "false")}",
-            $"weight={N(request.WeightKg)}",
-            $"length={N(request.LengthCm)}",
-            $"width={N(request.WidthCm)}",
-            $"height={N(request.HeightCm)}");
+            $"weight={Invariant(request.WeightKg)}",
+            $"length={Invariant(request.LengthCm)}",
+            $"width={Invariant(request.WidthCm)}",
+            $"height={Invariant(request.HeightCm)}");
         var json = await gateway.GetRawAsync("personal/office-autocomplete?" + query, ct);
         return string.IsNullOrWhiteSpace(json)
             ? []
