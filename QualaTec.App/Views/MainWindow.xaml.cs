@@ -20,9 +20,9 @@ public partial class MainWindow : Window
 
     private async void Window_OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (DataContext is ShellViewModel { IsKioskMode: true } kiosk)
+        if (DataContext is ShellViewModel { IsKioskMode: true } shell)
         {
-            await HandleKioskKeyAsync(kiosk, e);
+            await HandleKioskKeyAsync(shell, e);
             return;
         }
 
