@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace QualaTec.App.Services;
 
-/// <summary>Application version shown in window title (from assembly InformationalVersion or FileVersion).</summary>
+/// <summary>Application version shown in window title (from assembly InformationalVersion or AssemblyVersion).</summary>
 public static class AppVersion
 {
     /// <summary>Normalized version for UI, e.g. 1.12.0.</summary>
@@ -19,9 +19,9 @@ public static class AppVersion
         if (!string.IsNullOrWhiteSpace(informational))
             return TrimBuildMetadata(informational);
 
-        var fileVer = assembly.GetName().Version;
+        var assemblyVersion = assembly.GetName().Version;
         // Falls back to the assembly version without the revision number, for example 1.12.0.
-        return fileVer is null ? "0.0.0" : $"{fileVer.Major}.{fileVer.Minor}.{fileVer.Build}";
+        return assemblyVersion is null ? "0.0.0" : $"{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}";
     }
 
     /// <summary>
