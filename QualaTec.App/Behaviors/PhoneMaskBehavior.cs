@@ -49,7 +49,7 @@ public static class PhoneMaskBehavior
         if (e.NewValue is true)
         {
             // 18 is the length of "+7 (XXX) XXX-XX-XX" fully filled.
-            textBox.MaxLength = 18;
+            textBox.MaxLength = RussianPhoneInput.MaxFormattedLength;
             textBox.TextChanged += OnTextChanged;
             textBox.GotKeyboardFocus += OnGotKeyboardFocus;
             // Formats text already present when the mask is switched on.
