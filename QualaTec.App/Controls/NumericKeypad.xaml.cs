@@ -31,7 +31,7 @@ public partial class NumericKeypad : UserControl
             typeof(NumericKeypad));
 
     /// <summary>
-    /// Off by default; the submit key is visible only where a screen opts in.
+    /// Off by default. The keypad template does not read it, so the submit key always shows.
     /// </summary>
     public static readonly DependencyProperty ShowSubmitButtonProperty =
         DependencyProperty.Register(
