@@ -566,7 +566,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
         // A door address is part of the fingerprint when the quote is to-door, or when Express or
         // Economy is chosen even if no quote is found.
-        var needsDoordAddress = (FindSelectedTariffQuote()?.IsToDoor ?? false)
+        var needsDoorAddress = (FindSelectedTariffQuote()?.IsToDoor ?? false)
                                    || SelectedTariff == CreateOrderTariffChoice.ExpressToDoor
                                    || SelectedTariff == CreateOrderTariffChoice.EconomyToDoor;
         var selectedExtras = BuildSelectedExtraServicePayload().ToList();
@@ -586,7 +586,7 @@ public partial class CreateOrderViewModel : ObservableObject
             widthCm: w,
             heightCm: h,
             declaredCost: ResolveDeclaredCostForRequest(true),
-            toDoor: needsDoordAddress,
+            toDoor: needsDoorAddress,
             pickupOfficeUuid: FinalizePickupOfficeUuid,
             doorAddress: FinalizeDoorAddress,
             senderContragentId: PartySenderContragentId,

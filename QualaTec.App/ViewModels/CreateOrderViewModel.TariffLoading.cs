@@ -155,7 +155,7 @@ public partial class CreateOrderViewModel : ObservableObject
         var prevTariffCode = SelectedEk5TariffCode;
         var prevTariffMode = SelectedEk5TariffModeCode;
         var prevTariffName = SelectedEk5TariffName;
-        var prevTariffObj = SelectedTariff;
+        var prevTariffChoice = SelectedTariff;
         var prevApprox = ApproximatePrice;
         var prevCost = SelectedDeliveryCost;
 
@@ -176,7 +176,7 @@ public partial class CreateOrderViewModel : ObservableObject
         // A newer load cancels this one before it captures the selection, so the cancellation puts
         // the selection back first and the newer load restores it against its own list.
         using var restoreOnCancel = ct.Register(() => ReapplyPendingTariffSelection(
-            prevTariffCode, prevTariffMode, prevTariffName, prevTariffObj, prevApprox, prevCost));
+            prevTariffCode, prevTariffMode, prevTariffName, prevTariffChoice, prevApprox, prevCost));
 
         IsLoadingTariffs = true;
         try
@@ -190,7 +190,7 @@ public partial class CreateOrderViewModel : ObservableObject
                     prevTariffCode,
                     prevTariffMode,
                     prevTariffName,
-                    prevTariffObj,
+                    prevTariffChoice,
                     prevApprox,
                     prevCost);
                 return;
@@ -212,7 +212,7 @@ public partial class CreateOrderViewModel : ObservableObject
                     prevTariffCode,
                     prevTariffMode,
                     prevTariffName,
-                    prevTariffObj,
+                    prevTariffChoice,
                     prevApprox,
                     prevCost);
                 return;
@@ -253,7 +253,7 @@ public partial class CreateOrderViewModel : ObservableObject
                 prevTariffCode,
                 prevTariffMode,
                 prevTariffName,
-                prevTariffObj,
+                prevTariffChoice,
                 prevApprox,
                 prevCost,
                 reloadInsurance: _pendingDraftNeedsExtrasRecalc ||

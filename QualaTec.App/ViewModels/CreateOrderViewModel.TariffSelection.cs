@@ -568,7 +568,7 @@ public partial class CreateOrderViewModel
         var packaging = catalog.Where(s => s.IsPackagingCatalogItem).OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         // Draft extras are captured before the field is cleared, so this rebuild can still use
         // them.
-        var draftExtras = resetSelections ? _pendingDraftExtras : _pendingDraftExtras;
+        var draftExtras = _pendingDraftExtras;
         if (resetSelections)
         {
             _pendingDraftExtras = null;
