@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 
 namespace QualaTec.App.ViewModels;
 
-/// <summary>Мастер создания заявки из источника звонка (Полный сценарий QUESTION Setup 107).</summary>
+/// <summary>Мастер создания заявки из источника звонка.</summary>
 public partial class CreateOrderViewModel : ObservableObject
 {
     private readonly ILocalityService _locality;
