@@ -129,7 +129,7 @@ public partial class CreateOrderViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanGoBack))]
     private void GoBack()
     {
-        // About is reached only from Welcome and is not part of the linear order, so it is handled
+        // QualifySender is reached only from ChooseScenario and is not part of the linear order, so it is handled
         // before the linear lookup.
         if (Phase == CreateOrderPhase.QualifySender)
         {
@@ -144,8 +144,8 @@ public partial class CreateOrderViewModel : ObservableObject
             return;
         }
 
-        // Safety is the first linear step; when the lookup finds no earlier step, going back
-        // returns to About.
+        // SafetyRefuse is the first linear step; when the lookup finds no earlier step, going back
+        // returns to QualifySender.
         if (Phase == CreateOrderPhase.SafetyRefuse)
             Phase = CreateOrderPhase.QualifySender;
     }
@@ -154,8 +154,8 @@ public partial class CreateOrderViewModel : ObservableObject
 
     private bool CanGoBack()
     {
-        // This range depends on the declared order of CreateOrderPhase: every phase from Safety
-        // through ConfirmMeasuresAndInsurance can go back, and phases after it cannot.
+        // This range depends on the declared order of CreateOrderPhase: every phase from SafetyRefuse
+        // through ConfirmMeasuresInsurance can go back, and phases after it cannot.
         return Phase is CreateOrderPhase.QualifySender or
             (>= CreateOrderPhase.SafetyRefuse and <= CreateOrderPhase.ConfirmMeasuresInsurance);
     }

@@ -28,7 +28,7 @@ public partial class CreateOrderViewModel : ObservableObject
     private void ApplyTariffFilter()
     {
         // The visible list is rebuilt from the full cache each time: a quote appears only if it
-        // matches the text filter and is not blocked.
+        // matches the tariff type filter and is not blocked.
         AvailableTariffs.Clear();
         foreach (var q in _allLoadedTariffs.Where(q =>
                      CreateOrderWizard.MatchesTariffListFilter(q, TariffListFilter)

@@ -114,7 +114,7 @@ public partial class CreateOrderViewModel : ObservableObject
     /// </summary>
     partial void OnPhaseChanged(CreateOrderPhase value)
     {
-        // EditingPackaging is not kept as a phase; entering it redirects to ChoosingGoods, which
+        // Upsell is not kept as a phase; entering it redirects to SenderByPhone, which
         // re-enters this handler before returning.
         if (value == CreateOrderPhase.Upsell)
         {
@@ -130,7 +130,7 @@ public partial class CreateOrderViewModel : ObservableObject
 
         if (value == CreateOrderPhase.FinalizeSummary)
         {
-            // The client contact is synced from the sender party before the tariff step shows it.
+            // The client contact is synced from the sender party before the finalize step shows it.
             SyncClientContactFromSenderParty();
             OnPropertyChanged(nameof(PickupOfficeSearchHint));
             OnPropertyChanged(nameof(ShowClearPickupOffice));
@@ -154,12 +154,12 @@ public partial class CreateOrderViewModel : ObservableObject
         if (value == CreateOrderPhase.TariffOffer)
         {
             // Only messages left over from the city search or a rejected server request are
-            // cleared; any other status text stays visible on the packaging step.
+            // cleared; any other status text stays visible on the tariff step.
             if (StatusMessage.StartsWith("Город не найден", StringComparison.Ordinal)
                 || StatusMessage.StartsWith("Поиск города", StringComparison.Ordinal)
                 || StatusMessage.StartsWith("Сервер СДЭК отклонил", StringComparison.Ordinal))
                 StatusMessage = string.Empty;
-            // Every entry into ConfirmingPackaging reloads tariffs, because city, weight or cargo
+            // Every entry into TariffOffer reloads tariffs, because city, weight or cargo
             // flags may have changed on the earlier steps.
             _ = LoadTariffsAsync();
         }
@@ -192,7 +192,7 @@ public partial class CreateOrderViewModel : ObservableObject
         // A different dangerous goods choice can rule out the selected tariff, so that selection
         // is cleared first.
         ClearUnavailableTariffSelection();
-        // Tariffs are reloaded only on the packaging step and only when both cities and a weight
+        // Tariffs are reloaded only on the tariff step and only when both cities and a weight
         // are known; on other steps the list is left as it stands.
         if (Phase == CreateOrderPhase.TariffOffer
             && !string.IsNullOrWhiteSpace(SenderCityUuid)

@@ -410,7 +410,7 @@ public partial class CreateOrderViewModel
             ScheduleDraftSave();
         }
 
-        // Extras change the price only in the Cart and Confirm phases. Elsewhere the draft is
+        // Extras change the price only in the PackagingCalc and ConfirmMeasuresInsurance phases. Elsewhere the draft is
         // saved but nothing is recalculated.
         if (Phase is not (CreateOrderPhase.PackagingCalc or CreateOrderPhase.ConfirmMeasuresInsurance))
         {
@@ -501,8 +501,8 @@ public partial class CreateOrderViewModel
         {
             _pendingDraftNeedsExtrasRecalc = false;
             var option = FindSelectedTariffQuote();
-            // Because of pattern precedence this reads as Tariffs, or Cart, or any phase after
-            // Cart + 1 up to Confirm. The phase right after Cart does not qualify.
+            // Because of pattern precedence this reads as TariffOffer, or PackagingCalc, or any phase after
+            // PackagingCalc + 1 up to ConfirmMeasuresInsurance. The phase right after PackagingCalc does not qualify.
             if (option is not null
                 && Phase is CreateOrderPhase.TariffOffer or CreateOrderPhase.PackagingCalc
                     or > CreateOrderPhase.PackagingCalc + 1 and <= CreateOrderPhase.ConfirmMeasuresInsurance)
