@@ -244,7 +244,7 @@ public sealed class FittingOrderService : IFittingOrderService
         {
             OrderNumber = entity.OrderNumber,
             Barcode = entity.Barcode,
-            Status = entity.PendingCodPayment ? string.IsNullOrWhiteSpace(entity.Ek5Status) ? "Вручен" : entity.Ek5Status : "На проверке",
+            Status = entity.PendingCodPayment ? string.IsNullOrWhiteSpace(entity.Ek5Status) ? "Вручен" : entity.Ek5Status : LocalOrderStatus.OnFitting,
             RecipientMasked = entity.RecipientMasked,
             AmountDue = entity.AmountDue,
             PlacesCount = entity.PlacesCount,
